@@ -1,0 +1,12 @@
+namespace VRL.MGCP.MGCP_Parameters
+{
+    /// <summary>
+    /// Has no members beyond a default constructor and holds no parsed data.
+    /// </summary>
+    class SpecifiedEndPointID
+    {
+        public SpecifiedEndPointID()
+        {
+        }
+    }
+}
