@@ -1,0 +1,11 @@
+#!/bin/sh
+# Builds everything: the native stand-ins in stubs/, then the solution.
+# "./build.sh test" also runs every test, under Mono, in a private network namespace that has only
+# the loopback interface (root is needed for that and for packet capture).
+set -e
+cd "$(dirname "$0")"
+dotnet build RecIt.slnx -nologo -v q -clp:ErrorsOnly
+[ "$1" = test ] || exit 0
+runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+export MONO_IOMAP=all
+exec unshare -n sh -c "ip link set lo up && mono '$runner' tests/bin/Debug/net48/Tests.dll -noshadow"
