@@ -16,9 +16,9 @@ namespace ControlsDic
         /// <summary>
         /// Left null when the dictionary file does not exist.
         /// </summary>
-        private Dictionary<string, string> enControlText;
-        private Dictionary<string, string> ruControlText;
-        private Dictionary<string, string> roControlText;
+        protected Dictionary<string, string> enControlText;
+        protected Dictionary<string, string> ruControlText;
+        protected Dictionary<string, string> roControlText;
         public Dictionary<string, string> current_dic;
         private StreamReader sr;
 

@@ -19,13 +19,7 @@ namespace RecIt
         /// <returns></returns>
         public static string TextFromDic(string name, Dictionary<string, string> dic)
         {
-            // A missing key gives null, not the key. Assigning null to a control's Text shows an
-            // empty string.
-            if (dic.ContainsKey(name))
-            {
-                return dic[name];
-            }
-            return null;
+            return BradaTro.Utilits.UseDic.GetText(name, dic);
         }
         #endregion
     }

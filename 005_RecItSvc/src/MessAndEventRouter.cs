@@ -628,51 +628,7 @@ namespace RecItSvc
         public static string FindNode(XmlDocument doc, string NodeName, string NodeAttr, string NodeAttrVal,
             string SubNodeName, string SubNodeAttr, string SubNodeAttrVal)
         {
-            //initial string
-            string node = null;
-            string expr = null;
-            string subExpr = null;
-
-            if (NodeAttr != null)
-            {
-                expr = "//" + NodeName + "[@" + NodeAttr + " = '" + NodeAttrVal + "']";
-            }
-            //Root node only
-            else
-            {
-                expr = "//" + NodeName;
-            }
-            XmlNode mainNode = doc.DocumentElement.SelectSingleNode(expr);
-
-            if (mainNode != null)
-            {
-                if (SubNodeName != null)
-                {
-                    if (SubNodeAttr != null)
-                    {
-                        subExpr = expr + "/" + SubNodeName + "[@" + SubNodeAttr + " = '" + SubNodeAttrVal + "']";
-                    }
-                    //own node + sub node ONLY
-                    else
-                    {
-                        subExpr = expr + "/" + SubNodeName;
-                    }
-
-                    XmlNode subNode = mainNode.SelectSingleNode(subExpr);
-                    if (subNode != null)
-                    {
-                        return subNode.InnerText;
-                    }
-                }
-                else
-                {
-                    return mainNode.InnerText;
-                }
-
-
-            }
-
-            return node;
+            return BradaTro.XmlUtils.xmlParser.FindNode(doc, NodeName, NodeAttr, NodeAttrVal, SubNodeName, SubNodeAttr, SubNodeAttrVal);
         }
 
     }

@@ -96,10 +96,10 @@ namespace BradaTro.DB
             NpgsqlConnectionStringBuilder cs = new NpgsqlConnectionStringBuilder();
             cs.Host = server;
             cs.Port = port;
-            cs.UserName = user;
+            cs.Username = user;
             cs.Password = password;
             cs.Database = dbName;
-            connection = new NpgsqlConnection(cs );
+            connection = new NpgsqlConnection(cs.ConnectionString);
             connection.Open();
 
             if (connection.State == ConnectionState.Open)

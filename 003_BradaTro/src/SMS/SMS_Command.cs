@@ -6,10 +6,10 @@ namespace BradaTro.SMS {
     /// Numeric values follow declaration order, so reordering changes serialized commands.
     /// </summary>
     [Serializable]
-    public enum SMS_CommandNames{ Add_2_Queue, GetQueue, Clear_Queue_SMS, GetSmsStats}
+    public enum SMS_QueueCommandNames{ Add_2_Queue, GetQueue, Clear_Queue_SMS, GetSmsStats}
     [Serializable]
     public class SMS_Command{
-        public SMS_CommandNames command{ get; set; }
+        public SMS_QueueCommandNames command{ get; set; }
         public Sms sms{ get; set; }
         public List<Sms> smsList{ get; set; }
         public string replyText{ get; set; }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using BradaTro.Utilits;
-using BradaTro.SqlDom;
 
 namespace BradaTro.Settings {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BradaTro.Utilits;
-using BradaTro.Plugins;
 using System.Security.Cryptography.X509Certificates;
 
 namespace BradaTro.Settings
@@ -45,6 +44,18 @@ namespace BradaTro.Settings
         public static DictionaryX<String, int> options { get; set; }
 
         public static Options[] optionsArray { get; set; }
+
+        /// <summary>
+        /// Indexes of the licence's main parameters (its int[4]), in the order the service sends them
+        /// as MainParameter0..3.
+        /// </summary>
+        public enum MainOptions { maxClients = 0, trialPeriod = 1, serverType = 2 }
+
+        /// <summary>
+        /// Indexes of the licence's options, in the order of options and SetUpOptionsArray:
+        /// "EXP" (13) holds the expiration days.
+        /// </summary>
+        public enum LicenseSettings { lExpirationDays = 13 }
 
         public Ltypes()
         {

@@ -21,7 +21,6 @@ using BradaTro.ExtendedTypes;
 using BradaTro.Settings;
 using BradaTro.XmlUtils;
 using BradaTro.Utilits;
-using BradaTro.DBUtils;
 using BradaTro.Log;
 using System.Windows.Forms.VisualStyles;
 using System.Timers;
@@ -51,7 +50,7 @@ namespace BradaTro.TCP
 
     public class ConsOut
     {
-        public static void SendOut(string str2out, bool isService, AsyncServer consoleServer)
+        public static void SendOut(string str2out, bool isService, AsyncServer consoleServer = null)
         {
             if (!isService)
                 System.Console.WriteLine(str2out);

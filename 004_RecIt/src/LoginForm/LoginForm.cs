@@ -299,7 +299,7 @@ namespace RecIt.LoginForm
                             XmlElement elClientType = doc.CreateElement("ClientType");
                             elClientType.InnerText = "RecIt Application";
 
-                            elRd.InnerText = EnrMD5.Result((Convert.ToInt64(attr) * -1).ToString());
+                            elRd.InnerText = BradaTro.Utilits.EnrMD5.Result((Convert.ToInt64(attr) * -1).ToString());
 
                             doc.DocumentElement.AppendChild(elLog);
                             doc.DocumentElement.AppendChild(elRd);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Net.Sockets;
 
-using BradaTro.DynamicTreeBrowse.Database;
 using BradaTro.Utilits;
 
 

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace RecIt
+namespace BradaTro.Utilits
 {
     public static class EnrMD5
     {
