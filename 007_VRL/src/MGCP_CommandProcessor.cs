@@ -7,6 +7,7 @@ using System.Net;
 using VRL.MGCP;
 using VRL.MGCP.MGCP_Parameters;
 using VRL.Utilities;
+using KeysStatesTones = VRL.MGCP.MGCP_Parameters.KeysStatesTones;
 using BradaTro.TCP.TcpConsole;
 using System.Timers;
 
@@ -297,20 +298,20 @@ namespace VRL
                             parValue.paramValue.Contains("ring(00020000)")) //ringing 
                         {
                             TcpConsole.WriteLine("Phone is ringing on(from ext)");
-                            Incoming.SetUpAlertingConnection(udpPacket, PhoneState.ringOnExt, command, par.paramValueList);
+                            SetUpAlertingConnection(udpPacket, PhoneState.ringOnExt, command, par.paramValueList);
                             break;
                         }
                         else if (parValue.paramValue.Contains("ring(000100)") || 
                             parValue.paramValue.Contains("ring(00010000)")) 
                         {
                             TcpConsole.WriteLine("Phone is ringing on(from co) K:" + command.responseAck.paramValue + " for " + command.endPoint);
-                            Incoming.SetUpAlertingConnection(udpPacket, PhoneState.ringOnCo, command, par.paramValueList);
+                            SetUpAlertingConnection(udpPacket, PhoneState.ringOnCo, command, par.paramValueList);
                             break;
                         }
                         else if (parValue.paramValue.Contains("ring(000C00)")) //auto answer mode
                         {
                             TcpConsole.WriteLine("Phone is ringing in Auto Answer Mode.");
-                            Incoming.SetUpAlertingConnection(udpPacket, PhoneState.ringOnCo, command, par.paramValueList);
+                            SetUpAlertingConnection(udpPacket, PhoneState.ringOnCo, command, par.paramValueList);
                             break;
                         }
                         else if (parValue.paramValue.Contains("ring(000000)") || 
@@ -324,19 +325,19 @@ namespace VRL
                                 if (parValue2.paramValue == "ks(0e00,off)")
                                 {
                                     TcpConsole.WriteLine("Phone is ringing off for " + command.endPoint);
-                                    Incoming.SetUpAlertingConnection(udpPacket, PhoneState.ringOff, command, null);
+                                    SetUpAlertingConnection(udpPacket, PhoneState.ringOff, command, null);
                                     break;
                                 }
                                 else if (parValue2.paramValue == "ks(0e00,r24i)")
                                 {
                                     TcpConsole.WriteLine("Phone is ringing on(CO) for " + command.endPoint);
-                                    Incoming.SetUpAlertingConnection(udpPacket, PhoneState.ringOnCo, command, par.paramValueList);
+                                    SetUpAlertingConnection(udpPacket, PhoneState.ringOnCo, command, par.paramValueList);
                                     break;
                                 }
                                 else if (parValue2.paramValue == "ks(0e00,g24i)")
                                 {
                                     TcpConsole.WriteLine("Phone is ringing on(EXT) for " + command.endPoint);
-                                    Incoming.SetUpAlertingConnection(udpPacket, PhoneState.ringOnExt, command, par.paramValueList);
+                                    SetUpAlertingConnection(udpPacket, PhoneState.ringOnExt, command, par.paramValueList);
                                     break;
                                 }
                             }
@@ -888,13 +889,13 @@ namespace VRL
                     // caller, so the IPs are swapped.
                     if (mconnection.IsInitiatedOnCO)
                     {
-                        mconnection.CalleeIP = ((IpPacket)udpPacket.ParentPacket).SourceAddress;
-                        mconnection.CallerIP = ((IpPacket)udpPacket.ParentPacket).DestinationAddress;
+                        mconnection.CalleeIP = ((IPPacket)udpPacket.ParentPacket).SourceAddress;
+                        mconnection.CallerIP = ((IPPacket)udpPacket.ParentPacket).DestinationAddress;
                     }
                     else
                     {
-                        mconnection.CallerIP = ((IpPacket)udpPacket.ParentPacket).SourceAddress;
-                        mconnection.CalleeIP = ((IpPacket)udpPacket.ParentPacket).DestinationAddress;
+                        mconnection.CallerIP = ((IPPacket)udpPacket.ParentPacket).SourceAddress;
+                        mconnection.CalleeIP = ((IPPacket)udpPacket.ParentPacket).DestinationAddress;
                     }
 
                     if (mconnection.connectionState != ConnectionState.pickup)
@@ -927,12 +928,12 @@ namespace VRL
                     {
                         if (mDescr.MediaType == "audio")
                         {
-                            TcpConsole.WriteLine("\r\nFrom CRCX REQUEST with CallID: " + mconnection.connectionID + "- Got RTP Media Port for remote endpoint: " + ((IpPacket)udpPacket.ParentPacket).SourceAddress?.ToString() + ":" + mDescr.Port.ToString());
+                            TcpConsole.WriteLine("\r\nFrom CRCX REQUEST with CallID: " + mconnection.connectionID + "- Got RTP Media Port for remote endpoint: " + ((IPPacket)udpPacket.ParentPacket).SourceAddress?.ToString() + ":" + mDescr.Port.ToString());
                             // A media port is matched to a side by comparing the CRCX sender's IP
                             // with the stored caller and callee IPs. With no match, neither port
                             // is set.
-                            if (VoipRecLib.mgcpConnections[loc_conn_id].CallerIP.ToString() == ((IpPacket)udpPacket.ParentPacket).SourceAddress.ToString()) VoipRecLib.mgcpConnections[loc_conn_id].CallerRTPPort = mDescr.Port;
-                            if (VoipRecLib.mgcpConnections[loc_conn_id].CalleeIP.ToString() == ((IpPacket)udpPacket.ParentPacket).SourceAddress.ToString()) VoipRecLib.mgcpConnections[loc_conn_id].CalleeRTPPort = mDescr.Port;
+                            if (VoipRecLib.mgcpConnections[loc_conn_id].CallerIP.ToString() == ((IPPacket)udpPacket.ParentPacket).SourceAddress.ToString()) VoipRecLib.mgcpConnections[loc_conn_id].CallerRTPPort = mDescr.Port;
+                            if (VoipRecLib.mgcpConnections[loc_conn_id].CalleeIP.ToString() == ((IPPacket)udpPacket.ParentPacket).SourceAddress.ToString()) VoipRecLib.mgcpConnections[loc_conn_id].CalleeRTPPort = mDescr.Port;
                         }
                     }
 
@@ -965,6 +966,7 @@ namespace VRL
                                                     VoipRecLib.mgcpConnections[loc_conn_id].CalleeID
                                                     );
                         VoipRecLib.mgcpConnections[loc_conn_id].rawDataFileName = rawDataFileName;
+                        VoipRecLib.mgcpConnections[loc_conn_id].audioFileName = VoipRecLib.On_EvtGetWavFileName(VoipRecLib.mgcpConnections[loc_conn_id].chnIndex, "MGCP", loc_conn_id, VoipRecLib.mgcpConnections[loc_conn_id].CallerID, VoipRecLib.mgcpConnections[loc_conn_id].CalleeID);
                         VoipRecLib.mgcpConnections[loc_conn_id].audioFolder = VoipRecLib.audioFolder;
                         TcpConsole.WriteLine("RawData File Name is Set to: " + rawDataFileName + "\r\nIn Directory: " + VoipRecLib.audioFolder);
 
@@ -1149,11 +1151,11 @@ namespace VRL
                         if (mDescr.MediaType == "audio")
                         {
                             i = 70;
-                            TcpConsole.WriteLine("From MDCX REQUEST with CallID: " + mconnection.connectionID + "- Got RTP Media Port: " + ((IpPacket)udpPacket.ParentPacket).SourceAddress?.ToString() + ":" + mDescr.Port.ToString());
+                            TcpConsole.WriteLine("From MDCX REQUEST with CallID: " + mconnection.connectionID + "- Got RTP Media Port: " + ((IPPacket)udpPacket.ParentPacket).SourceAddress?.ToString() + ":" + mDescr.Port.ToString());
                             i = 700;
                             if((VoipRecLib.mgcpConnections.ContainsKey(mconnection.connectionID) &&
                                 VoipRecLib.mgcpConnections[mconnection.connectionID].CallerIP != null) &&
-                                VoipRecLib.mgcpConnections[mconnection.connectionID].CallerIP.ToString() == ((IpPacket)udpPacket.ParentPacket).SourceAddress.ToString())
+                                VoipRecLib.mgcpConnections[mconnection.connectionID].CallerIP.ToString() == ((IPPacket)udpPacket.ParentPacket).SourceAddress.ToString())
                             {
                                 VoipRecLib.mgcpConnections[mconnection.connectionID].CallerRTPPort = mDescr.Port;
                             }
@@ -1505,7 +1507,7 @@ namespace VRL
                     // endpoint is unknown, and the catch logs it.
                     if (VoipRecLib.endPointStates[command.endPoint].deviceMode != "device_ringing_on")
                     {
-                        MgcpConnection mconnection = ConnectionSetup.SetNewConnection(udpPacket, command, true, true);
+                        MgcpConnection mconnection = SetNewConnection(udpPacket, command, true, true);
                         if (mconnection != null)
                         {
                             mconnection.IsInitiatedOnCO = false;
@@ -1518,7 +1520,7 @@ namespace VRL
                     }
                     else
                     {
-                        MgcpConnection mconnection = ConnectionSetup.SetNewConnection(udpPacket, command, false, true);
+                        MgcpConnection mconnection = SetNewConnection(udpPacket, command, false, true);
                         if (mconnection != null)
                         {
                             mconnection.IsInitiatedOnCO = true;
@@ -1603,25 +1605,25 @@ namespace VRL
                     MgcpConnection mconnection = new MgcpConnection(command.endPoint);
                     mconnection.connectionState = ConnectionState.initiated;
                     step = 10003;
-                    mconnection.InitTime = DateTime.Now;
+                    mconnection.InitTime = PacketProcessing.captureTime;
                     IPEndPoint r_ep = null;
                     // The placeholder RTP endpoint uses port 800. Its address is the packet
                     // destination when ringing and the source otherwise.
                     if (ringing)
                     {
                         step = 10004;
-                        r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).DestinationAddress, 800);
+                        r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).DestinationAddress, 800);
                     }
                     else
                     {
                         if (byCO_Pressed)
                         {
-                            r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).SourceAddress, 800);
+                            r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).SourceAddress, 800);
                         }
                         else
                         {
                             step = 10005;
-                            r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).SourceAddress, 800);
+                            r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).SourceAddress, 800);
                         }
 
                     }
@@ -1661,9 +1663,9 @@ namespace VRL
                     {
                         MgcpConnection mconnection = new MgcpConnection(command.endPoint);
                         mconnection.connectionState = ConnectionState.initiated;
-                        mconnection.InitTime = DateTime.Now;
+                        mconnection.InitTime = PacketProcessing.captureTime;
                         mconnection.phoneState = PhoneState.offHook;
-                        IPEndPoint r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).SourceAddress, 8000);
+                        IPEndPoint r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).SourceAddress, 8000);
                         mconnection.rtpEndPointList.Add(r_ep);
                         VoipRecLib.mgcpConnections.Add(mconnection.connectionID, mconnection);
                     }
@@ -1713,7 +1715,7 @@ namespace VRL
                         else
                         {
                             MgcpConnection mconnection = new MgcpConnection(command.endPoint);
-                            IPEndPoint r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).SourceAddress, 8000);
+                            IPEndPoint r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).SourceAddress, 8000);
                             mconnection.rtpEndPointList.Add(r_ep);
                             mconnection.connectionState = ConnectionState.initiated;
                             mconnection.phoneState = PhoneState.onHook;
@@ -1737,7 +1739,7 @@ namespace VRL
                         else
                         {
                             MgcpConnection mconnection = new MgcpConnection(command.endPoint);
-                            IPEndPoint r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).SourceAddress, 8000);
+                            IPEndPoint r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).SourceAddress, 8000);
                             mconnection.rtpEndPointList.Add(r_ep);
                             mconnection.connectionState = ConnectionState.initiated;
                             mconnection.phoneState = PhoneState.speakerOnly;
@@ -1825,7 +1827,7 @@ namespace VRL
                         else
                         {
                             MgcpConnection mconnection = new MgcpConnection(command.endPoint);
-                            IPEndPoint r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).SourceAddress, 8000);
+                            IPEndPoint r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).SourceAddress, 8000);
                             mconnection.rtpEndPointList.Add(r_ep);
                             mconnection.connectionState = ConnectionState.initiated;
                             mconnection.phoneState = PhoneState.speakerOnly;
@@ -1964,12 +1966,12 @@ namespace VRL
                 MgcpConnection mconnection = new MgcpConnection(command.endPoint);
                 mconnection.connectionState = ConnectionState.initiated;
                 mconnection.callDir = MgcpConnection.CallDirection.outgoing;
-                mconnection.InitTime = DateTime.Now;
+                mconnection.InitTime = PacketProcessing.captureTime;
                 mconnection.CTI_Initiated = true;
                 mconnection.phoneState = PhoneState.offHookAndSpeacker; // speaker + offhook state
                 // The placeholder endpoint uses the packet destination because the pctl(03)
                 // request travels toward the phone.
-                IPEndPoint r_ep = new IPEndPoint(((IpPacket)udpPacket.ParentPacket).DestinationAddress, 8000);
+                IPEndPoint r_ep = new IPEndPoint(((IPPacket)udpPacket.ParentPacket).DestinationAddress, 8000);
                 mconnection.rtpEndPointList.Add(r_ep);
                 VoipRecLib.mgcpConnections.Add(mconnection.connectionID, mconnection);
                 TcpConsole.WriteLine("\r\nCTI Initiated connection created for " + command.endPoint + ", Direction: " + mconnection.callDir);
@@ -2034,8 +2036,7 @@ namespace VRL
         /// <param name="paramValueList">List of parameter object.</param>
         private static void SetUpAlertingConnection(UdpPacket udpPacket, PhoneState phoneState, MGCP_Command command, List<object> paramValueList)
         {
-            // This copy mirrors the alerting logic that RQNT reaches through
-            // Incoming.SetUpAlertingConnection.
+            // RQNT reaches this for ringing and ring-off signals.
             switch (phoneState)
             {
                 case PhoneState.ringOnExt:
@@ -2052,7 +2053,7 @@ namespace VRL
                             mconnection.connectionState = ConnectionState.ringingOnExt;
                             mconnection.phoneState = PhoneState.ringOnExt;
                             mconnection.callDir = MgcpConnection.CallDirection.incoming;
-                            string caller = ConnectionSetup.GetCaller(paramValueList, mconnection);
+                            string caller = GetCaller(paramValueList, mconnection);
                             if (!string.IsNullOrEmpty(caller))
                             {
                                 mconnection.caller = caller.Split(':')[0];

@@ -1,7 +1,5 @@
 using System;
 using PacketDotNet;
-using Base;
-using RtpLibrary;
 
 namespace VRL
 {

@@ -8,32 +8,6 @@ using PacketDotNet;
 using SharpPcap;
 using BradaTro.Log;
 
-#region Delegates
-
-public delegate string cbGetRawDatFileName(int chanIndex, string protocol, string uniqueID, string CallerID, string CalleeID);
-public delegate string cbGetWavFileName(int chanIndex, string protocol, string uniqueID, string CallerID, string CalleeID);
-
-public delegate void cbCallOffered(int chanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, string UniqueID, string AudioFile, int CallDir, string connectionID, string comment = "");
-public delegate void cbCallConnected(int chanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, DateTime ConnectTime, string UniqueID, string AudioFile, int CallDir);
-public delegate void cbMGCPCallModified(int chanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, DateTime ConnectTime, string UniqueID, string AudioFile, int CallDir);
-public delegate void cbCallUpdated(int chanIndex,string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, DateTime ConnectTime, string UniqueID, string AudioFile, int CallDir, string comment = "");
-public delegate void cbCallInProgress(int chanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, DateTime ConnectTime, string UniqueID, string AudioFile, int CallDir);
-public delegate void cbCallIdle(int chanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, DateTime ConnectTime, DateTime EndTime, string UniqueID, string AudioFile, int AudioFileNum, int Reason, int CallDir, string DTMFStr);
-public delegate void cbCallRecordCompleted(object vr2channel, int ChanIndex, string protocol,  TimeSpan wavTotalTime);
-public delegate void cbCallDTMF(int chanIndex, string protocol, string KeyPressed, string DTMFStr);
-public delegate object cbRecording(int chanIndex);
-
-public delegate void cbRtpPacketReceived(int chn, string protocol, string uniqueID, int direction, UdpPacket udpPacket);
-public delegate void cbArrayItemCleared();
-public delegate void UsedConnectionsQty(int sip, int mgcp);
-public delegate void RequestExpired(int chanIdx);
-
-public delegate void InittializationErrorHandler(string message);
-
-public delegate void LcdpParamRecived(string param, string deviceId);
-
-#endregion
-
 namespace VRL
 {
     /// <summary>
@@ -261,7 +235,7 @@ namespace VRL
 
         #region Internal variables
 
-        private string errorFile;
+        internal string errorFile;
         #region Capture device
         public ICaptureDevice nic0; // device to capture
         public static string nicFilter;
@@ -357,7 +331,7 @@ namespace VRL
                 nic0 = instance[nicIndex];
                 // The device is opened before the try, so an open failure propagates to the caller
                 // instead of being logged.
-                nic0.Open(DeviceMode.Promiscuous);
+                nic0.Open(DeviceModes.Promiscuous);
                 try
                 {
                     // The relative path is resolved against the process working directory, not the
@@ -643,6 +617,18 @@ namespace VRL
         public static string GetNICDescription(int nicIndex)
         {
             return CaptureDeviceList.Instance.Count <= 0 || CaptureDeviceList.Instance.Count <= nicIndex ? null : CaptureDeviceList.Instance[nicIndex].Description;
+        }
+
+        public static string GetNIC_FriendlyName(int nicIndex)
+        {
+            return CaptureDeviceList.Instance.Count <= nicIndex ? null : (CaptureDeviceList.Instance[nicIndex] as SharpPcap.LibPcap.LibPcapLiveDevice)?.Interface.FriendlyName;
+        }
+
+        public static string GetNIC_IP(int nicIndex)
+        {
+            // The IPv4 and IPv6 addresses of the interface, comma separated.
+            var dev = CaptureDeviceList.Instance.Count <= nicIndex ? null : CaptureDeviceList.Instance[nicIndex] as SharpPcap.LibPcap.LibPcapLiveDevice;
+            return dev == null ? null : string.Join(", ", dev.Addresses.Where(a => a.Addr != null && a.Addr.type == SharpPcap.LibPcap.Sockaddr.AddressTypes.AF_INET_AF_INET6).Select(a => a.Addr.ipAddress.ToString()));
         }
 
         public static string GetNIC_MAC(int nicIndex)

@@ -4,9 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using PacketDotNet;
 using LumiSoft.Net.SDP;
-using LumiSoft.Net.SDP.Message;
-using LumiSoft.Net.SDP.Media;
-using LumiSoft.Net.SDP.Parameters;
 
 namespace VRL.MGCP
 {
@@ -30,8 +27,8 @@ namespace VRL.MGCP
         /// </summary>
         public MGCP_Command Parse(UdpPacket udpPacket)
         {
-            sentFromIP = ((IpPacket)udpPacket.ParentPacket).SourceAddress;
-            sentToIP = ((IpPacket)udpPacket.ParentPacket).DestinationAddress;
+            sentFromIP = ((IPPacket)udpPacket.ParentPacket).SourceAddress;
+            sentToIP = ((IPPacket)udpPacket.ParentPacket).DestinationAddress;
             udpPort = udpPacket.SourcePort;
            
             return Parse(udpPacket.PayloadData);

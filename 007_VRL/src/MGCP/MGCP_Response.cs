@@ -4,9 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using PacketDotNet;
 using LumiSoft.Net.SDP;
-using LumiSoft.Net.SDP.Message;
-using LumiSoft.Net.SDP.Media;
-using LumiSoft.Net.SDP.Parameters;
 
 namespace VRL.MGCP
 {
@@ -25,7 +22,7 @@ namespace VRL.MGCP
 
         public MGCP_Response Parse(UdpPacket udpPacket)
         {
-            sentFromIP = ((IpPacket)udpPacket.ParentPacket).SourceAddress;
+            sentFromIP = ((IPPacket)udpPacket.ParentPacket).SourceAddress;
             udpPort = udpPacket.SourcePort;
         return Parse(udpPacket.PayloadData);
         }
@@ -61,7 +58,7 @@ namespace VRL.MGCP
                     for (int i = 1; i < lastIdx; i++)
                         if(!string.IsNullOrEmpty(lines[i]))
                         {
-                        MGCP_Parameter mgcpParameter = new MGCP_Parameter();
+                        MGCP_Parameter mgcpParameter = new MGCP_Parameter(this);
                         messParameterList.Add(mgcpParameter.GetParameter(lines[i]));
                     }
 
