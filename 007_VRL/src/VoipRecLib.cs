@@ -807,10 +807,11 @@ namespace VRL
         #region Dispose members
         public void Dispose()
         {
-            // Capture is freed only when it was started, so Dispose after a failed or missing
-            // InitCapture does nothing.
+            // Capture is freed only when this instance started it, so Dispose after a failed or
+            // missing InitCapture does nothing, and neither does the finalizer of an engine whose
+            // capture was freed (the capture device is shared with the engine that replaced it).
             if(nic0 != null)
-                if (nic0.Started)
+                if (nic0.Started && IsCapturing)
                     FreeCapture();
         }
         /// <summary>

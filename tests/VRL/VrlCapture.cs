@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using PacketDotNet;
+using VRL;
+using Xunit;
+
+namespace Tests.VRL {
+    /// <summary>
+    /// A VoipRecLib capturing on the loopback interface (root, inside the test namespace), hooked
+    /// the way the recorder (006 Recorder.Start) hooks it: a channel array of the licensed size,
+    /// every event recorded, the host's answers to the file-name and start-record questions.
+    /// Datagrams go to 127.0.0.1 from sockets bound to the ports the calls use.
+    /// </summary>
+    sealed class VrlCapture : IDisposable {
+        public readonly string dir = TestSupport.NewFolder();
+        public readonly VoipRecLib vrl;
+        public readonly ConcurrentQueue<(string name, object[] args)> events = new ConcurrentQueue<(string, object[])>();
+        readonly Dictionary<int, UdpClient> sockets = new Dictionary<int, UdpClient>();
+        int files;
+
+        public VrlCapture() {
+            VoipRecLib.sipConnections.Clear();
+            VoipRecLib.mgcpConnections.Clear();
+            VoipRecLib.endPointStates.Clear();
+            VoipRecLib.mgcpPhonesNumbers.Clear();
+            vrl = new VoipRecLib(Path.Combine(dir, "errors.txt"), 0);
+            vrl.SetAudioRootFolder(dir);
+            vrl.SetProtocol("SIP|MGCP ");
+            VoipRecLib.connectionsArray = new ConnectionsIndexesArray(vrl.licensedChnQty);
+            Hook(true);
+            Assert.True(vrl.InitCapture(LoopbackIndex()));
+            vrl.StartCapture();
+            Thread.Sleep(300);
+        }
+
+        public static int LoopbackIndex() {
+            for (int i = 0; i < VoipRecLib.GetNICCount(); i++)
+                if (VoipRecLib.GetNICName(i) == "lo") return i;
+            throw new InvalidOperationException("no lo interface");
+        }
+
+        void Hook(bool on) {
+            if (on) hooked = new Delegate[] {
+                new cbCallOffered((ch, p, cip, cid, eip, eid, t, u, a, dir, conn, com) => Add("CallOffered", ch, p, cip, cid, eip, eid, t, u, a, dir, conn, com)),
+                new cbCallConnected((ch, p, cip, cid, eip, eid, t, ct, u, a, dir) => Add("CallConnected", ch, p, cip, cid, eip, eid, t, ct, u, a, dir)),
+                new cbMGCPCallModified((ch, p, cip, cid, eip, eid, t, mt, u, a, dir) => Add("CallModified", ch, p, cip, cid, eip, eid, t, mt, u, a, dir)),
+                new cbCallInProgress((ch, p, cip, cid, eip, eid, t, ct, u, a, dir) => Add("CallInProgress", ch, p, a)),
+                new cbCallIdle((ch, p, cip, cid, eip, eid, t, ct, et, u, a, n, r, dir, dtmf) => Add("CallIdle", ch, p, cip, cid, eip, eid, t, ct, et, u, a, n, r, dir, dtmf)),
+                new cbCallDTMF((ch, p, key, str) => Add("DTMF", ch, p, key, str)),
+                new cbCallRecordCompleted((o, ch, p, total) => Add("RecordCompleted", o, ch, p, total)),
+                new cbRecording(ch => { object answer = "channel copy " + ch; Add("StartRecord", ch, answer); return answer; }),
+                new cbRtpPacketReceived((ch, p, u, d, udp) => Add("AudioBuffer", ch, p, u, d, udp.PayloadData.Length)),
+                new cbGetWavFileName((ch, p, u, cid, eid) => "call" + Interlocked.Increment(ref files)),
+                new cbArrayItemCleared(() => Add("ArrayItemCleared")),
+                new global::VRL.UsedConnectionsQty((sip, mgcp) => Add("UsedConnectionsQty", sip, mgcp)),
+                new LcdpParamRecived((param, dev) => Add("Lcdp", param, dev)),
+            };
+            foreach (var h in hooked) {
+                var ev = typeof(VoipRecLib).GetEvents().First(e => e.EventHandlerType == h.GetType());
+                if (on) ev.AddEventHandler(null, h); else ev.RemoveEventHandler(null, h);
+            }
+        }
+        Delegate[] hooked;
+
+        void Add(string name, params object[] args) => events.Enqueue((name, args));
+
+        public List<object[]> All(string name) => events.Where(e => e.name == name).Select(e => e.args).ToList();
+
+        /// <summary>Waits until count events of that name have come, and returns them.</summary>
+        public List<object[]> Wait(string name, int count = 1, int ms = 5000) {
+            var sw = Stopwatch.StartNew();
+            while (All(name).Count < count && sw.ElapsedMilliseconds < ms) Thread.Sleep(20);
+            var list = All(name);
+            Assert.True(list.Count >= count, $"{name}: {list.Count} of {count}; had " + string.Join(",", events.Select(e => e.name)));
+            return list;
+        }
+
+        /// <summary>Sends one datagram from 127.0.0.1:fromPort to 127.0.0.1:toPort.</summary>
+        public void Send(int fromPort, int toPort, byte[] data) {
+            if (!sockets.TryGetValue(fromPort, out UdpClient s))
+                sockets[fromPort] = s = new UdpClient(new IPEndPoint(IPAddress.Loopback, fromPort));
+            s.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, toPort));
+        }
+
+        public void Send(int fromPort, int toPort, string text) => Send(fromPort, toPort, Encoding.ASCII.GetBytes(text.Replace("\n", "\r\n")));
+
+        /// <summary>count RTP packets of 160 samples from packet first on, payload type pt, one byte repeated.</summary>
+        public void SendRtp(int fromPort, int toPort, int pt, byte value, int count, uint ssrc, int first = 0, int pace = 50) {
+            for (int i = first; i < first + count; i++) {
+                byte[] p = new byte[12 + 160];
+                p[0] = 0x80; p[1] = (byte)pt;
+                p[2] = (byte)(i >> 8); p[3] = (byte)i;
+                uint ts = (uint)(i * 160);
+                p[4] = (byte)(ts >> 24); p[5] = (byte)(ts >> 16); p[6] = (byte)(ts >> 8); p[7] = (byte)ts;
+                p[8] = (byte)(ssrc >> 24); p[9] = (byte)(ssrc >> 16); p[10] = (byte)(ssrc >> 8); p[11] = (byte)ssrc;
+                for (int j = 12; j < p.Length; j++) p[j] = value;
+                Send(fromPort, toPort, p);
+                if (i % pace == pace - 1) Thread.Sleep(2);
+            }
+        }
+
+        public static string Sdp(int port, int pt = 0) =>
+            $"v=0\no=- 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio {port} RTP/AVP {pt}\n";
+
+        public void Dispose() {
+            vrl.FreeCapture();
+            Hook(false);
+            foreach (var s in sockets.Values) s.Close();
+            VoipRecLib.listenedChannelsList.Clear();
+        }
+    }
+}
