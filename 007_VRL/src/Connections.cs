@@ -55,10 +55,15 @@ namespace VRL
         public string connectionID;
         /// <summary>"sip:user@host" of the From and To headers.</summary>
         public string CallerID, CalleeID;
+        /// <summary>"ip:port" of the INVITE's sender and receiver.</summary>
+        public string CallerIP, CalleeIP;
+        public string audioFileName;
         public int chnIndex = -1;
         public MgcpConnection.CallDirection callDir;
         public DateTime InitTime, ConnectTime, EndTime;
-        public bool Finalized;
+        public bool CallConnected, Finalized;
+        /// <summary>The audio addresses of the INVITE's and the answer's session descriptions.</summary>
+        public List<IPEndPoint> rtpEndPointList = new List<IPEndPoint>();
         public bool CanceledByCallSynchro { get; set; }
         public LumiSoft.Net.SIP.Message.SIP_t_From From;
         public LumiSoft.Net.SIP.Message.SIP_t_To To;

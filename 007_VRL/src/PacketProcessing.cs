@@ -11,6 +11,7 @@ using PacketDotNet;
 using PacketDotNet.Utils;
 using SharpPcap;
 using VRL.MGCP;
+using LumiSoft.Net.SIP.Message;
 
 namespace VRL
 {
@@ -109,8 +110,8 @@ namespace VRL
 
     /// <summary>
     /// The packet pump. VoipRecLib hands it every captured packet: repeats are dropped, MGCP
-    /// commands and responses go to the MGCP parser and state machine, and the RTP of a connected
-    /// call is decoded into its WAV file. It raises the call events whose moments it sees.
+    /// commands and responses go to the MGCP parser and state machine, SIP (port 5060) makes SIP
+    /// calls, and the RTP of a connected call is decoded into its WAV file. It raises the call events whose moments it sees.
     /// </summary>
     public class PacketProcessing
     {
@@ -160,6 +161,10 @@ namespace VRL
                     if (IsMgcpPort(udp.SourcePort) || IsMgcpPort(udp.DestinationPort))
                     {
                         if (vrl.protocolMGCP) ProcessMgcp(udp);
+                    }
+                    else if (udp.SourcePort == 5060 || udp.DestinationPort == 5060)
+                    {
+                        if (vrl.protocolSIP) ProcessSip(ip, udp);
                     }
                     else
                         ProcessRtp(ip, udp);
@@ -331,6 +336,128 @@ namespace VRL
 
         #endregion
 
+        #region SIP
+
+        /// <summary>
+        /// One SipConnection per Call-ID, from an INVITE that the black and white lists let
+        /// through: 2xx to the INVITE connects it, BYE ends it, CANCEL or an error answer ends it
+        /// unconnected.
+        /// </summary>
+        private void ProcessSip(IPPacket ip, UdpPacket udp)
+        {
+            SIP_Message message;
+            try
+            {
+                message = SIP_Message.Parse(udp.PayloadData);
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+            string callID = message.CallID;
+            if (callID == null) return;
+            SipConnection sconnection;
+            VoipRecLib.sipConnections.TryGetValue(callID, out sconnection);
+            SIP_Request request = message as SIP_Request;
+
+            if (request != null && request.Method == "INVITE" && sconnection == null)
+            {
+                if (SipFilters.IsRecordRequired(request).IsRequired) SipInvite(request, ip, udp);
+                return;
+            }
+            if (sconnection == null) return;
+            lastSeen[callID] = captureTime;
+
+            if (request != null)
+            {
+                if (request.Method == "INVITE") AddSdpEndPoint(message, sconnection.rtpEndPointList);
+                if (request.Method == "BYE") EndSipCall(sconnection, request.From?.Tag == sconnection.From.Tag ? 2 : 3);
+                if (request.Method == "CANCEL" && !sconnection.CallConnected) EndSipCall(sconnection, -1);
+                return;
+            }
+
+            SIP_Response response = (SIP_Response)message;
+            if (message.CSeq?.RequestMethod != "INVITE" || response.StatusCode < 200) return;
+            if (response.StatusCode >= 300)
+            {
+                if (!sconnection.CallConnected) EndSipCall(sconnection, response.StatusCode == 486 || response.StatusCode == 600 ? 4 : -1);
+                return;
+            }
+            AddSdpEndPoint(message, sconnection.rtpEndPointList);
+            if (sconnection.CallConnected) return;
+
+            sconnection.CallConnected = true;
+            sconnection.ConnectTime = captureTime;
+            string audioFile = AudioFilePath(VoipRecLib.audioFolder, sconnection.audioFileName);
+            VoipRecLib.On_EvtCallConnected(sconnection.chnIndex, "SIP", sconnection.CallerIP, sconnection.From.Address.ToStringValue(),
+                sconnection.CalleeIP, sconnection.To.Address.ToStringValue(), sconnection.InitTime, sconnection.ConnectTime, callID, audioFile, (int)sconnection.callDir);
+            StartRecording(callID, "SIP", sconnection.chnIndex, audioFile, sconnection.rtpEndPointList, sconnection.rtpEndPointList.FirstOrDefault());
+        }
+
+        private void SipInvite(SIP_Request request, IPPacket ip, UdpPacket udp)
+        {
+            SipConnection sconnection = new SipConnection
+            {
+                connectionID = request.CallID,
+                From = request.From,
+                To = request.To,
+                RequestedUri = request.RequestUri as LumiSoft.Net.SIP_Uri,
+                CallerIP = ip.SourceAddress + ":" + udp.SourcePort,
+                CalleeIP = ip.DestinationAddress + ":" + udp.DestinationPort,
+                InitTime = captureTime
+            };
+            if (sconnection.From == null || sconnection.To == null) return;
+            sconnection.CallerID = sconnection.From.Address.Uri.Value;
+            sconnection.CalleeID = sconnection.To.Address.Uri.Value;
+            // A request to the PBX (or its NAT address) comes in from outside.
+            string host = sconnection.RequestedUri?.Host;
+            sconnection.callDir = host != null && (host == VoipRecLib.pbxIP || host == vrl.natIP) ? MgcpConnection.CallDirection.incoming : MgcpConnection.CallDirection.outgoing;
+            AddSdpEndPoint(request, sconnection.rtpEndPointList);
+            sconnection.chnIndex = VoipRecLib.connectionsArray.Add(sconnection.connectionID);
+            string callerID = sconnection.From.Address.ToStringValue(), calleeID = sconnection.To.Address.ToStringValue();
+            sconnection.audioFileName = VoipRecLib.On_EvtGetWavFileName(sconnection.chnIndex, "SIP", sconnection.connectionID, callerID, calleeID);
+            VoipRecLib.sipConnections.Add(sconnection.connectionID, sconnection);
+            lastSeen[sconnection.connectionID] = captureTime;
+
+            VoipRecLib.On_EvtCallOffered(sconnection.chnIndex, "SIP", sconnection.CallerIP, callerID, sconnection.CalleeIP, calleeID, sconnection.InitTime,
+                sconnection.connectionID, AudioFilePath(VoipRecLib.audioFolder, sconnection.audioFileName), (int)sconnection.callDir, sconnection.connectionID);
+            VoipRecLib.On_EvtUsedConnectionsQty(VoipRecLib.sipConnections.Count, VoipRecLib.mgcpConnections.Count);
+        }
+
+        /// <summary>Adds the audio address of the message's session description, if it has one.</summary>
+        private static void AddSdpEndPoint(SIP_Message message, List<IPEndPoint> endPoints)
+        {
+            if (message.Data.Length == 0) return;
+            LumiSoft.Net.SDP.SDP_Message sdp;
+            try
+            {
+                sdp = LumiSoft.Net.SDP.SDP_Message.Parse(System.Text.Encoding.UTF8.GetString(message.Data));
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+            LumiSoft.Net.SDP.SDP_MediaDescription media = sdp?.MediaDescriptions.FirstOrDefault(m => m.MediaType == "audio");
+            LumiSoft.Net.SDP.SDP_Connection connection = media?.Connection ?? sdp?.Connection;
+            if (connection == null) return;
+            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(connection.Address), media.Port);
+            if (!endPoints.Contains(ep)) endPoints.Add(ep);
+        }
+
+        private void EndSipCall(SipConnection sconnection, int reason)
+        {
+            sconnection.EndTime = captureTime;
+            sconnection.Finalized = true;
+            FinishRecording(sconnection.connectionID, "SIP", sconnection.chnIndex, sconnection.CanceledByCallSynchro);
+            VoipRecLib.On_EvtCallIdle(sconnection.chnIndex, "SIP", sconnection.CallerIP, sconnection.From.Address.ToStringValue(), sconnection.CalleeIP,
+                sconnection.To.Address.ToStringValue(), sconnection.InitTime, sconnection.ConnectTime, sconnection.EndTime, sconnection.connectionID,
+                AudioFilePath(VoipRecLib.audioFolder, sconnection.audioFileName), 1, reason, (int)sconnection.callDir, "");
+            VoipRecLib.sipConnections.Remove(sconnection.connectionID);
+            FreeChannel(sconnection.connectionID);
+        }
+
+        #endregion
+
         #region Calls, channels and expiry
 
         private static string AudioFilePath(string folder, string name)
@@ -357,10 +484,16 @@ namespace VRL
             foreach (var item in lastSeen.Where(x => (captureTime - x.Value).TotalSeconds > expirySeconds).ToList())
             {
                 MgcpConnection mconnection;
+                SipConnection sconnection;
                 if (VoipRecLib.mgcpConnections.TryGetValue(item.Key, out mconnection))
                 {
                     VoipRecLib.On_EvtRequestExpired(mconnection.chnIndex);
                     EndMgcpCall(mconnection, 5);
+                }
+                else if (VoipRecLib.sipConnections.TryGetValue(item.Key, out sconnection))
+                {
+                    VoipRecLib.On_EvtRequestExpired(sconnection.chnIndex);
+                    EndSipCall(sconnection, 5);
                 }
                 else lastSeen.Remove(item.Key);
             }
@@ -450,9 +583,13 @@ namespace VRL
         private void RaiseInProgress(string connectionID)
         {
             MgcpConnection c;
+            SipConnection s;
             if (VoipRecLib.mgcpConnections.TryGetValue(connectionID, out c))
                 VoipRecLib.On_EvtCallInProgress(c.chnIndex, c.protocol, c.CallerIP?.ToString(), c.CallerID, c.CalleeIP?.ToString(), c.CalleeID,
                     c.InitTime, c.ConnectTime, c.connectionID, AudioFilePath(c.audioFolder, c.audioFileName), (int)c.callDir);
+            else if (VoipRecLib.sipConnections.TryGetValue(connectionID, out s))
+                VoipRecLib.On_EvtCallInProgress(s.chnIndex, "SIP", s.CallerIP, s.From.Address.ToStringValue(), s.CalleeIP, s.To.Address.ToStringValue(),
+                    s.InitTime, s.ConnectTime, s.connectionID, AudioFilePath(VoipRecLib.audioFolder, s.audioFileName), (int)s.callDir);
         }
 
         /// <summary>
