@@ -39,6 +39,7 @@ namespace BradaTro.TCP
                 {
                     IAsyncResult asyncresult = testSocket.BeginConnect(ipAddress, port, null, null);
                     isSuccess = asyncresult.AsyncWaitHandle.WaitOne(timeout, true);
+                    if (isSuccess) testSocket.EndConnect(asyncresult); // a refused connection signals too; EndConnect throws it
                     testSocket.Close();
                 }
                 return isSuccess;

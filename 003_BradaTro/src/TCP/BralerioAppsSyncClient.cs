@@ -80,6 +80,7 @@ namespace BradaTro.TCP
                 bool success = result.AsyncWaitHandle.WaitOne(1500, true);
                 if (success)
                 { // Raiseing even
+                    socket.EndConnect(result); // a refused connection signals the handle too; EndConnect throws it
                     OnServerActionEvt(socket.Handle.ToInt32(), "Connected");
                     // Continue Asynchronous reading when conected
                     socket?.BeginReceive(rcvBuffer, 0, rcvBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), socket);

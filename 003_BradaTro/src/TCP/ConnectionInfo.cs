@@ -19,7 +19,6 @@ namespace BradaTro.TCP
         {
             if (socket != null)
             {
-                socket.Disconnect(false);
                 socket.Shutdown(SocketShutdown.Both);
                 socket.Close();
             }
