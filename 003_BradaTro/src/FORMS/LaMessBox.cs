@@ -35,7 +35,7 @@ namespace BradaTro.FORMS
                     body.Controls.Add(new PictureBox { Image = shownIcon.ToBitmap(), Size = shownIcon.Size });
                 body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(400, 0) });
 
-                FlowLayoutPanel buttonRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, Padding = new Padding(10) };
+                FlowLayoutPanel buttonRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Anchor = AnchorStyles.Right, Padding = new Padding(10) };
                 DialogResult[] results = ResultsOf(buttons);
                 for (int i = results.Length - 1; i >= 0; i--)
                 {
@@ -48,8 +48,10 @@ namespace BradaTro.FORMS
                     if (results[i] == DialogResult.Cancel || results.Length == 1)
                         box.CancelButton = button;
                 }
-                box.Controls.Add(body);
-                box.Controls.Add(buttonRow);
+                FlowLayoutPanel all = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown };
+                all.Controls.Add(body);
+                all.Controls.Add(buttonRow);
+                box.Controls.Add(all);
 
                 box.Load += (s, e) => box.Location = new Point(x - box.Width / 2, y - box.Height / 2);
                 DialogResult result = box.ShowDialog(owner);
