@@ -103,7 +103,7 @@ namespace SIP_Recorder
         public string reportFolder;
         public int deviceToListen;
         public int nicIndex;
-        public string records_path;
+        public string records_path = AppDomain.CurrentDomain.BaseDirectory + @"Records\records.db";
 
         public int chanNum;
         [XmlIgnoreAttribute]
