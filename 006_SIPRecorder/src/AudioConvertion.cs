@@ -17,8 +17,8 @@ namespace SIP_Recorder
         public class AudioConvertion : IDisposable
         {
                 /// <summary>
-                /// Set only by GetRecordsQty and RemoveExpiredSoundFiles. RecordCallIntoDB opens
-                /// its connection with whatever value one of them last stored.
+                /// Set by GetRecordsQty and RemoveExpiredSoundFiles. RecordCallIntoDB opens the
+                /// recorder's own connection string, set when RunRecorder reads the records table.
                 /// </summary>
                 private static  string connectionString;
                 public static void SimpleWave(string waveFileName, string protocol, VR2Channel chan, RecSettings settings, TimeSpan wavTotalTime)
@@ -83,7 +83,7 @@ namespace SIP_Recorder
                                 return;
                         }
                         long records_qty = -1;
-                        using (SQLiteConnection records_db_connection = new SQLiteConnection(connectionString))
+                        using (SQLiteConnection records_db_connection = new SQLiteConnection(Recorder.connectionString))
                         {
                                 SQLiteCommand command = new SQLiteCommand(Recorder.InsertCommand, records_db_connection);
                                 try

@@ -66,6 +66,22 @@ namespace SIP_Recorder
         }
 
         /// <summary>
+        /// Для сохранения в файл _settings_file любого другого объекта (SerializeObjSettings).
+        /// </summary>
+        public CfgManager(string _settings_file, object obj)
+        {
+            settings_file = _settings_file;
+        }
+
+        /// <summary>
+        /// Сохраняет любой объект в файл settings_file (XmlSerializer его типа).
+        /// </summary>
+        public bool SerializeObjSettings(object obj)
+        {
+            return BradaTro.Serialization.ObjectToXmlSerialization.SerializeObjSettings(settings_file, obj);
+        }
+
+        /// <summary>
         /// Читает настроечные параметры из файла конфигурации.
         /// </summary>
         public void DeserializeSettings()

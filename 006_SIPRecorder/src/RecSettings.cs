@@ -96,14 +96,14 @@ namespace SIP_Recorder
         public string pbx;
         public bool smtp_local;
         public string sheduledReportsListFile;
-        public List<User> usersMailList;
+        public List<User> usersMailList = new List<User>();
         public DateTime workDayStart;
         public DateTime workDayEnd;
         public int inactivityPeriod;
         public string reportFolder;
         public int deviceToListen;
         public int nicIndex;
-        public string records_path = AppDomain.CurrentDomain.BaseDirectory + @"Records\records.db";
+        public string records_path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Records\records.db");
 
         public int chanNum;
         [XmlIgnoreAttribute]

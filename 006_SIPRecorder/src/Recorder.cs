@@ -692,7 +692,7 @@ namespace SIP_Recorder
         public static int MaxChanNum = 0;
         public static VR2Channel[] Channels = null;
         public bool Started = false;
-        private static string connectionString;
+        internal static string connectionString;
         private static string dspAddress;//defines dsp address for DSP(switch) terminated calls according to PBX address set in the root manual settings file
                 
         //#####################################################
@@ -986,6 +986,9 @@ namespace SIP_Recorder
                 {
                     VoipRecLib.EvtCallOffered -= new cbCallOffered(cbCallOffered);
                     VoipRecLib.EvtCallConnected -= new cbCallConnected(cbCallConnected);
+                    VoipRecLib.EvtMGCP_CallModified -= new cbMGCPCallModified(cbMGCP_CallModified);
+                    VoipRecLib.EvtCallInProgress -= new cbCallInProgress(cbCallInProgress);
+                    VoipRecLib.EvtCallUpdated -= new cbCallUpdated(cbCallUpdated);
                     VoipRecLib.EvtCallIdle -= new cbCallIdle(cbCallIdle);
                     VoipRecLib.EvtInCallDTMF -= new cbCallDTMF(cbCallDTMF);
                     VoipRecLib.EvtGetWavFileName -= new cbGetWavFileName(cbGetWavFileName);
