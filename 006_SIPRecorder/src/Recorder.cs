@@ -979,6 +979,9 @@ namespace SIP_Recorder
         ///-----------------------------------------------------------------
         public void Close() //close recorder and releease all streams and resources
         {
+            // Once closed, the finalizer must not close again: by then the handlers and static
+            // tables belong to the recorder that replaced this one.
+            GC.SuppressFinalize(this);
             //Unsubscribe events and clear list collections firstly
             if (vrl != null)
             {

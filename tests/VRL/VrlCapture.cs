@@ -23,7 +23,7 @@ namespace Tests.VRL {
         public readonly string dir = TestSupport.NewFolder();
         public readonly VoipRecLib vrl;
         public readonly ConcurrentQueue<(string name, object[] args)> events = new ConcurrentQueue<(string, object[])>();
-        readonly Dictionary<int, UdpClient> sockets = new Dictionary<int, UdpClient>();
+        readonly Loopback net = new Loopback();
         int files;
 
         public VrlCapture() {
@@ -83,37 +83,19 @@ namespace Tests.VRL {
             return list;
         }
 
-        /// <summary>Sends one datagram from 127.0.0.1:fromPort to 127.0.0.1:toPort.</summary>
-        public void Send(int fromPort, int toPort, byte[] data) {
-            if (!sockets.TryGetValue(fromPort, out UdpClient s))
-                sockets[fromPort] = s = new UdpClient(new IPEndPoint(IPAddress.Loopback, fromPort));
-            s.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, toPort));
-        }
+        public void Send(int fromPort, int toPort, byte[] data) => net.Send(fromPort, toPort, data);
 
-        public void Send(int fromPort, int toPort, string text) => Send(fromPort, toPort, Encoding.ASCII.GetBytes(text.Replace("\n", "\r\n")));
+        public void Send(int fromPort, int toPort, string text) => net.Send(fromPort, toPort, text);
 
-        /// <summary>count RTP packets of 160 samples from packet first on, payload type pt, one byte repeated.</summary>
-        public void SendRtp(int fromPort, int toPort, int pt, byte value, int count, uint ssrc, int first = 0, int pace = 50) {
-            for (int i = first; i < first + count; i++) {
-                byte[] p = new byte[12 + 160];
-                p[0] = 0x80; p[1] = (byte)pt;
-                p[2] = (byte)(i >> 8); p[3] = (byte)i;
-                uint ts = (uint)(i * 160);
-                p[4] = (byte)(ts >> 24); p[5] = (byte)(ts >> 16); p[6] = (byte)(ts >> 8); p[7] = (byte)ts;
-                p[8] = (byte)(ssrc >> 24); p[9] = (byte)(ssrc >> 16); p[10] = (byte)(ssrc >> 8); p[11] = (byte)ssrc;
-                for (int j = 12; j < p.Length; j++) p[j] = value;
-                Send(fromPort, toPort, p);
-                if (i % pace == pace - 1) Thread.Sleep(2);
-            }
-        }
+        public void SendRtp(int fromPort, int toPort, int pt, byte value, int count, uint ssrc, int first = 0, int pace = 50) =>
+            net.SendRtp(fromPort, toPort, pt, value, count, ssrc, first, pace);
 
-        public static string Sdp(int port, int pt = 0) =>
-            $"v=0\no=- 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio {port} RTP/AVP {pt}\n";
+        public static string Sdp(int port, int pt = 0) => Loopback.Sdp(port, pt);
 
         public void Dispose() {
             vrl.FreeCapture();
             Hook(false);
-            foreach (var s in sockets.Values) s.Close();
+            net.Dispose();
             VoipRecLib.listenedChannelsList.Clear();
         }
     }
