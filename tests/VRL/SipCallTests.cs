@@ -11,6 +11,8 @@ namespace Tests.VRL {
         static readonly string bl = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bl.txt");
         static readonly string wl = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wl.txt");
         readonly VrlCapture cap;
+        static readonly string[] files = { bl, wl };
+        readonly string[] saved = files.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
 
         public SipCallTests() {
             Lists("", "");
@@ -20,8 +22,8 @@ namespace Tests.VRL {
 
         public void Dispose() {
             cap.Dispose();
-            File.Delete(bl);
-            File.Delete(wl);
+            for (int i = 0; i < 2; i++)
+                if (saved[i] == null) File.Delete(files[i]); else File.WriteAllText(files[i], saved[i]);
             SipFilters.ReloadLists();
         }
 
