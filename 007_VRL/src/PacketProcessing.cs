@@ -111,7 +111,8 @@ namespace VRL
     /// <summary>
     /// The packet pump. VoipRecLib hands it every captured packet: repeats are dropped, MGCP
     /// commands and responses go to the MGCP parser and state machine, SIP (port 5060) makes SIP
-    /// calls, and the RTP of a connected call is decoded into its WAV file. It raises the call events whose moments it sees.
+    /// calls, and the RTP of a connected call is decoded into its WAV file. It raises the call
+    /// events whose moments it sees.
     /// </summary>
     public class PacketProcessing
     {
