@@ -1,12 +1,9 @@
 using System.Windows.Forms;
 using Microsoft.Win32.TaskScheduler;
-using ControlsDictionary;
-using RecIt.VRLink;
 using System.ServiceProcess;
 using CommonDataAndTypes;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using Vrl;
 
 namespace RecIt
 {

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using BradaTro.Settings;
 using ControlsDic;
 using RecIt.NetworkBrowser;
+using SIP_Recorder;
 
 namespace RecIt
 {

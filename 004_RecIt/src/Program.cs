@@ -3,12 +3,11 @@ using System.Windows.Forms;
 using System.IO;
 using System.Threading;
 using RecIt.LoginForm;
-using commonDataAndTypes;
 using VRL;
 
 namespace RecIt
 {
-    class RecIt
+    class Program
     {
         private static LoginForm.LoginForm loginForm;
         private static volatile bool loginCompleted = false;

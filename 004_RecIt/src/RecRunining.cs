@@ -393,7 +393,7 @@ public class RecRunining : IDisposable
 			switch (state)
 			{
 				//case when SIP CallStatus is Ringing
-				case SipStates.Ring:
+				case SipStates.OnCallOffered:
 					{
 						dgvCalls.Rows[ChanIndex].Cells[1].Value = "Ringing";
 						dgvCalls.Rows[ChanIndex].Cells[2].Value = CallerIP;
@@ -407,13 +407,13 @@ public class RecRunining : IDisposable
 						// incoming.
 						dgvCalls.Rows[ChanIndex].Cells[8].Value = CallDir == 0 ? "Undefined" : (CallDir == 1 ? "Outgoing" : "Incoming");
 						dgvCalls.Rows[ChanIndex].Cells[9].Value = DTMFstr;
-						// A ringing channel cannot be listened to yet; only Established,
-						// ClearRequest and InProgress enable it.
+						// A ringing channel cannot be listened to yet; only OnCallConnected,
+						// CallUpdated and CallInProgress enable it.
 						dgvCalls.Rows[ChanIndex].Tag = PlayStates.disabled;
 
 						break;
 					}
-				case SipStates.Established:
+				case SipStates.OnCallConnected:
 					{
 						dgvCalls.Rows[ChanIndex].Cells[1].Value = "Connected";
 						dgvCalls.Rows[ChanIndex].Cells[2].Value = CallerIP;
@@ -428,7 +428,7 @@ public class RecRunining : IDisposable
 						dgvCalls.Rows[ChanIndex].Tag = PlayStates.enabled;
 						break;
 					}
-				case SipStates.ClearRequest:
+				case SipStates.CallUpdated:
 					{
 						dgvCalls.Rows[ChanIndex].Cells[1].Value = "Connected";
 						dgvCalls.Rows[ChanIndex].Cells[2].Value = CallerIP;
@@ -443,7 +443,7 @@ public class RecRunining : IDisposable
 						dgvCalls.Rows[ChanIndex].Tag = PlayStates.enabled;
 						break;
 					}
-				case SipStates.InProgress:
+				case SipStates.CallInProgress:
 					{
 						dgvCalls.Rows[ChanIndex].Cells[1].Value = "Ringing(In Progress)";
 						dgvCalls.Rows[ChanIndex].Cells[2].Value = CallerIP;
@@ -458,12 +458,12 @@ public class RecRunining : IDisposable
 						dgvCalls.Rows[ChanIndex].Tag = PlayStates.enabled;
 						break;
 					}
-				case SipStates.WriteDTMF:
+				case SipStates.OnDtmfReceived:
 					{
 						dgvCalls.Rows[ChanIndex].Cells[9].Value = DTMFstr;
 						break;
 					}
-				case SipStates.Idle:
+				case SipStates.OnCallIdle:
 					{
 						dgvCalls.Rows[ChanIndex].Cells[1].Value = "Idle";
 						dgvCalls.Rows[ChanIndex].Cells[2].Value = "";
@@ -485,18 +485,18 @@ public class RecRunining : IDisposable
 							mnt_mirror_EvtLogMess("Records: " + records.ToString());
 						break;
 					}
-				case SipStates.NullState:
+				case SipStates.RecordComplete:
 					{
 						mnt_mirror_EvtLogMess("Channel  " + ChanIndex.ToString() + ": Record completed.");
 						break;
 					}
-                case SipStates.ClearedState:
+                case SipStates.DatabaseRecordComplete:
                     {
                         if (records != -1)
                             mnt_mirror_EvtLogMess("Records: " + records.ToString());
                         break;
                     }
-                case SipStates.OnRecording:
+                case SipStates.StartRecord:
                     {
                         // The row is shown idle while the recording file name is logged.
                         dgvCalls.Rows[ChanIndex].Cells[1].Value = "Idle";

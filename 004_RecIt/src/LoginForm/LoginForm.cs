@@ -3,6 +3,7 @@ using BradaTro.Serialization;
 using BradaTro.Settings;
 using BradaTro.TCP;
 using RecIt;
+using SIP_Recorder;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
