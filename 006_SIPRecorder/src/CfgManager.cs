@@ -66,25 +66,6 @@ namespace SIP_Recorder
         }
 
         /// <summary>
-        /// Manager of another XML-serialized object in its own file (the client's preferences.pfs):
-        /// obj is written when the file does not exist yet; no RecSettings is made.
-        /// </summary>
-        public CfgManager(string _settings_file, object obj)
-        {
-            settings_file = _settings_file;
-            if (!File.Exists(settings_file))
-                SerializeObjSettings(obj);
-        }
-
-        /// <summary>
-        /// Writes obj to the manager's file as XML.
-        /// </summary>
-        public void SerializeObjSettings(object obj)
-        {
-            BradaTro.Serialization.ObjectToXmlSerialization.SerializeObjSettings(settings_file, obj);
-        }
-
-        /// <summary>
         /// Читает настроечные параметры из файла конфигурации.
         /// </summary>
         public void DeserializeSettings()
