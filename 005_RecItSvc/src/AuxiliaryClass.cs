@@ -3,7 +3,6 @@ using System.Text;
 using System.Diagnostics;
 using System.Net;
 using System.Xml.Schema;
-using Schemas;
 using System.IO;
 using System.Threading;
 using BradaTro.TCP;
@@ -146,6 +145,11 @@ namespace RecItSvc
                         }
                     }
                 }
+                catch (Exception ex)
+                {
+                    TcpConsole.WriteLine("Firewall rule " + ruleName + " cannot be checked: " + ex.Message);
+                    return;
+                }
                 finally
                 {
                 }
@@ -176,6 +180,8 @@ namespace RecItSvc
             } 
         }
     }
+
+    public delegate void S64IsReadyHandler(string fileName, string s64, ConnectionInfo connection, S64Factory s64Factory);
 
     /// <summary>
     /// Reads a recorded file on a background thread and raises EventS64IsReady with its Base64

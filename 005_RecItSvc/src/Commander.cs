@@ -14,6 +14,7 @@ using System.Net.NetworkInformation;
 using System.Xml.Serialization;
 using System.Threading;
 using BradaTro.TCP.TcpConsole;
+using VRL.Utilities;
 
 namespace RecItSvc
 {
@@ -73,7 +74,7 @@ namespace RecItSvc
             currentCmd = string.Empty;
 
             if (core.settings.logLevel > 2)
-                LogUtils.WriteLog("CLI.Start Entry:", "\r\nIsService=" + RegistrationData.IsService.ToString() +
+                BradaTro.Log.LogUtils.WriteLog("CLI.Start Entry:", "\r\nIsService=" + RegistrationData.IsService.ToString() +
                     "\r\nOut To Tcp=" + RegistrationData.OutToTcp.ToString() +
                     "\r\nTcp Console Instantiated=" + (tcpConsole != null).ToString(),
                     true, core.settings.appLogFile);
@@ -88,7 +89,7 @@ namespace RecItSvc
 
                 if (core.settings.rec_log_level > 2)
                 {
-                    LogUtils.WriteLog("Service:", "Requested command: " + currentCmd, true, "appLog.txt");
+                    BradaTro.Log.LogUtils.WriteLog("Service:", "Requested command: " + currentCmd, true, "appLog.txt");
                 }
 
                 CheckAndRunCommand(IsCommand, arg);
@@ -99,7 +100,7 @@ namespace RecItSvc
 
             if (currentCmd != null && currentCmd == "exit")
             {
-                LogUtils.WriteLog("Service:", "Closing all...", true, core.settings.appLogFile);
+                BradaTro.Log.LogUtils.WriteLog("Service:", "Closing all...", true, core.settings.appLogFile);
             }
         }
 
@@ -114,20 +115,20 @@ namespace RecItSvc
             {
                 if (currentCmd == null)
                 {
-                    LogUtils.WriteLog("Service: [CheckStringCommand]", "command is null.", true, core.settings.appLogFile);
+                    BradaTro.Log.LogUtils.WriteLog("Service: [CheckStringCommand]", "command is null.", true, core.settings.appLogFile);
 
                     return false;
                 }
 
                 if (currentCmd.ToLower() == "remoteclosed")
                 {
-                    LogUtils.WriteLog("Service:",
+                    BradaTro.Log.LogUtils.WriteLog("Service:",
                         "Remote console disconnected by it's command.",
                         true, core.settings.appLogFile);
                 }
                 if (currentCmd.ToLower() == "remoteerror")
                 {
-                    LogUtils.WriteLog("Service:",
+                    BradaTro.Log.LogUtils.WriteLog("Service:",
                         "Remote console disconnected with error.",
                         true, core.settings.appLogFile);
                 }
@@ -170,11 +171,11 @@ namespace RecItSvc
                         break;
 
                     case "get bl":
-                        TcpConsole.WriteLine(SipFilters.GetListAsString(FilterLists.bl));
+                        TcpConsole.WriteLine(SipFilters.GetListAsString(FilterLists.BL));
                         break;
 
                     case "get wl":
-                        TcpConsole.WriteLine(SipFilters.GetListAsString(FilterLists.wl));
+                        TcpConsole.WriteLine(SipFilters.GetListAsString(FilterLists.WL));
                         break;
 
                     case "get channels":
@@ -342,7 +343,7 @@ namespace RecItSvc
                         if (!result.IsRequired)
                         {
                             TcpConsole.WriteLine("Call should NOT be recorded.\n" +
-    ((result.InList == FilterLists.wl) ? result.FoundSipUser + " not found in White list." :
+    ((result.InList == FilterLists.WL) ? result.FoundSipUser + " not found in White list." :
                             result.FoundSipUser + " found in Black list"));
                         }
                         break;
@@ -464,7 +465,7 @@ namespace RecItSvc
 
             catch (Exception x)
             {
-                LogUtils.WriteErrLog(x, "CheckCommandString\r\n" + x.StackTrace, true, "errorLog.txt");
+                BradaTro.Log.LogUtils.WriteErrLog(x, "CheckCommandString\r\n" + x.StackTrace, true, "errorLog.txt");
             }
 
             return false;

@@ -17,8 +17,6 @@ using BradaTro.Settings;
 using VRL;
 using SharpPcap;
 using SharpPcap.LibPcap;
-using SharpPcap.AirPcap;
-using SharpPcap.WinPcap;
 using SharpPcap.LibPcap;
 using System.Configuration.Install;
 using System.ServiceProcess;
@@ -133,6 +131,9 @@ namespace RecItSvc
                 {
                     LogUtils.WriteLog("Recorder Action: ", "Recorder started.", settings);
                     mRouter.SetUpInstances(recorder, settings);
+                    // The minute timer compares vrl.license before and after a fresh read; this
+                    // first read gives it the same form (an unactivated licence is kept, not null).
+                    recorder.vrl.GetChannelCount();
 
                     listenedChannelsList = new List<int>();
                     #region Timers
@@ -225,7 +226,10 @@ namespace RecItSvc
 
 
                 Tuple<string, int[], Options[]> currentLicense = recorder.vrl.license;
-                Tuple<string, int[], Options[]> license1 = recorder.vrl.GetChannelCount();
+                // GetChannelCount answers null when not activated but keeps the licence it read in
+                // vrl.license, so the fresh licence is read from there, as the stored one is.
+                recorder.vrl.GetChannelCount();
+                Tuple<string, int[], Options[]> license1 = recorder.vrl.license;
 
                 // The stored license is compared with a fresh query every minute. On a mismatch,
                 // clients are told and both versions are written to the log.
@@ -337,8 +341,8 @@ namespace RecItSvc
             {
                 return "Suspicious calls inactivity detected." +
        "\r\nSource: " + settings.serverGuid + "\r\n" + settings.serverNetName + "\r\n" + VRL.VoipRecLib.mCode
-      + "\r\n\r\nServer Type: " + Ltypes.serverTypes.FirstOrDefault(x => x.Value == Convert.ToInt16(recorder.license.Item2[2])).Key
-      + "\r\nActivation State: " + recorder.license.Item1
+      + "\r\n\r\nServer Type: " + Ltypes.serverTypes.FirstOrDefault(x => x.Value == Convert.ToInt16(recorder.vrl.license.Item2[2])).Key
+      + "\r\nActivation State: " + recorder.vrl.license.Item1
       + "\r\n\r\nReceived packets at " + onLineSettings.inactivityPeriod.ToString() + " minutes ago:" + LastRecievedPackets.ToString() + "\r\nReceived packets now: " + recorder.vrl.nic0.Statistics.ReceivedPackets.ToString() +
       "\r\nDropped packets at " + onLineSettings.inactivityPeriod.ToString() + " minutes ago:" + LastDroppedPackets.ToString() + "\r\nDropped packets now: " + recorder.vrl.nic0.Statistics.DroppedPackets.ToString() +
       "\r\nInterface Dropped packets at " + onLineSettings.inactivityPeriod.ToString() + " minutes ago:" + LastInterfaceDroppeddPackets.ToString() + "\r\nInterface Dropped packets now: " + recorder.vrl.nic0.Statistics.InterfaceDroppedPackets.ToString() +

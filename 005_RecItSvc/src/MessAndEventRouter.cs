@@ -31,7 +31,7 @@ namespace RecItSvc
         SIP_Recorder.Recorder recorder;
         private char separator = ';';
         
-        SIP_Recorder.RecSettings settings;
+        SIP_Recorder.RecSettings settings { get { return core.settings; } }
         
         MessReceiver messReceiver;
         public  MessSender messSender;
@@ -46,12 +46,13 @@ namespace RecItSvc
             this.server = server;            
             messReceiver = new MessReceiver(this);
             messSender = new MessSender(this);
-            settings = core.settings;
         }
 
         public void SetUpMessRouter()
         {
             RegUserList.registeredUserList = new BlockingList<RegisteredUser>();
+            // A server bound to 127.0.0.1 sends to the local list (AsyncServer.Send); its clients are these same users.
+            RegUserList.localRegisteredUserList = RegUserList.registeredUserList;
 
             //Server Event Subscription
             server.ClientAcceptedEvent += new ServerClientAcceptedHandler(server_ClientAcceptedEvent);
@@ -234,7 +235,7 @@ namespace RecItSvc
                         {
                             foreach (RegisteredUser user in RegUserList.registeredUserList)
                             {
-                                if (user.Connection.socket_handle == connection.socket_handle)
+                                if (user.Connection.Name == connection.Name)
                                 {
                                     user.clientType = "CSTA_SERVER";
                                     break;
@@ -313,7 +314,7 @@ namespace RecItSvc
 
         public void SendActivationState(ConnectionInfo connection, string activationResult)
         {
-            if (recorder.license == null)
+            if (recorder.vrl.license == null)
             {
                 messSender.SendMess(true, connection, new string[] { "ACTIVATION_STATE_ACK" },
                                     new string[] { ("NOT_ACTIVATED?" + activationResult) }, null, null);
@@ -625,8 +626,8 @@ namespace RecItSvc
         }
 
 
-        public static string FindNode(XmlDocument doc, string NodeName, string NodeAttr, string NodeAttrVal,
-            string SubNodeName, string SubNodeAttr, string SubNodeAttrVal)
+        public static string FindNode(XmlDocument doc, string NodeName, string NodeAttr = null, string NodeAttrVal = null,
+            string SubNodeName = null, string SubNodeAttr = null, string SubNodeAttrVal = null)
         {
             return BradaTro.XmlUtils.xmlParser.FindNode(doc, NodeName, NodeAttr, NodeAttrVal, SubNodeName, SubNodeAttr, SubNodeAttrVal);
         }

@@ -15,7 +15,7 @@ namespace RecItSvc
             this.mRouter = mRouter;
         }
 
-        public void SendMess(bool sendToLocalHost, ConnectionInfo connection, string[] elements, string[] elementValues, string[] attributes, string[] attrValues)
+        public void SendMess(bool sendToLocalHost, ConnectionInfo connection, string[] elements, string[] elementValues, string[] attributes = null, string[] attrValues = null)
         {
             XmlDocument doc = MakeDoc(elements, elementValues, attributes, attrValues);
             
@@ -29,7 +29,7 @@ namespace RecItSvc
             }
         }
 
-        public void SendFromTcpClient(string[] elements, string[] elementValues, string[] attributes, string[] attrValues)
+        public void SendFromTcpClient(string[] elements, string[] elementValues, string[] attributes = null, string[] attrValues = null)
         {
             XmlDocument doc = MakeDoc(elements, elementValues, attributes, attrValues);
             Thread thr = new Thread(new ParameterizedThreadStart(SendFromClient));

@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
 
-using SIPSorcery.Sys;
-using SIPSorcery.Sys.Net;
 
 using BradaTro.TCP;
 using VRL;
 using BradaTro.TCP.TcpConsole;
-using Schemas;
 using System.Xml.Serialization;
 using SIP_Recorder;
-using SIPSorcery.Net;
 
 namespace RecItSvc
 {

@@ -61,6 +61,8 @@ namespace SIP_Recorder
         private RecSettings settings;
         public int ChanIndex; //index 0 is reserved for mixed recording
         public int ChanStatus = -1; //Get status for current SIP-channel. -1 - closed
+        // The values the Recorder writes into ChanStatus (Vr2ChStates); Reset (-1) is written by Reset.
+        public enum ChanStatuses { Reset = -1, Idle = (int)Vr2ChStates.chStCallIdle, CallOffered = (int)Vr2ChStates.chStCallOffered, Connected = (int)Vr2ChStates.chStCallConnected, RecordStarted = (int)Vr2ChStates.chStRecordWaiting }
         public string protocol;
         //Get IP address of caller - person who initiates the call
         public string CallerIP;
