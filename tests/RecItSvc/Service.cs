@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using SIP_Recorder;
+using Xunit;
+
+namespace Tests.RecItSvc {
+    /// <summary>
+    /// The service started as the README starts it, `mono RecItSvc.exe -console` in its folder (here
+    /// a copy of the build with the shipped settings.xml and records database), inside the tests'
+    /// network namespace; its console is this object's standard input and output.
+    /// </summary>
+    sealed class Service : IDisposable {
+        public const int Port = 15500;
+        public readonly string dir = TestSupport.NewFolder();
+        public Process process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public Service(Action<RecSettings> change = null) {
+            string from = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
+                string name = file.Substring(from.Length);
+                if (name.StartsWith("Tests.") || name.StartsWith("xunit.")) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name)));
+                File.Copy(file, Path.Combine(dir, name));
+            }
+            if (change != null) {
+                RecSettings settings = Settings;
+                change(settings);
+                using (var cfg = new CfgManager(SettingsFile)) cfg.SerializeSettings(settings, SettingsFile);
+            }
+        }
+
+        public string SettingsFile => Path.Combine(dir, "settings.xml");
+
+        public RecSettings Settings {
+            get {
+                using (var cfg = new CfgManager(SettingsFile)) {
+                    cfg.DeserializeSettings();
+                    return cfg.settings;
+                }
+            }
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        /// <summary>Starts the program (mono, or mono-service for the service mode) and waits for its console.</summary>
+        public Service Start(string program = "mono", string args = "RecItSvc.exe -console", string ready = "Debug Log Level", params (string, string)[] env) {
+            var psi = new ProcessStartInfo(program, args) {
+                WorkingDirectory = dir, UseShellExecute = false,
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var (name, value) in env) psi.EnvironmentVariables[name] = value;
+            process = Process.Start(psi);
+            DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.OutputDataReceived += add;
+            process.ErrorDataReceived += add;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            if (ready != null) WaitFor(ready, 0, 20000);
+            return this;
+        }
+
+        public int Mark => Output.Length;
+
+        /// <summary>Waits until the output after mark holds text; returns that part of the output.</summary>
+        public string WaitFor(string text, int mark = 0, int ms = 5000) {
+            var sw = Stopwatch.StartNew();
+            while (!Output.Substring(mark).Contains(text) && sw.ElapsedMilliseconds < ms) Thread.Sleep(20);
+            string after = Output.Substring(mark);
+            Assert.True(after.Contains(text), "no \"" + text + "\" in:\n" + after);
+            return after;
+        }
+
+        /// <summary>Types a command line; waits for the console's prompt that follows it.</summary>
+        public string Command(string line, string answer = "->") {
+            int mark = Mark;
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+            return WaitFor(answer, mark);
+        }
+
+        public int Exit(int ms = 15000) {
+            process.StandardInput.WriteLine("exit");
+            process.StandardInput.Flush();
+            Assert.True(process.WaitForExit(ms), "still running:\n" + Output);
+            return process.ExitCode;
+        }
+
+        public void Dispose() {
+            if (process != null && !process.HasExited) {
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+    }
+
+    /// <summary>
+    /// A client of the service on 127.0.0.1: sends &lt;message&gt; frames and keeps those it gets.
+    /// </summary>
+    sealed class Client : IDisposable {
+        readonly TcpClient tcp = new TcpClient();
+        readonly List<XmlDocument> frames = new List<XmlDocument>();
+        public volatile bool closed;
+
+        public Client() {
+            tcp.Connect("127.0.0.1", Service.Port);
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        void Read() {
+            var buffer = new byte[65536];
+            string text = "";
+            try {
+                int n;
+                while ((n = tcp.GetStream().Read(buffer, 0, buffer.Length)) > 0) {
+                    text += Encoding.UTF8.GetString(buffer, 0, n);
+                    int end;
+                    while ((end = text.IndexOf("</message>")) >= 0) {
+                        var doc = new XmlDocument();
+                        doc.LoadXml(text.Substring(text.IndexOf("<message>"), end + 10 - text.IndexOf("<message>")));
+                        text = text.Substring(end + 10);
+                        lock (frames) frames.Add(doc);
+                    }
+                }
+            } catch (IOException) {
+            } catch (ObjectDisposedException) {
+            }
+            closed = true;
+        }
+
+        public void Send(params (string tag, string value)[] elements) {
+            string text = "<message>" + string.Concat(elements.Select(e => "<" + e.tag + ">" + e.value + "</" + e.tag + ">")) + "</message>";
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            tcp.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        public List<XmlDocument> All(string tag) {
+            lock (frames) return frames.Where(f => f.DocumentElement[tag] != null).ToList();
+        }
+
+        /// <summary>Waits for the count-th frame that has an element tag, and returns it.</summary>
+        public XmlDocument Next(string tag, int count = 1, int ms = 5000) {
+            var sw = Stopwatch.StartNew();
+            while (All(tag).Count < count && sw.ElapsedMilliseconds < ms) Thread.Sleep(20);
+            var list = All(tag);
+            Assert.True(list.Count >= count, "no " + tag + " in: " + string.Join("\n", frames.Select(f => f.OuterXml)));
+            return list[count - 1];
+        }
+
+        public void WaitClosed(int ms = 5000) {
+            var sw = Stopwatch.StartNew();
+            while (!closed && sw.ElapsedMilliseconds < ms) Thread.Sleep(20);
+            Assert.True(closed, "the service kept the connection open");
+        }
+
+        /// <summary>Answers PLSLOGIN: the check is the MD5 of the negated check number.</summary>
+        public void Login(string loginValue) {
+            string check = Next("PLSLOGIN")["message"]["Check"].InnerText;
+            string answer;
+            using (MD5 md5 = MD5.Create())
+                answer = string.Concat(md5.ComputeHash(Encoding.ASCII.GetBytes("-" + check)).Select(b => b.ToString("x2")));
+            Send(("LOGIN", "LOGIN"), ("Check", answer), ("LOGINVALUE", loginValue), ("ClientType", "RecIt Application"));
+        }
+
+        public void Dispose() => tcp.Close();
+    }
+}
