@@ -799,7 +799,8 @@ namespace RecItSvc
                 if (server != null)
                 {
                     mRouter.messSender.SendMess(true, null, new string[] { "ConnectionState", "Cause" }, new string[] { "Message: SERVERCLOSED", "Restart requested from: " + connection.rEndPoint.ToString() });
-
+                    // The send is asynchronous: the server is disposed once it has gone.
+                    Thread.Sleep(200);
 
                     try
                     {

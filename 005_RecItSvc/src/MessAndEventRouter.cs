@@ -488,8 +488,10 @@ namespace RecItSvc
                     LogUtils.WriteLog("Connection State: ", "Client: " + connection.Name + " removed from Registered Users List", settings);
                      TcpConsole.WriteLine("\r\nClient: " + RegUserList.registeredUserList[i].clientType + " EndPoint: " + connection.rEndPoint.ToString() + 
                          " removed from Registered Users List");
-                    RegUserList.registeredUserList[i].Close();
+                    RegisteredUser user = RegUserList.registeredUserList[i];
+                    // Removed before it is closed: the close comes back here through ClientClosedEvt.
                     RegUserList.registeredUserList.RemoveAt(i);
+                    user.Close();
                     
                     break;
                 }
@@ -565,8 +567,12 @@ namespace RecItSvc
                             else
                             {
                                 SendLoginResult(connection, "REJECTED", "");
-                                RegUserList.registeredUserList[i].Close();
+                                // The send is asynchronous: the socket is closed once it has gone.
+                                Thread.Sleep(200);
+                                RegisteredUser rejected = RegUserList.registeredUserList[i];
+                                // Removed before it is closed: the close comes back through ClientClosedEvt.
                                 RegUserList.registeredUserList.RemoveAt(i);
+                                rejected.Close();
                                 return -1;
                             }
                         }

@@ -24,7 +24,7 @@ namespace Tests.RecItSvc {
         readonly StringBuilder output = new StringBuilder();
 
         public Service(Action<RecSettings> change = null) {
-            string from = AppDomain.CurrentDomain.BaseDirectory;
+            string from = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
             foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
                 string name = file.Substring(from.Length);
                 if (name.StartsWith("Tests.") || name.StartsWith("xunit.")) continue;
@@ -92,6 +92,7 @@ namespace Tests.RecItSvc {
             process.StandardInput.WriteLine("exit");
             process.StandardInput.Flush();
             Assert.True(process.WaitForExit(ms), "still running:\n" + Output);
+            process.WaitForExit();
             return process.ExitCode;
         }
 
@@ -112,7 +113,11 @@ namespace Tests.RecItSvc {
         public volatile bool closed;
 
         public Client() {
-            tcp.Connect("127.0.0.1", Service.Port);
+            // The service may still be starting.
+            for (int i = 0; ; i++) {
+                try { tcp.Connect("127.0.0.1", Service.Port); break; }
+                catch (SocketException) when (i < 100) { Thread.Sleep(50); }
+            }
             new Thread(Read) { IsBackground = true }.Start();
         }
 
@@ -152,7 +157,7 @@ namespace Tests.RecItSvc {
             var sw = Stopwatch.StartNew();
             while (All(tag).Count < count && sw.ElapsedMilliseconds < ms) Thread.Sleep(20);
             var list = All(tag);
-            Assert.True(list.Count >= count, "no " + tag + " in: " + string.Join("\n", frames.Select(f => f.OuterXml)));
+            lock (frames) Assert.True(list.Count >= count, "no " + tag + " in: " + string.Join("\n", frames.Select(f => f.OuterXml)));
             return list[count - 1];
         }
 

@@ -29,7 +29,7 @@ namespace Tests.RecItSvc {
             Assert.True(File.Exists(Path.Combine(svc.dir, "bl.txt")) && File.Exists(Path.Combine(svc.dir, "wl.txt")));
             Assert.Contains("Recorder Action: Log Level", svc.Output);
             using (var client = new Client()) client.Next("PLSLOGIN");
-            Assert.Equal(0, svc.Exit());
+            Assert.True(svc.Exit() == 0, svc.Output);
             Assert.Contains("RecIt Server has finished the work on User Service Stop Request.", svc.Output);
 
             // Service mode, under mono-service; SIGTERM stops it.
@@ -38,7 +38,7 @@ namespace Tests.RecItSvc {
             try {
                 service.Start("mono-service", "--no-daemon -l:" + Path.Combine(service.dir, "lock") + " RecItSvc.exe", null, ("MONO_EVENTLOG_TYPE", "local:" + events));
                 string log = Path.Combine(events, "Application", "1.log");
-                for (int i = 0; i < 200 && !File.Exists(log); i++) Thread.Sleep(50);
+                for (int i = 0; i < 200 && !(File.Exists(log) && File.ReadAllText(log).Contains("RecItSvc started.")); i++) Thread.Sleep(50);
                 Assert.Contains("InstanceID: 1598", File.ReadAllText(log));
                 Assert.Contains("Source: RecItSvc", File.ReadAllText(log));
                 using (var client = new Client()) client.Next("PLSLOGIN");
