@@ -142,9 +142,11 @@ namespace Tests.RecItSvc {
             closed = true;
         }
 
-        public void Send(params (string tag, string value)[] elements) {
-            string text = "<message>" + string.Concat(elements.Select(e => "<" + e.tag + ">" + e.value + "</" + e.tag + ">")) + "</message>";
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+        public void Send(params (string tag, string value)[] elements) =>
+            SendRaw(string.Concat(elements.Select(e => "<" + e.tag + ">" + e.value + "</" + e.tag + ">")));
+
+        public void SendRaw(string elements) {
+            byte[] bytes = Encoding.UTF8.GetBytes("<message>" + elements + "</message>");
             tcp.GetStream().Write(bytes, 0, bytes.Length);
         }
 

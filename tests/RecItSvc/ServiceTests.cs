@@ -14,6 +14,11 @@ namespace Tests.RecItSvc {
 
         public void Dispose() => svc?.Dispose();
 
+        static void Until(Func<bool> condition) {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
         static T Deserialize<T>(string b64) {
             object o = new object();
             BinaryObjectSerialization.Deserialization(b64, ref o);
@@ -82,6 +87,63 @@ namespace Tests.RecItSvc {
                 Assert.StartsWith("NOT_ACTIVATED?", client.Next("ACTIVATION_STATE_ACK")["message"]["ACTIVATION_STATE_ACK"].InnerText);
                 client.Next("Event", 4);
                 Assert.Contains(client.All("Event"), e => e.InnerText == "Started at NIC: 1");
+            }
+        }
+
+        [Fact]
+        public void SettingsAreSentCheckedSavedAndTheListsRewrittenThenRestartEndsTheProcess() {
+            svc = new Service().Start();
+            string F(string name) => File.ReadAllText(Path.Combine(svc.dir, name));
+            using (var client = new Client()) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                client.Send(("NEED_SETTINGS", "NEED_SETTINGS"));
+                var settings = Deserialize<RecSettings>(client.Next("SERVER_SETTINGS")["message"]["B64VALUE"].InnerText);
+                Assert.Equal("127.0.0.1", settings.SrvIP);
+                client.Next("SERVER_IPPHONES");
+                client.Next("SERVER_TRUNKS");
+
+                string records = settings.records_path;
+                settings.records_path = Path.Combine(svc.dir, "none.db");
+                client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
+                Assert.Contains("none.db", client.Next("NEW_SERVER_SETTINGS_INCORRECT").InnerText);
+                settings.records_path = records;
+                settings.locale = "ru";
+                client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
+                Until(() => svc.Settings?.locale == "ru");
+                Assert.True(File.Exists(Path.Combine(svc.dir, "receivedSettings.xml")));
+
+                // After new settings, users sent with USERS_SETTINGS log in at once.
+                settings.usersMailList.Add(new User { Name = "Operator", Login = "op", Password = "pw" });
+                client.Send(("USERS_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
+                using (var op = new Client()) {
+                    op.Login("op!pw");
+                    Assert.Equal("APPROVED", op.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
+                    op.Send(("CLIENTCLOSED", "CLIENTCLOSED"));
+                    op.WaitClosed();
+                }
+                Assert.Contains(svc.Settings.usersMailList, u => u.Login == "op");
+
+                client.SendRaw("<IPPHONES>NEWFILE</IPPHONES><EXT Nr0=\"00aabbccdd01\">101</EXT>");
+                client.SendRaw("<TRUNKS>NEWFILE</TRUNKS><TRUNK Nr0=\"5550100\">201</TRUNK>");
+                client.Next("READY_TO_RESTART");
+                Assert.Equal("101;00aabbccdd01", F("ipphones.bns").Trim());
+                Assert.Equal("201;5550100", F("trunks.bns").Trim());
+                client.Send(("FILTER", ""), ("FILTER_VALUE", "udp and port 5060"));
+                client.Send(("BL", ""), ("BL_VALUE", "666"));
+                client.Send(("WL", ""), ("WL_VALUE", "101"));
+                Thread.Sleep(300);
+                Assert.Equal("udp and port 5060", F("flt.txt").Trim());
+                Assert.Equal("666", F("bl.txt").Trim());
+                Assert.Equal("101", F("wl.txt").Trim());
+                client.Send(("RELOAD_LISTS", ""));
+                Thread.Sleep(300);
+                Assert.Contains("666", svc.Command("get bl"));
+
+                client.Send(("RESTARTNOW", "WONTRATSER"));
+                Assert.Equal("Message: SERVERCLOSED", client.Next("ConnectionState")["message"]["ConnectionState"].InnerText);
+                Assert.True(svc.process.WaitForExit(15000));
+                Assert.True(svc.process.ExitCode == 1, svc.Output);
             }
         }
     }
