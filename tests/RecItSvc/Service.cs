@@ -180,4 +180,61 @@ namespace Tests.RecItSvc {
 
         public void Dispose() => tcp.Close();
     }
+
+    /// <summary>
+    /// A SIP call on the loopback interface, as the recorder captures it: the caller's phone
+    /// (101) on 127.0.0.1:5062, the PBX on 127.0.0.1:5060, the media on rtp and rtp + 2.
+    /// </summary>
+    sealed class SipCall : IDisposable {
+        readonly UdpClient phone = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 5062));
+        readonly UdpClient pbx = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 5060));
+        readonly string id = Guid.NewGuid().ToString("N") + "@127.0.0.1";
+        const string From = "\"Alice\" <sip:101@127.0.0.1>;tag=a1", To = "<sip:201@127.0.0.1>;tag=b1";
+        readonly int rtp;
+
+        public SipCall(int rtp) { this.rtp = rtp; }
+
+        static void Send(UdpClient from, int to, string text) {
+            byte[] bytes = Encoding.ASCII.GetBytes(text.Replace("\n", "\r\n"));
+            from.Send(bytes, bytes.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, to));
+        }
+
+        void Sip(UdpClient from, int to, string first, string cseq, int media = 0) {
+            string sdp = media == 0 ? "" : $"v=0\no=- 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio {media} RTP/AVP 0\n";
+            Send(from, to, $"{first}\nVia: SIP/2.0/UDP 127.0.0.1:5062;branch=z9hG4bK{cseq.GetHashCode():x}\nFrom: {From}\n" +
+                $"To: {(first.StartsWith("INVITE") ? "<sip:201@127.0.0.1>" : To)}\nCall-ID: {id}\nCSeq: {cseq}\n" +
+                (sdp.Length > 0 ? "Content-Type: application/sdp\n" : "") + $"Content-Length: {sdp.Replace("\n", "\r\n").Length}\n\n{sdp}");
+        }
+
+        public void Connect() {
+            Sip(phone, 5060, "INVITE sip:201@127.0.0.1 SIP/2.0", "1 INVITE", rtp);
+            Sip(pbx, 5062, "SIP/2.0 180 Ringing", "1 INVITE");
+            Sip(pbx, 5062, "SIP/2.0 200 OK", "1 INVITE", rtp + 2);
+            Sip(phone, 5060, "ACK sip:201@127.0.0.1 SIP/2.0", "1 ACK");
+        }
+
+        /// <summary>count PCMU packets each way, the phone's payload bytes 0x80, the far end's 0xFF.</summary>
+        public void Talk(int count) {
+            using (var a = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, rtp)))
+            using (var b = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, rtp + 2)))
+                for (int i = 0; i < count; i++) {
+                    foreach (var (from, to, value) in new[] { (a, rtp + 2, (byte)0x80), (b, rtp, (byte)0xFF) }) {
+                        byte[] p = new byte[12 + 160];
+                        p[0] = 0x80; p[2] = (byte)(i >> 8); p[3] = (byte)i;
+                        p[4] = (byte)(i * 160 >> 24); p[5] = (byte)(i * 160 >> 16); p[6] = (byte)(i * 160 >> 8); p[7] = (byte)(i * 160);
+                        p[11] = value;
+                        for (int j = 12; j < p.Length; j++) p[j] = value;
+                        from.Send(p, p.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, to));
+                    }
+                    Thread.Sleep(2);
+                }
+        }
+
+        public void Hangup() => Sip(phone, 5060, "BYE sip:201@127.0.0.1 SIP/2.0", "2 BYE");
+
+        public void Dispose() {
+            phone.Close();
+            pbx.Close();
+        }
+    }
 }

@@ -146,5 +146,34 @@ namespace Tests.RecItSvc {
                 Assert.True(svc.process.ExitCode == 1, svc.Output);
             }
         }
+
+        [Fact]
+        public void ACallCapturedOnLoReachesTheClientsAndTheRecords() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            using (var client = new Client())
+            using (var call = new SipCall(42000)) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                call.Connect();
+                XmlElement offered = client.Next("State")["message"];
+                Assert.Equal("OnCallOffered", offered["State"].InnerText);
+                Assert.Equal("0", offered["ChanIndex"].InnerText);
+                Assert.Equal("SIP", offered["protocol"].InnerText);
+                Assert.Contains("sip:101@127.0.0.1", offered["CallerID"].InnerText);
+                Assert.Contains("sip:201@127.0.0.1", offered["CalleeID"].InnerText);
+                string audioFile = offered["AudioFile"].InnerText;
+                Assert.NotEmpty(audioFile);
+                Assert.Equal("OnCallConnected", client.Next("State", 2)["message"]["State"].InnerText);
+                call.Talk(50);
+                call.Hangup();
+
+                using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
+                    db.Open();
+                    var caller = new System.Data.SQLite.SQLiteCommand("SELECT CALLER_ID FROM records WHERE ID = @id", db);
+                    caller.Parameters.AddWithValue("@id", audioFile.Substring(audioFile.LastIndexOf('\\') + 1));
+                    Until(() => (string)caller.ExecuteScalar() == "101");
+                }
+            }
+        }
     }
 }
