@@ -175,5 +175,35 @@ namespace Tests.RecItSvc {
                 }
             }
         }
+
+        [Fact]
+        public void AListenedChannelsAudioIsForwardedByUdpUntilClosed() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            using (var client = new Client())
+            using (var call = new SipCall(42100))
+            using (var listener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 46000))) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                call.Connect();
+                client.Next("State", 2);
+                client.Send(("SETUP_UDP_CONNECTION", "127.0.0.1:46000"), ("REQUIRED_CHN", "0"));
+                Assert.Equal("Channels are set to listen: 0 ", client.Next("ConnectionState")["message"]["ConnectionState"].InnerText);
+                call.Talk(20);
+                listener.Client.ReceiveTimeout = 2000;
+                var from = new System.Net.IPEndPoint(0, 0);
+                var heard = Enumerable.Range(0, 40).Select(i => listener.Receive(ref from)).ToList();
+                // channel, direction, then the RTP datagram.
+                Assert.All(heard, p => Assert.Equal(2 + 12 + 160, p.Length));
+                Assert.All(heard, p => Assert.Equal(0, p[0]));
+                Assert.Equal(20, heard.Count(p => p[14] == 0x80));
+                Assert.Equal(20, heard.Count(p => p[14] == 0xFF));
+
+                client.Send(("SETUP_UDP_CONNECTION", "CLOSE"));
+                Assert.Equal("Channels are set to listen: ", client.Next("ConnectionState", 2)["message"]["ConnectionState"].InnerText);
+                call.Talk(5);
+                Assert.Throws<System.Net.Sockets.SocketException>(() => listener.Receive(ref from));
+                call.Hangup();
+            }
+        }
     }
 }
