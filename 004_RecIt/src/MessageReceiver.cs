@@ -403,13 +403,8 @@ namespace RecIt
                         switch (nd.Name)
                         {
                             case "State":
-                                if (nd.InnerText == "OnCallConnected") state = SipStates.OnCallConnected;
-                                if (nd.InnerText == "CallUpdated") state = SipStates.CallUpdated;
-                                if (nd.InnerText == "OnCallIdle") state = SipStates.OnCallIdle;
-                                if (nd.InnerText == "OnCallOffered") state = SipStates.OnCallOffered;
-                                if (nd.InnerText == "StartRecord") state = SipStates.StartRecord;
-                                if (nd.InnerText == "RecordComplete") state = SipStates.RecordComplete;
-                                if (nd.InnerText == "OnDtmfReceived") state = SipStates.OnDtmfReceived;
+                                // The service sends the name of any SipStates value.
+                                if (Enum.IsDefined(typeof(SipStates), nd.InnerText)) state = (SipStates)Enum.Parse(typeof(SipStates), nd.InnerText);
                                 break;
                             case "ChanIndex":
                                 chanNo = Convert.ToInt32(nd.InnerText);

@@ -669,6 +669,8 @@ public class RecRunining : IDisposable
 			Thread.Sleep(50);
 			SayBy();
 			tcpClient.Disconnect();
+			// The sends are asynchronous: the socket is closed once they have gone.
+			Thread.Sleep(200);
 			tcpClient.Dispose();
 			tcpClient = null;
 			string cause = "";
@@ -1461,8 +1463,9 @@ public class RecRunining : IDisposable
 				messReceiver.EvtRestartNotification += new RestartNotification(SettingsRecordersUI.BroadastMessReceived);
 				// Waits on port 60006 for a single restart notification and blocks the calling
 				// thread for up to 10 s. One datagram is decoded as UTF-8 and passed on, and the
-				// socket is then closed either way.
-				udpBroadcastReceiver = new UdpClient(new IPEndPoint(myIp, 60006));
+				// socket is then closed either way. The broadcast reaches a socket bound to the
+				// wildcard address only (on Linux one bound to myIp never sees it).
+				udpBroadcastReceiver = new UdpClient(new IPEndPoint(IPAddress.Any, 60006));
 				udpBroadcastReceiver.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 10000);
 				IPEndPoint notifyIp = null;
 				int recv = -1;

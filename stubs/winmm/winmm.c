@@ -110,6 +110,20 @@ static void mono_static_call(void **cache, const char *image, const char *ns, co
 	if (*cache) invoke(*cache, NULL, args, &exc);
 }
 
+/* A thread joined to Mono runs in its "GC unsafe" mode, where a collection waits for the thread to
+ * reach a safe point; blocked in this library it never does. So the player thread stays in the
+ * "GC safe" mode (as managed code is while it calls native code) except while it calls into Mono. */
+static __thread void *gc_safe_cookie;
+
+static void gc_safe(int enter)
+{
+	void *stackdata;
+	void *(*to_safe)(void **) = dlsym(RTLD_DEFAULT, "mono_threads_enter_gc_safe_region_unbalanced");
+	void (*to_unsafe)(void *, void **) = dlsym(RTLD_DEFAULT, "mono_threads_exit_gc_safe_region_unbalanced");
+	if (enter && to_safe) gc_safe_cookie = to_safe(&stackdata);
+	else if (!enter && to_unsafe && gc_safe_cookie) { to_unsafe(gc_safe_cookie, &stackdata); gc_safe_cookie = NULL; }
+}
+
 /* Joins the player thread to the Mono runtime (when this library is loaded into one) as a background
  * thread: the callbacks run on it, and a device left open must not keep the process from ending. */
 static void attach_to_mono(void)
@@ -124,6 +138,7 @@ static void attach_to_mono(void)
 	uint8_t yes = 1;
 	void *args[] = { &yes };
 	if (set_background) invoke(set_background, thread, args, &exc);
+	gc_safe(1);
 }
 
 /* While Mono ends (finalizers of players never disposed), nothing calls back into it and the
@@ -139,12 +154,15 @@ static void detach_from_mono(void)
 	void *(*domain)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
 	void *(*current)(void) = dlsym(RTLD_DEFAULT, "mono_thread_current");
 	void (*detach)(void *) = dlsym(RTLD_DEFAULT, "mono_thread_detach");
+	gc_safe(0);
 	if (domain && current && detach && domain()) detach(current());
 }
 
 static void notify(WAVEOUT *w, uint32_t msg, WAVEHDR *h)
 {
 	static void *post_message, *set_event;
+	int safe = gc_safe_cookie != NULL;
+	if (safe && w->kind != CALLBACK_FUNCTION) gc_safe(0);
 	if (w->kind == CALLBACK_FUNCTION) {
 		((void (*)(void *, uint32_t, uintptr_t, uintptr_t, uintptr_t))w->callback)(w, msg, w->instance, (uintptr_t)h, 0);
 	} else if (w->kind == CALLBACK_WINDOW) {
@@ -157,6 +175,7 @@ static void notify(WAVEOUT *w, uint32_t msg, WAVEHDR *h)
 		void *args[] = { &event };
 		mono_static_call(&set_event, "mscorlib", "System.Threading", "NativeEventCalls", "SetEvent_internal", 1, args);
 	}
+	if (safe && w->kind != CALLBACK_FUNCTION) gc_safe(1);
 }
 
 /* ---- the WAV file ---- */

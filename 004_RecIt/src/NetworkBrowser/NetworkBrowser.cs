@@ -12,6 +12,10 @@ namespace RecIt.NetworkBrowser
         public List<String> NetworkPClist(int port)
         {
             pcList = new List<String>();
+            // Where the WinNT: directory cannot be read (no network neighbourhood here), the
+            // scan ends with what it has found.
+            try
+            {
             DirectoryEntry netDE = new DirectoryEntry("WinNT:");
             foreach (DirectoryEntry child in netDE.Children)
             {
@@ -26,6 +30,8 @@ namespace RecIt.NetworkBrowser
                     }
                 }
             }
+            }
+            catch (Exception) { }
             // Fires on the calling thread before the list is returned.
             OnListCompletedEvt();
             return pcList;
