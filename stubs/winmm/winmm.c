@@ -88,6 +88,7 @@ typedef struct {
 	FILE *file;
 	uint32_t data_bytes;
 	long fmt_end;               /* offset of the data chunk's size field - 4 */
+	void *domain;               /* the Mono application domain that opened the device */
 } WAVEOUT;
 
 static const char device_name[] = "WAV file (winmm stand-in)";
@@ -125,8 +126,9 @@ static void gc_safe(int enter)
 }
 
 /* Joins the player thread to the Mono runtime (when this library is loaded into one) as a background
- * thread: the callbacks run on it, and a device left open must not keep the process from ending. */
-static void attach_to_mono(void)
+ * thread: the callbacks run on it, and a device left open must not keep the process from ending. It
+ * joins the application domain that opened the device, whose window classes the callbacks reach. */
+static void attach_to_mono(void *domain)
 {
 	void *(*root)(void) = dlsym(RTLD_DEFAULT, "mono_get_root_domain");
 	void *(*attach)(void *) = dlsym(RTLD_DEFAULT, "mono_thread_attach");
@@ -134,7 +136,7 @@ static void attach_to_mono(void)
 	void *(*method)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
 	void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
 	if (!root || !attach || !klass || !method || !invoke || !root()) return;
-	void *thread = attach(root()), *set_background = method(klass(thread), "set_IsBackground", 1), *exc = NULL;
+	void *thread = attach(domain ? domain : root()), *set_background = method(klass(thread), "set_IsBackground", 1), *exc = NULL;
 	uint8_t yes = 1;
 	void *args[] = { &yes };
 	if (set_background) invoke(set_background, thread, args, &exc);
@@ -261,7 +263,7 @@ static void add_ns(struct timespec *t, uint64_t ns)
 static void *player(void *arg)
 {
 	WAVEOUT *w = arg;
-	attach_to_mono();
+	attach_to_mono(w->domain);
 	pthread_mutex_lock(&w->mu);
 	while (!w->quit) {
 		if (w->paused || !w->head) {
@@ -340,6 +342,8 @@ uint32_t waveOutOpen(WAVEOUT **phwo, uintptr_t uDeviceID, const WAVEFORMATEX *pw
 	if (!w) return MMSYSERR_NOMEM;
 	w->kind = kind;
 	w->callback = dwCallback;
+	void *(*domain)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
+	w->domain = domain ? domain() : NULL;
 	w->instance = dwInstance;
 	memcpy(&w->fmt, pwfx, pwfx->wFormatTag == 1 ? 16 : sizeof w->fmt);
 	w->slice = pwfx->nAvgBytesPerSec / 50 / pwfx->nBlockAlign * pwfx->nBlockAlign;

@@ -102,7 +102,7 @@ namespace Tests.RecIt {
             return (NetForm)WaitForm("NetForm");
         }
 
-        /// <summary>Start, Server, the typed address, OK; waits for the login's settings.</summary>
+        /// <summary>Start, Server, the typed address, OK; waits for the login's settings and licence state.</summary>
         public void ConnectToServer(int logins = 1) {
             NetForm nf = Start();
             On(() => nf.rbtService.PerformClick());
@@ -110,6 +110,7 @@ namespace Tests.RecIt {
             Until(() => On(() => nf.Text == UseDictionary.TextFromDic("connectto", mf.dic.current_dic)), "the scan's end");
             On(() => { nf.cmbPC.Text = "127.0.0.1"; nf.AcceptButton.PerformClick(); });
             WaitLog("Actual settings received from server!", logins);
+            WaitLog("Not Licensed!", logins);
         }
 
         /// <summary>The button of the run page captioned with the dictionary text of key.</summary>

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using global::RecIt;
 using Service = Tests.RecItSvc.Service;
+using SipCall = Tests.RecItSvc.SipCall;
 using Xunit;
 
 namespace Tests.RecIt {
@@ -22,7 +23,6 @@ namespace Tests.RecIt {
             svc = new Service().Start();
             client = new RecItClient();
             client.ConnectToServer();
-            client.WaitLog("Not Licensed!");
             client.WaitLog("Started at NIC: 1");
             Assert.Equal(4, client.On(() => client.Run.dgvCalls.RowCount));
             Assert.True(client.On(() => client.mf.helpStripMenuActivationItem.Enabled));
@@ -41,6 +41,75 @@ namespace Tests.RecIt {
             client.On(() => client.Run.btPage.btnClose.PerformClick());
             RecItClient.Until(() => !svc.Command("get users").Contains("RecIt Application"), "CLIENTCLOSED on Close");
             Assert.False(client.On(() => client.mf.TopTabControl.TabPages.Contains(client.Run.btPage)));
+        }
+
+        string Cell(int row, string column) => client.On(() => (string)client.Run.dgvCalls.Rows[row].Cells[column].Value ?? "");
+
+        [Fact]
+        public void LiveCallsFillAndClearTheRowsAndTheColumnWidthsStay() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            client = new RecItClient();
+            client.ConnectToServer();
+            using (var call = new SipCall(42200)) {
+                call.Connect();
+                RecItClient.Until(() => Cell(0, "Status") == "Connected", "the connected call's row");
+                Assert.Contains("sip:101@127.0.0.1", Cell(0, "CallerIDr"));
+                Assert.Contains("sip:201@127.0.0.1", Cell(0, "CalleeID"));
+                Assert.StartsWith("127.0.0.1", Cell(0, "CallerIP"));
+                Assert.NotEmpty(Cell(0, "UniqueID"));
+                Assert.NotEmpty(Cell(0, "AudioFile"));
+                Assert.NotEqual("Undefined", Cell(0, "CallDir"));
+                // The service's CallInProgress (the recording has begun) keeps the row.
+                call.Talk(20);
+                RecItClient.Until(() => Cell(0, "Status") == "Ringing(In Progress)", "the call in progress");
+                Assert.NotEmpty(Cell(0, "UniqueID"));
+                call.Hangup();
+                RecItClient.Until(() => Cell(0, "Status") == "Idle" && Cell(0, "UniqueID") == "", "the row cleared");
+                client.WaitLog("Records: ");
+            }
+
+            client.On(() => client.Run.dgvCalls.Columns["Status"].Width = 150);
+            Assert.Contains("Status:150", File.ReadAllText("dgvcalls.cws"));
+            // A new Recorder Run page reads the widths back.
+            client.On(() => client.Run.btPage.btnClose.PerformClick());
+            client.On(() => client.Menu("textRecorderRunPage").PerformClick());
+            Assert.Equal(150, client.On(() => client.Run.dgvCalls.Columns["Status"].Width));
+        }
+
+        [Fact]
+        public void PlaySendsTheChannelAndTheCallIsHeardEachDirectionAtItsVolumeUntilStop() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            client = new RecItClient();
+            client.ConnectToServer();
+            using (var call = new SipCall(42300))
+            using (var net = new Loopback()) {
+                call.Connect();
+                // The call's first RTP starts its recording (In Progress); then Play.
+                net.SendRtp(42300, 42302, 0, 0xFF, 1, 1);
+                RecItClient.Until(() => Cell(0, "Status") == "Ringing(In Progress)", "the call in progress");
+                client.On(() => {
+                    client.Field<ComboBox>("cmbListenedChannel").SelectedIndex = 0;
+                    client.Field<TrackBar>("trbVolumeTo").Value = 50;
+                    client.Field<TrackBar>("trbVolumeFrom").Value = 25;
+                    client.Run.trbVolume_Scroll(null, EventArgs.Empty);
+                    client.Field<Button>("btnListen").PerformClick();
+                });
+                client.WaitLog("Channels are set to listen: 0");
+                // PCMU 0x80 (+32124) from the caller, then 0x00 (-32124) from the callee.
+                net.SendRtp(42300, 42302, 0, 0x80, 25, 1, 1);
+                Thread.Sleep(1200);
+                net.SendRtp(42302, 42300, 0, 0x00, 25, 2);
+                Thread.Sleep(1200);
+                client.On(() => client.Field<Button>("btnListen").PerformClick());
+                client.WaitLog("Channels are set to listen: ", 2);
+                RecItClient.Until(() => client.Field<System.Net.Sockets.UdpClient>("udpClient") == null, "the UDP link closed");
+                call.Hangup();
+            }
+            byte[] wav = File.ReadAllBytes(Directory.GetFiles(client.dir, "waveout-*.wav").Single());
+            short[] samples = Enumerable.Range(0, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, 44 + 2 * i)).ToArray();
+            Assert.True(samples.Count(s => Math.Abs(s - 16062) <= 2) >= 3000, "the caller at half volume");
+            Assert.True(samples.Count(s => Math.Abs(s + 8031) <= 2) >= 3000, "the callee at a quarter");
+            Assert.DoesNotContain(samples, s => Math.Abs(s) > 17000);
         }
     }
 }
