@@ -119,7 +119,11 @@ namespace Tests.RecIt {
             mf.BeginInvoke((Action)(() => Run.btPage.Controls.OfType<Button>().First(b => b.Text == text).PerformClick()));
         }
 
+        /// <summary>Runs sc.exe (the service control stand-in) with this client's services.</summary>
+        public string Sc(string args) => TestSupport.RunMono(bin + "sc.exe", args, dir).output;
+
         public void Dispose() {
+            if (File.Exists(Path.Combine(dir, "sc", "RecItSvc.pid"))) Sc("stop RecItSvc");
             if (ui.IsAlive) {
                 mf.BeginInvoke((Action)(() => mf.Close()));
                 ui.Join(20000);

@@ -111,5 +111,43 @@ namespace Tests.RecIt {
             Assert.True(samples.Count(s => Math.Abs(s + 8031) <= 2) >= 3000, "the callee at a quarter");
             Assert.DoesNotContain(samples, s => Math.Abs(s) > 17000);
         }
+
+        [Fact]
+        public void RunAndStopServiceStartAndStopItLocalIsRefusedWhileItRunsAndThenRecordsHere() {
+            svc = new Service();
+            client = new RecItClient();
+            string Text(string key) => UseDictionary.TextFromDic(key, client.mf.dic.current_dic);
+            Assert.Contains("SUCCESS", client.Sc("create RecItSvc binPath= " + Path.Combine(svc.dir, "RecItSvc.exe")));
+            client.Click("btnRunService");
+            Assert.Equal(Text("serviceStarted"), client.CloseMessageBox());
+            using (var user = new Tests.RecItSvc.Client()) user.Next("PLSLOGIN", 1, 20000);
+
+            NetForm nf = client.Start();
+            client.mf.BeginInvoke((Action)(() => nf.AcceptButton.PerformClick()));
+            Assert.Equal(Text("serviceAlreadyRun"), client.CloseMessageBox());
+            client.On(() => nf.Close());
+
+            client.Click("btnStopService");
+            Assert.Equal(Text("serviceStopped"), client.CloseMessageBox());
+            Assert.Contains("STOPPED", client.Sc("query RecItSvc"));
+            Assert.Contains("finished the work on User Service Stop Request", File.ReadAllText(Path.Combine(client.dir, "sc", "RecItSvc.log")));
+
+            // Local: the client's own recorder, on the interface of its settings (lo).
+            File.Copy(client.mf.settings.records_path, Path.Combine(client.dir, "records.db"));
+            client.mf.settings.records_path = Path.Combine(client.dir, "records.db");
+            nf = client.Start();
+            client.On(() => nf.AcceptButton.PerformClick());
+            RecItClient.Until(() => client.Run.recorder != null && client.Run.recorder.Started, "the local recorder");
+            Assert.Equal(4, client.On(() => client.Run.dgvCalls.RowCount));
+            using (var call = new SipCall(42400)) {
+                call.Connect();
+                RecItClient.Until(() => Cell(0, "Status") == "Connected", "the local call's row");
+                call.Talk(50);
+                call.Hangup();
+                RecItClient.Until(() => Cell(0, "UniqueID") == "", "the row cleared");
+            }
+            client.On(() => client.Run.btPage.btnApply.PerformClick());
+            Assert.Null(client.Run.recorder);
+        }
     }
 }
