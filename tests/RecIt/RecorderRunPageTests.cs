@@ -149,5 +149,26 @@ namespace Tests.RecIt {
             client.On(() => client.Run.btPage.btnApply.PerformClick());
             Assert.Null(client.Run.recorder);
         }
+
+        [Fact]
+        public void TheServicesRestartForNewSettingsReconnectsTheClient() {
+            svc = new Service();
+            client = new RecItClient();
+            client.Sc("create RecItSvc binPath= " + Path.Combine(svc.dir, "RecItSvc.exe"));
+            client.Sc("start RecItSvc");
+            using (var user = new Tests.RecItSvc.Client()) user.Next("PLSLOGIN", 1, 20000);
+            client.ConnectToServer();
+            client.On(() => client.Menu("textRecordesSettingsPage").PerformClick());
+            // As the settings page's Apply to server sends them: the settings, then the trunk bindings.
+            client.On(() => {
+                SettingsRecordersUI.SendMess(client.mf, true, null, new[] { "NEW_SETTINGS", "B64VALUE" },
+                    new[] { DateTime.Now.ToString(), global::BradaTro.Serialization.BinaryObjectSerialization.Serialization(client.mf.settings) }, null, null);
+                SettingsRecordersUI.SendMess(client.mf, true, null, new[] { "TRUNKS" }, new[] { "NEWFILE" }, null, null);
+            });
+            client.WaitLog("Server is ready to restart.");
+            client.WaitLog("Reconnecting to network recorder at 127.0.0.1", 1, 20000);
+            client.WaitLog("Actual settings received from server!", 2);
+            Assert.Equal("disconnect", client.On(() => client.Run.btPage.btnApply.Tag));
+        }
     }
 }
