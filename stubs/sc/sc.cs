@@ -10,11 +10,12 @@
 //                   writing, so the console's input never ends
 //   <service>.log   its console output
 // start runs the program detached (its own session) in its folder and returns; when the program
-// ends with exit code 1 (RecItSvc's restart) it is started again, as the service manager's
-// recovery would. stop types "exit" on the service's console and waits until it has ended
-// (30 s, then it is killed). query tells the state in sc's form ("STATE : 4  RUNNING", or
-// "1  STOPPED"). The exit codes are sc's: 1060 not installed, 1056 already running, 1062 not
-// started, 1073 already installed.
+// ends with an exit code other than 0 (RecItSvc's restart ends with 1) it is started again a
+// second later, as the service manager's recovery ("restart the service") does. stop types
+// "exit" on the service's console and waits until it has ended (30 s, then it is killed). query
+// tells the state in sc's form ("STATE : 4  RUNNING", or "1  STOPPED"). The exit codes are sc's
+// (1060 not installed, 1056 already running, 1062 not started, 1073 already installed), of which
+// a Linux process passes on the low byte only.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -99,7 +100,7 @@ namespace ScStandIn {
         const string Script = @"cd ""$1"" || exit 1
 [ -p ""$3"" ] || mkfifo ""$3"" || exit 1
 export MONO_IOMAP=all
-setsid sh -c 'while :; do mono ""$0"" -console; [ $? -eq 1 ] || break; done' ""$2"" <>""$3"" >>""$4"" 2>&1 &
+setsid sh -c 'while :; do mono ""$0"" -console && break; sleep 1; done' ""$2"" <>""$3"" >>""$4"" 2>&1 &
 echo $!
 ";
 
