@@ -14,6 +14,11 @@ namespace Tests.RecItSvc {
 
         public void Dispose() => svc?.Dispose();
 
+        static void Until(Func<bool> condition) {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
         static T Deserialize<T>(string b64) {
             object o = new object();
             BinaryObjectSerialization.Deserialization(b64, ref o);
@@ -82,6 +87,122 @@ namespace Tests.RecItSvc {
                 Assert.StartsWith("NOT_ACTIVATED?", client.Next("ACTIVATION_STATE_ACK")["message"]["ACTIVATION_STATE_ACK"].InnerText);
                 client.Next("Event", 4);
                 Assert.Contains(client.All("Event"), e => e.InnerText == "Started at NIC: 1");
+            }
+        }
+
+        [Fact]
+        public void SettingsAreSentCheckedSavedAndTheListsRewrittenThenRestartEndsTheProcess() {
+            svc = new Service().Start();
+            string F(string name) => File.ReadAllText(Path.Combine(svc.dir, name));
+            using (var client = new Client()) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                client.Send(("NEED_SETTINGS", "NEED_SETTINGS"));
+                var settings = Deserialize<RecSettings>(client.Next("SERVER_SETTINGS")["message"]["B64VALUE"].InnerText);
+                Assert.Equal("127.0.0.1", settings.SrvIP);
+                client.Next("SERVER_IPPHONES");
+                client.Next("SERVER_TRUNKS");
+
+                string records = settings.records_path;
+                settings.records_path = Path.Combine(svc.dir, "none.db");
+                client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
+                Assert.Contains("none.db", client.Next("NEW_SERVER_SETTINGS_INCORRECT").InnerText);
+                settings.records_path = records;
+                settings.locale = "ru";
+                client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
+                Until(() => svc.Settings?.locale == "ru");
+                Assert.True(File.Exists(Path.Combine(svc.dir, "receivedSettings.xml")));
+
+                // After new settings, users sent with USERS_SETTINGS log in at once.
+                settings.usersMailList.Add(new User { Name = "Operator", Login = "op", Password = "pw" });
+                client.Send(("USERS_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
+                using (var op = new Client()) {
+                    op.Login("op!pw");
+                    Assert.Equal("APPROVED", op.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
+                    op.Send(("CLIENTCLOSED", "CLIENTCLOSED"));
+                    op.WaitClosed();
+                }
+                Assert.Contains(svc.Settings.usersMailList, u => u.Login == "op");
+
+                client.SendRaw("<IPPHONES>NEWFILE</IPPHONES><EXT Nr0=\"00aabbccdd01\">101</EXT>");
+                client.SendRaw("<TRUNKS>NEWFILE</TRUNKS><TRUNK Nr0=\"5550100\">201</TRUNK>");
+                client.Next("READY_TO_RESTART");
+                Assert.Equal("101;00aabbccdd01", F("ipphones.bns").Trim());
+                Assert.Equal("201;5550100", F("trunks.bns").Trim());
+                client.Send(("FILTER", ""), ("FILTER_VALUE", "udp and port 5060"));
+                client.Send(("BL", ""), ("BL_VALUE", "666"));
+                client.Send(("WL", ""), ("WL_VALUE", "101"));
+                Thread.Sleep(300);
+                Assert.Equal("udp and port 5060", F("flt.txt").Trim());
+                Assert.Equal("666", F("bl.txt").Trim());
+                Assert.Equal("101", F("wl.txt").Trim());
+                client.Send(("RELOAD_LISTS", ""));
+                Thread.Sleep(300);
+                Assert.Contains("666", svc.Command("get bl"));
+
+                client.Send(("RESTARTNOW", "WONTRATSER"));
+                Assert.Equal("Message: SERVERCLOSED", client.Next("ConnectionState")["message"]["ConnectionState"].InnerText);
+                Assert.True(svc.process.WaitForExit(15000));
+                Assert.True(svc.process.ExitCode == 1, svc.Output);
+            }
+        }
+
+        [Fact]
+        public void ACallCapturedOnLoReachesTheClientsAndTheRecords() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            using (var client = new Client())
+            using (var call = new SipCall(42000)) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                call.Connect();
+                XmlElement offered = client.Next("State")["message"];
+                Assert.Equal("OnCallOffered", offered["State"].InnerText);
+                Assert.Equal("0", offered["ChanIndex"].InnerText);
+                Assert.Equal("SIP", offered["protocol"].InnerText);
+                Assert.Contains("sip:101@127.0.0.1", offered["CallerID"].InnerText);
+                Assert.Contains("sip:201@127.0.0.1", offered["CalleeID"].InnerText);
+                string audioFile = offered["AudioFile"].InnerText;
+                Assert.NotEmpty(audioFile);
+                Assert.Equal("OnCallConnected", client.Next("State", 2)["message"]["State"].InnerText);
+                call.Talk(50);
+                call.Hangup();
+
+                using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
+                    db.Open();
+                    var caller = new System.Data.SQLite.SQLiteCommand("SELECT CALLER_ID FROM records WHERE ID = @id", db);
+                    caller.Parameters.AddWithValue("@id", audioFile.Substring(audioFile.LastIndexOf('\\') + 1));
+                    Until(() => (string)caller.ExecuteScalar() == "101");
+                }
+            }
+        }
+
+        [Fact]
+        public void AListenedChannelsAudioIsForwardedByUdpUntilClosed() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            using (var client = new Client())
+            using (var call = new SipCall(42100))
+            using (var listener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 46000))) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                call.Connect();
+                client.Next("State", 2);
+                client.Send(("SETUP_UDP_CONNECTION", "127.0.0.1:46000"), ("REQUIRED_CHN", "0"));
+                Assert.Equal("Channels are set to listen: 0 ", client.Next("ConnectionState")["message"]["ConnectionState"].InnerText);
+                call.Talk(20);
+                listener.Client.ReceiveTimeout = 2000;
+                var from = new System.Net.IPEndPoint(0, 0);
+                var heard = Enumerable.Range(0, 40).Select(i => listener.Receive(ref from)).ToList();
+                // channel, direction, then the RTP datagram.
+                Assert.All(heard, p => Assert.Equal(2 + 12 + 160, p.Length));
+                Assert.All(heard, p => Assert.Equal(0, p[0]));
+                Assert.Equal(20, heard.Count(p => p[14] == 0x80));
+                Assert.Equal(20, heard.Count(p => p[14] == 0xFF));
+
+                client.Send(("SETUP_UDP_CONNECTION", "CLOSE"));
+                Assert.Equal("Channels are set to listen: ", client.Next("ConnectionState", 2)["message"]["ConnectionState"].InnerText);
+                call.Talk(5);
+                Assert.Throws<System.Net.Sockets.SocketException>(() => listener.Receive(ref from));
+                call.Hangup();
             }
         }
     }
