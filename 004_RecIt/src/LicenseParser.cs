@@ -39,7 +39,7 @@ namespace RecIt
             for (int i = 0; i < 16; i++)
             {
                 options_array.optionsArray[i].value = Convert.ToInt32(retrievedFields[i + 4][0]);
-                options_array.optionsArray[i].trial = (retrievedFields[i + 4][1] == "1" ? true : false);
+                options_array.optionsArray[i].trial = (retrievedFields[i + 4][1] == "True" ? true : false);
             }
 
             mf.recRun.rvdLicense = new Tuple<string, int[], BradaTro.Settings.Options[]>(k, val_array, options_array.optionsArray);

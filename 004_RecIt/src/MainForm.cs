@@ -174,6 +174,9 @@ namespace RecIt
             recSettUI = new SettingsRecordersUI(this);
             recSettUI.SetUpControls();
             recSettUI.SetupBindingsFiles(lastSettingsFiles[0]);
+            recSettUI.voipRecorderUI.ReflectSettingsToScreen();
+            recSettUI.voipRecorderUI.mgcpControl.ReflectSettingsToScreen();
+            recSettUI.voipRecorderUI.trunkControl.ReflectSettingsToScreen();
             TopTabControl.SelectedTab = recSettUI.btPage;
         }
 

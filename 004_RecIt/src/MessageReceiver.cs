@@ -79,6 +79,8 @@ namespace RecIt
                             mf.Invoke((Action)(() =>
                             {
                                 mf.recSettUI.voipRecorderUI.ReflectSettingsToScreen();
+                                mf.recSettUI.voipRecorderUI.mgcpControl.ReflectSettingsToScreen();
+                                mf.recSettUI.voipRecorderUI.trunkControl.ReflectSettingsToScreen();
                                 if (mf.usersUI != null)
                                 {
                                     mf.usersUI.UpdateWithNewSettings();
@@ -585,6 +587,10 @@ namespace RecIt
 
             mf.settings = settings;
             mf.lastServerIP = recRun.ip.ToString();
+
+            // The server's phone and trunk bindings that follow belong beside its settings file.
+            if (mf.recSettUI != null)
+                mf.recSettUI.SetupBindingsFiles(AppDomain.CurrentDomain.BaseDirectory + "\\currentserversettings.xml");
         }
 
         /// <summary>
@@ -596,7 +602,7 @@ namespace RecIt
             //make new file
             try
             {
-                using (StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\" + fileName, false))
+                using (StreamWriter sw = new StreamWriter(fileName, false))
                 {
                     foreach (XmlNode nd in doc.DocumentElement.ChildNodes)
                     {
