@@ -637,6 +637,8 @@ namespace RecIt
             toolStripSettings.Size = new System.Drawing.Size( 990, 34 );
             toolStripSettings.Location = new System.Drawing.Point( 8, 24 );
             btPage.Controls.Add( toolStripSettings );
+            // Under Mono the items keep a layout made before the strip had its size.
+            toolStripSettings.PerformLayout();
 
 
             //

@@ -63,6 +63,8 @@ namespace Tests.RecIt {
         protected void Start(bool editConfig = true, bool addUser = true) {
             // As `mono RecIt.exe` is started, in its folder.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            // What the login dialog leaves.
+            ObjectToXmlSerialization.SerializeObjSettings("logsettings.xml", new global::RecIt.LoginForm.LoginSettings { Locale = "en", ServerIP = "127.0.0.1", Port = "15500", Login = "Admin", Password = "Admin" });
             var user = new User { Name = "Admin", Login = "Admin", Password = "Admin", _EditConfig = editConfig, _AddUser = addUser };
             ui = new Thread(() => {
                 mf = new MainForm(new[] { BinaryObjectSerialization.Serialization(user) });
@@ -92,7 +94,10 @@ namespace Tests.RecIt {
         protected T On<T>(Func<T> f) => (T)mf.Invoke(f);
         protected void On(Action a) => mf.Invoke(a);
 
-        /// <summary>Runs a on the window's thread; answers each modal dialog it opens with the next of answers.</summary>
+        /// <summary>
+        /// Runs a on the window's thread; answers each modal dialog it opens, or that a reply of the
+        /// service opens on another thread, with the next of answers.
+        /// </summary>
         protected void Modal(Action a, params Action<Form>[] answers) {
             Exception error = null;
             bool done = false;
@@ -107,12 +112,11 @@ namespace Tests.RecIt {
                 if (dialog != null) {
                     if (next == answers.Length) throw new Exception("unexpected dialog: " + On(() => Texts(dialog)));
                     seen.Add(dialog);
-                    On(() => answers[next++](dialog));
+                    dialog.Invoke((Action)(() => answers[next++](dialog)));
                 }
-                return done;
+                return done && next == answers.Length;
             }, 30000);
             if (error != null) throw new Exception("failed: " + error);
-            if (next < answers.Length) throw new Exception("dialogs not shown: " + (answers.Length - next));
         }
 
         /// <summary>The texts of a dialog's controls.</summary>

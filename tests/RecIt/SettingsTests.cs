@@ -19,6 +19,70 @@ namespace Tests.RecIt {
             }
         }
 
+        [Fact]
+        public void GetFromServerFillsTheEditorAndGridsApplyToServerSendsAllAndTheServiceRestarts() {
+            using (var svc = new global::Tests.RecItSvc.Service())
+            using (var client = new ClientDomain()) {
+                File.WriteAllText(Path.Combine(svc.dir, "ipphones.bns"), "101;00aabbccdd01\n");
+                File.WriteAllText(Path.Combine(svc.dir, "trunks.bns"), "201;5550100\n");
+                File.WriteAllText(Path.Combine(client.dir, "bl.txt"), "666");
+                svc.Start();
+                string[] shown = client.Run<ServerSteps>(svc.dir);
+                Assert.Equal("101 00aabbccdd01|201 5550100|15500", shown[0]);
+                Assert.Contains("The service found the sent settings incorrect:", shown[1]);
+                Assert.Contains("none.db doesn't exist", shown[1]);
+                Assert.Equal("Bindings", shown[2]);
+                Assert.Equal("Service restart", shown[3]);
+                // READY_TO_RESTART, RESTARTNOW: the service ends to be started again.
+                Assert.True(svc.process.WaitForExit(15000));
+                Assert.Equal(1, svc.process.ExitCode);
+                Assert.Equal(7, svc.Settings.max_days);
+                Assert.Equal("101;00aabbccdd01\n102;00aabbccdd02\n", File.ReadAllText(Path.Combine(svc.dir, "ipphones.bns")).Replace("\r", ""));
+                Assert.Equal("201;5550100", File.ReadAllText(Path.Combine(svc.dir, "trunks.bns")).Trim());
+                Assert.Equal("666", File.ReadAllText(Path.Combine(svc.dir, "bl.txt")).Trim());
+                // Twice (the incorrect settings, then the right ones): the bad MAC sent nothing.
+                Assert.Equal(2, File.ReadAllText(Path.Combine(svc.dir, "settingsUpdate.txt")).Split(new[] { "start settings update" }, 0).Length - 1);
+            }
+        }
+
+        public class ServerSteps : ClientSide {
+            protected override string[] Steps(string[] args) {
+                Start();
+                Connect();
+                Menu("View", "Recorder Settings");
+                SettingsRecordersUI page = mf.recSettUI;
+                VoIPsettingsUI editor = page.voipRecorderUI;
+                DataGridView phones = editor.mgcpControl.dgvMgcpBindings, trunks = editor.trunkControl.dgvTrunkBindings;
+                string Row(DataGridView g, int i) => g.Rows[i].Cells[1].Value + " " + g.Rows[i].Cells[2].Value;
+                var shown = new string[4];
+
+                On(() => page.getFromServerToolStripButton.PerformClick());
+                Until(() => On(() => phones.RowCount == 1 && trunks.RowCount == 1));
+                shown[0] = On(() => Row(phones, 0) + "|" + Row(trunks, 0) + "|" + Field<TextBox>(editor, "txbSrvPort").Text);
+
+                // The service finds the records database missing.
+                TextBox records = Field<TextBox>(editor, "txbRecords_path");
+                string path = On(() => records.Text);
+                On(() => records.Text = "none.db");
+                Modal(() => page.applyToServerStripButton.PerformClick(), Press("OK"), Press("OK", f => shown[1] = Texts(f)));
+
+                On(() => {
+                    records.Text = path;
+                    Field<NumericUpDown>(editor, "nudMax_days").Value = 7;
+                    editor.mgcpControl.btnAddPhoneBinding.PerformClick();
+                    phones.Rows[1].Cells[1].Value = "102";
+                    phones.Rows[1].Cells[2].Value = "00:AA:BB:CC:DD:0G";
+                });
+                Modal(() => page.applyToServerStripButton.PerformClick(), Press("OK", f => shown[2] = f.Text));
+                // Typed with colons, kept in lower case without them.
+                On(() => phones.Rows[1].Cells[2].Value = "00:AA:BB:CC:DD:02");
+                Modal(() => page.applyToServerStripButton.PerformClick(), Press("OK", f => shown[3] = f.Text));
+                // READY_TO_RESTART, RESTARTNOW, and the service closes the connection.
+                Until(() => On(() => mf.recRun.tcpClient == null));
+                return shown;
+            }
+        }
+
         public class FileSteps : ClientSide {
             protected override string[] Steps(string[] args) {
                 Start();
