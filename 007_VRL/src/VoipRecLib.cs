@@ -636,12 +636,13 @@ namespace VRL
             if (CaptureDeviceList.Instance.Count > 0 && CaptureDeviceList.Instance.Count > nicIndex)
             {
                 string mac = string.Empty;
-                // The device is opened only to read its address and then closed again. A read
-                // failure yields an empty string rather than null, while a bad index yields null.
-                CaptureDeviceList.Instance[nicIndex].Open();
+                // The device is opened only to read its address and then closed again. A failure
+                // to open or read (a device that cannot be opened, e.g. Linux's bluetooth-monitor)
+                // yields an empty string rather than null, while a bad index yields null.
 
                 try
                 {
+                    CaptureDeviceList.Instance[nicIndex].Open();
                     mac = "MAC: " + CaptureDeviceList.Instance[nicIndex].MacAddress.ToString();
                 }
                 catch { }

@@ -94,18 +94,27 @@ namespace Tests.RecIt {
         protected T On<T>(Func<T> f) => (T)mf.Invoke(f);
         protected void On(Action a) => mf.Invoke(a);
 
+        /// <summary>Starts a on the window's thread; the action returned waits until a has ended.</summary>
+        protected Action Begin(Action a) {
+            Exception error = null;
+            bool done = false;
+            mf.BeginInvoke((Action)(() => {
+                try { a(); } catch (Exception e) { error = e; }
+                done = true;
+            }));
+            return () => {
+                Until(() => done, 30000);
+                if (error != null) throw new Exception("failed: " + error);
+            };
+        }
+
         /// <summary>
         /// Runs a on the window's thread; answers each modal dialog it opens, or that a reply of the
         /// service opens on another thread, with the next of answers.
         /// </summary>
         protected void Modal(Action a, params Action<Form>[] answers) {
-            Exception error = null;
-            bool done = false;
             var seen = new HashSet<Form>();
-            mf.BeginInvoke((Action)(() => {
-                try { a(); } catch (Exception e) { error = e; }
-                done = true;
-            }));
+            Action end = Begin(a);
             int next = 0;
             Until(() => {
                 Form dialog = On(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.Contains(f)));
@@ -114,9 +123,16 @@ namespace Tests.RecIt {
                     seen.Add(dialog);
                     dialog.Invoke((Action)(() => answers[next++](dialog)));
                 }
-                return done && next == answers.Length;
+                return next == answers.Length;
             }, 30000);
-            if (error != null) throw new Exception("failed: " + error);
+            end();
+        }
+
+        /// <summary>Waits until a window of type T is shown.</summary>
+        protected T Shown<T>(Func<T, bool> which = null) where T : Form {
+            T form = null;
+            Until(() => (form = On(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which == null || which(f))))) != null);
+            return form;
         }
 
         /// <summary>The texts of a dialog's controls.</summary>
@@ -136,8 +152,10 @@ namespace Tests.RecIt {
         public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         /// <summary>Clicks an item of the main menu, e.g. Menu("View", "Users").</summary>
-        protected void Menu(string menu, string item) => On(() => mf.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(i => i.Text == menu)
-            .DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick());
+        protected void Menu(string menu, string item) => On(() => MenuItem(menu, item).PerformClick());
+
+        protected ToolStripItem MenuItem(string menu, string item) => mf.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(i => i.Text == menu)
+            .DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item);
 
         public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
 

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using global::RecIt;
+using Xunit;
+
+namespace Tests.RecIt {
+    /// <summary>The phone and trunk bindings grids and the NIC list of the Recorder Settings page.</summary>
+    public class BindingsTests {
+        [Fact]
+        public void TheGridsImportCsvAddDeleteValidateAndKeepTheirBnsFiles() {
+            using (var client = new ClientDomain()) {
+                File.WriteAllText(Path.Combine(client.dir, "phones.csv"), "101;00aabbccdd01\n102;00aabbccdd02\n");
+                File.WriteAllText(Path.Combine(client.dir, "trunks.csv"), "201;5550101\n");
+                Assert.Equal(new[] { "False", "1 102 00aabbccdd02|2 103 00aabbccdd03", "1 201 5550101|2 203 5550103" }, client.Run<GridSteps>());
+                Assert.Equal("102;00aabbccdd02\n103;00aabbccdd03\n", client.File("settingsipPhones.bns").Replace("\r", ""));
+                Assert.Equal("201;5550101\n203;5550103\n", client.File("settingstrunks.bns").Replace("\r", ""));
+            }
+        }
+
+        public class GridSteps : ClientSide {
+            protected override string[] Steps(string[] args) {
+                Start();
+                Menu("View", "Recorder Settings");
+                VoIPsettingsUI editor = mf.recSettUI.voipRecorderUI;
+                MgcpToMacControl phones = editor.mgcpControl;
+                TrunksToSipControl trunks = editor.trunkControl;
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                Modal(() => phones.btnImportFromCsv.PerformClick(), FileName(dir + "phones.csv"));
+                Modal(() => trunks.btnImportTrunksFromCsv.PerformClick(), FileName(dir + "trunks.csv"));
+                On(() => {
+                    phones.btnAddPhoneBinding.PerformClick();
+                    phones.dgvMgcpBindings.Rows[2].Cells[1].Value = "103";
+                    phones.dgvMgcpBindings.Rows[2].Cells[2].Value = "00:AA:BB:CC:DD:03";
+                    phones.dgvMgcpBindings.CurrentCell = phones.dgvMgcpBindings.Rows[0].Cells[1];
+                    phones.btnRemovePhoneBinding.PerformClick();
+                    trunks.btnAddTrunkBinding.PerformClick();
+                    trunks.dgvTrunkBindings.Rows[1].Cells[1].Value = "203";
+                    trunks.dgvTrunkBindings.Rows[1].Cells[2].Value = "555-0103";
+                });
+                // A trunk number with a dash is wrong.
+                bool correct = true;
+                Modal(() => correct = editor.ChecKSettingsCorrect(), Press("OK"));
+                On(() => trunks.dgvTrunkBindings.Rows[1].Cells[2].Value = "5550103");
+                Modal(() => Field<ToolStripItem>(mf.recSettUI, "saveToolStripButton").PerformClick());
+
+                // Opened again, the page reads the .bns files saved beside the settings file.
+                Modal(() => Field<ToolStripItem>(mf.recSettUI, "closeStripButton").PerformClick());
+                Menu("View", "Recorder Settings");
+                editor = mf.recSettUI.voipRecorderUI;
+                string Rows(DataGridView g) => string.Join("|", g.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
+                return new[] { correct.ToString(), On(() => Rows(editor.mgcpControl.dgvMgcpBindings)), On(() => Rows(editor.trunkControl.dgvTrunkBindings)) };
+            }
+        }
+
+        [Fact]
+        public void TheNicListShowsTheCaptureInterfacesAndWritesTheChoiceIntoTheEditor() {
+            using (var client = new ClientDomain()) {
+                string[] shown = client.Run<NicSteps>();
+                // The loopback interface, chosen in the list, is the one the editor shows and saves.
+                int lo = Array.FindIndex(shown, l => l.Contains("IP: 127.0.0.1")) - 1;
+                Assert.True(lo >= 0, string.Join("\n", shown));
+                Assert.Equal("lo", shown[0]);
+                var saved = new global::SIP_Recorder.CfgManager(Path.Combine(client.dir, "settings.xml"));
+                saved.DeserializeSettings();
+                Assert.Equal(lo, saved.settings.nicIndex);
+            }
+        }
+
+        public class NicSteps : ClientSide {
+            protected override string[] Steps(string[] args) {
+                Start();
+                Menu("View", "Recorder Settings");
+                VoIPsettingsUI editor = mf.recSettUI.voipRecorderUI;
+                string[] listed = null;
+                // A click on the interface box opens the list; Apply takes the selected line.
+                Modal(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor.cmbNIC, new object[] { EventArgs.Empty }),
+                    f => {
+                        ListBox list = All(f).OfType<ListBox>().First();
+                        listed = list.Items.Cast<string>().ToArray();
+                        list.SelectedIndex = Array.FindIndex(listed, l => l.Contains("IP: 127.0.0.1"));
+                        Press("Apply")(f);
+                    });
+                Modal(() => Field<ToolStripItem>(mf.recSettUI, "saveToolStripButton").PerformClick());
+                return new[] { On(() => editor.cmbNIC.Text.Split(' ')[2]) }.Concat(listed).ToArray();
+            }
+        }
+    }
+}
