@@ -227,6 +227,9 @@ namespace RecIt
 						try { (dgvUsers.DataSource as List<User>).RemoveAt(index); }
 						catch { }
 					}
+					// The list raises no change events: its position is brought within the shorter
+					// list, or Mono's grid moves to a row that is gone when bound again.
+					((CurrencyManager)dgvUsers.BindingContext[proxyUserList]).Refresh();
 					dgvUsers.DataSource = null;
 					dgvUsers.DataSource = proxyUserList;
 					UsersUI.SetHeadersAndFormatGrid(dgvUsers, mf);
