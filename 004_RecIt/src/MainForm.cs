@@ -120,7 +120,7 @@ namespace RecIt
             Controls.Add(pboxConnection);
             pboxConnection.BringToFront();
 
-            Shown += MainForm_Shown;
+            Load += MainForm_Load;
             FormClosing += MainForm_FormClosing;
         }
 
@@ -202,7 +202,8 @@ namespace RecIt
             Close();
         }
 
-        private void MainForm_Shown(object sender, EventArgs e)
+        // Program closes the login dialog then.
+        private void MainForm_Load(object sender, EventArgs e)
         {
             if (EventMainFormLoaded != null)
                 EventMainFormLoaded();

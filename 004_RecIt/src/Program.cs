@@ -57,8 +57,9 @@ namespace RecIt
         static void MainForm_EventMainFormLoaded()
         {
             // The sign-in form belongs to the other thread, so closing it is marshalled through
-            // Invoke.
-            loginForm.Invoke((Action)(() => loginForm.Close()));
+            // Invoke. Mono's modal main window disables every other form, and a disabled form
+            // ignores Close, so it is enabled first.
+            loginForm.Invoke((Action)(() => { loginForm.Enabled = true; loginForm.Close(); }));
         }
      
 

@@ -47,6 +47,8 @@ namespace RecIt.LoginForm
                 settings.ServerAddresses.AddRange(new[] { "127.0.0.1" });
                 settings.ServerPorts.AddRange(new[] { "12002" });
 
+                settings.ServerIP = "127.0.0.1";
+                settings.Port = "12002";
                 settings.Logins.Add("Admin");
                 settings.Login = "Admin";
                 settings.Password = "Admin";
