@@ -190,8 +190,10 @@ namespace RecItSvc
     public class S64Factory
     {
         public event S64IsReadyHandler EventS64IsReady;
-        public S64Factory(string fileName, ConnectionInfo connection)
+        public S64Factory(string fileName, ConnectionInfo connection, S64IsReadyHandler onReady = null)
         {
+            // Subscribed before the worker starts: a small file is read before the caller could subscribe.
+            EventS64IsReady += onReady;
             string s64 = string.Empty;
             Thread _worker = new Thread(() => {
                 TcpConsole.WriteLine("Start convert Audio to S64. Recorded File Name: " + fileName);

@@ -196,8 +196,7 @@ namespace RecItSvc
                     string audioFile = MessAndEventRouter.FindNode(doc, "AudioFile");
                     if (!String.IsNullOrEmpty(audioFile))
                     {
-                        S64Factory s64Factory = new S64Factory(Path.GetDirectoryName(mRouter.core.settings.records_path)+"\\"+audioFile+".wav", connection);
-                        s64Factory.EventS64IsReady += new S64IsReadyHandler(S64Factory_EventS64IsReady);
+                        S64Factory s64Factory = new S64Factory(Path.GetDirectoryName(mRouter.core.settings.records_path)+"\\"+audioFile+".wav", connection, new S64IsReadyHandler(S64Factory_EventS64IsReady));
                     }
                 }
             }

@@ -145,6 +145,8 @@ namespace Tests.RecItSvc {
         public void Send(params (string tag, string value)[] elements) =>
             SendRaw(string.Concat(elements.Select(e => "<" + e.tag + ">" + e.value + "</" + e.tag + ">")));
 
+        public int LocalPort => ((System.Net.IPEndPoint)tcp.Client.LocalEndPoint).Port;
+
         public void SendRaw(string elements) {
             byte[] bytes = Encoding.UTF8.GetBytes("<message>" + elements + "</message>");
             tcp.GetStream().Write(bytes, 0, bytes.Length);

@@ -205,5 +205,51 @@ namespace Tests.RecItSvc {
                 call.Hangup();
             }
         }
+
+        [Fact]
+        public void TheLicenceIsReportedNotActivatedWithItsOptionsAndAKeyIsRefused() {
+            svc = new Service().Start();
+            using (var client = new Client()) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                client.Send(("ACTIVATE_KEY_STATE_REQUEST", ""));
+                Assert.StartsWith("License Check Requested From: 127.0.0.1", client.Next("Information")["message"]["Information"].InnerText);
+                XmlElement state = client.Next("ACTIVATION_STATE_ACK")["message"];
+                Assert.StartsWith("NOT_ACTIVATED?", state["ACTIVATION_STATE_ACK"].InnerText);
+                Assert.All(Enumerable.Range(0, 4), i => Assert.NotNull(state["MainParameter" + i]));
+                Assert.Equal(16, state.ChildNodes.Cast<XmlElement>().Count(e => e.HasAttribute("Trial")));
+
+                client.Send(("ACTIVATE_KEY", ""), ("REGISTRATION_KEY", "AAAA-BBBB-CCCC-DDDD"));
+                Assert.StartsWith("NOT_ACTIVATED?", client.Next("ACTIVATION_STATE_ACK", 2)["message"]["ACTIVATION_STATE_ACK"].InnerText);
+            }
+        }
+
+        [Fact]
+        public void ACstaServersSynchroDataReachesTheRecorderAndARecordingComesAsBase64() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            byte[] wav = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(svc.dir, "Records", "rec1.wav"), wav);
+            using (var user = new Client())
+            using (var csta = new Client())
+            using (var call = new SipCall(42200)) {
+                user.Login("Admin!Admin");
+                user.Next("LOGINRESULT");
+                csta.Login("CSTASERVER");
+                Assert.Equal("APPROVED", csta.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
+                Assert.Matches("User IP +127.0.0.1:" + csta.LocalPort + "\\r?\n.*\\r?\n.*\\r?\nUser Type +CSTA_SERVER", svc.Command("get users"));
+
+                call.Connect();
+                string id = user.Next("State")["message"]["UniqueID"].InnerText;
+                var synchro = new global::BradaTro.Call.RecitSynchroData { ParentCallNr = 77, Protocol = "SIP", CallDirection = "INC", RecitUniqueID = id, CallingDevice = "5550100" };
+                int mark = svc.Mark;
+                csta.Send(("CALL_SYNCHRO_DATA", BinaryObjectSerialization.Serialization(synchro)), ("LOCAL_CALLS_DISABLED", "false"), ("TO_COMMAND", "Synchro"));
+                Assert.Contains(id, svc.WaitFor("Check SIP connection", mark));
+                call.Hangup();
+
+                user.Send(("TO_COMMAND", "S64Request"), ("AudioFile", "rec1"));
+                XmlElement reply = user.Next("S64Reply")["message"];
+                Assert.Equal(Convert.ToBase64String(wav), reply["AudioFileValue"].InnerText);
+            }
+        }
     }
 }
