@@ -205,5 +205,95 @@ namespace Tests.RecItSvc {
                 call.Hangup();
             }
         }
+
+        [Fact]
+        public void TheLicenceIsReportedNotActivatedWithItsOptionsAndAKeyIsRefused() {
+            svc = new Service().Start();
+            using (var client = new Client()) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                client.Send(("ACTIVATE_KEY_STATE_REQUEST", ""));
+                Assert.StartsWith("License Check Requested From: 127.0.0.1", client.Next("Information")["message"]["Information"].InnerText);
+                XmlElement state = client.Next("ACTIVATION_STATE_ACK")["message"];
+                Assert.StartsWith("NOT_ACTIVATED?", state["ACTIVATION_STATE_ACK"].InnerText);
+                Assert.All(Enumerable.Range(0, 4), i => Assert.NotNull(state["MainParameter" + i]));
+                Assert.Equal(16, state.ChildNodes.Cast<XmlElement>().Count(e => e.HasAttribute("Trial")));
+
+                client.Send(("ACTIVATE_KEY", ""), ("REGISTRATION_KEY", "AAAA-BBBB-CCCC-DDDD"));
+                Assert.StartsWith("NOT_ACTIVATED?", client.Next("ACTIVATION_STATE_ACK", 2)["message"]["ACTIVATION_STATE_ACK"].InnerText);
+            }
+        }
+
+        [Fact]
+        public void ACstaServersSynchroDataReachesTheRecorderAndARecordingComesAsBase64() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            byte[] wav = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(svc.dir, "Records", "rec1.wav"), wav);
+            using (var user = new Client())
+            using (var csta = new Client())
+            using (var call = new SipCall(42200)) {
+                user.Login("Admin!Admin");
+                user.Next("LOGINRESULT");
+                csta.Login("CSTASERVER");
+                Assert.Equal("APPROVED", csta.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
+                Assert.Matches("User IP +127.0.0.1:" + csta.LocalPort + "\\r?\n.*\\r?\n.*\\r?\nUser Type +CSTA_SERVER", svc.Command("get users"));
+
+                call.Connect();
+                string id = user.Next("State")["message"]["UniqueID"].InnerText;
+                var synchro = new global::BradaTro.Call.RecitSynchroData { ParentCallNr = 77, Protocol = "SIP", CallDirection = "INC", RecitUniqueID = id, CallingDevice = "5550100" };
+                int mark = svc.Mark;
+                csta.Send(("CALL_SYNCHRO_DATA", BinaryObjectSerialization.Serialization(synchro)), ("LOCAL_CALLS_DISABLED", "false"), ("TO_COMMAND", "Synchro"));
+                Assert.Contains(id, svc.WaitFor("Check SIP connection", mark));
+                call.Hangup();
+
+                user.Send(("TO_COMMAND", "S64Request"), ("AudioFile", "rec1"));
+                XmlElement reply = user.Next("S64Reply")["message"];
+                Assert.Equal(Convert.ToBase64String(wav), reply["AudioFileValue"].InnerText);
+            }
+        }
+
+        [Fact]
+        public void TheStateIsPushedEveryFiveSecondsAndEachMinuteExpiredRecordsGoAndInactivityIsMailed() {
+            svc = new Service(s => {
+                s.max_days = 1;
+                s.inactivityPeriod = 0;
+                s.sendEmailErrorNotifications = true;
+                s.usersMailList[0].GetEmailNotifications = true;
+                s.usersMailList[0].Email1 = "admin@example.test";
+            });
+            string old = Path.Combine(svc.dir, "Records", "old.wav");
+            File.WriteAllBytes(old, new byte[1000]);
+            using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
+                db.Open();
+                new System.Data.SQLite.SQLiteCommand("INSERT INTO records (ID, COMMENT) VALUES ('old', 'SIP')", db).ExecuteNonQuery();
+            }
+            var sync = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 15985);
+            sync.Start();
+            try {
+                // The minute's work comes sooner on a clock ten times as fast that starts a day
+                // after the file was written, 20 seconds before minute 5.
+                svc.Start(env: new[] { ("LD_PRELOAD", "/usr/lib/x86_64-linux-gnu/faketime/libfaketimeMT.so.1"),
+                    ("FAKETIME", "@" + DateTime.Now.AddDays(2).ToString("yyyy-MM-dd") + " 10:04:40 x10"), ("NO_FAKE_STAT", "1") });
+                using (var client = new Client()) {
+                    client.Login("NOTREQUIRED");
+                    using (var pushed = sync.AcceptTcpClient()) {
+                        var reader = new StreamReader(pushed.GetStream());
+                        string push = "";
+                        while (!push.Contains("</message>")) push += (char)reader.Read();
+                        Assert.Contains("<recordsQty>1</recordsQty><locale>en</locale><IP_Address>127.0.0.1", push);
+                    }
+                    svc.WaitFor("Mailer. Email added: admin@example.test", 0, 15000);
+                    Until(() => !File.Exists(old));
+                    using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
+                        db.Open();
+                        Assert.Equal("Expired Audio File has been deleted", new System.Data.SQLite.SQLiteCommand("SELECT COMMENT FROM records WHERE ID = 'old'", db).ExecuteScalar());
+                    }
+                    // An unactivated licence is no change.
+                    Assert.Empty(client.All("LICENSE_CHANGED"));
+                }
+            } finally {
+                sync.Stop();
+            }
+        }
     }
 }
