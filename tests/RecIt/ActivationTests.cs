@@ -12,9 +12,9 @@ namespace Tests.RecIt {
         [Fact]
         public void TheDialogShowsTheUnlicensedStateIgnoresAShortKeyAndTheServiceRefusesALongOne() {
             using (var svc = new global::Tests.RecItSvc.Service())
-            using (var client = new ClientDomain()) {
+            using (var client = ClientSide.Start(true)) {
                 svc.Start();
-                string[] shown = client.Run<ActivationSteps>();
+                string[] shown = client.Run(c => new ActivationSteps().Run(c));
                 Assert.Equal("LICENSE: ", shown[0]);
                 Assert.Equal("LICENSE: ", shown[1]);
                 Assert.StartsWith("LICENSE: Activation refused for ", shown[2]);
@@ -26,11 +26,10 @@ namespace Tests.RecIt {
         }
 
         public class ActivationSteps : ClientSide {
-            protected override string[] Steps(string[] args) {
-                Start();
+            protected override string[] Steps() {
                 Connect();
-                Action closed = Begin(() => MenuItem("Help", "Activation").PerformClick());
-                ActivationFORM dialog = Shown<ActivationFORM>();
+                Action closed = Begin(() => mf.helpStripMenuActivationItem.PerformClick());
+                ActivationFORM dialog = c.Window<ActivationFORM>();
                 Label result = Field<Label>(dialog, "lblResult");
                 TextBox key = Field<TextBox>(dialog, "txbRegKey");
                 Button apply = Field<Button>(dialog, "btnApply");
@@ -52,7 +51,7 @@ namespace Tests.RecIt {
                     + "<MainParameter1>2</MainParameter1><MainParameter2>3</MainParameter2><MainParameter3>0</MainParameter3>" + options + "</message>", null, false);
                 // A click on the licence state icon opens the viewer.
                 PictureBox icon = Field<PictureBox>(dialog, "pbxActivationStatus");
-                Action viewed = Begin(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(icon, new object[] { EventArgs.Empty }));
+                Action viewed = Begin(() => Click(icon));
                 Form viewer = Shown<Form>(f => f.Name == "LicenseViewForm");
                 shown[3] = On(() => All(viewer).OfType<RichTextBox>().First().Text);
                 On(() => viewer.Close());

@@ -11,19 +11,18 @@ namespace Tests.RecIt {
     public class BindingsTests {
         [Fact]
         public void TheGridsImportCsvAddDeleteValidateAndKeepTheirBnsFiles() {
-            using (var client = new ClientDomain()) {
+            using (var client = ClientSide.Start(false)) {
                 File.WriteAllText(Path.Combine(client.dir, "phones.csv"), "101;00aabbccdd01\n102;00aabbccdd02\n");
                 File.WriteAllText(Path.Combine(client.dir, "trunks.csv"), "201;5550101\n");
-                Assert.Equal(new[] { "False", "1 102 00aabbccdd02|2 103 00aabbccdd03", "1 201 5550101|2 203 5550103" }, client.Run<GridSteps>());
-                Assert.Equal("102;00aabbccdd02\n103;00aabbccdd03\n", client.File("settingsipPhones.bns").Replace("\r", ""));
-                Assert.Equal("201;5550101\n203;5550103\n", client.File("settingstrunks.bns").Replace("\r", ""));
+                Assert.Equal(new[] { "False", "1 102 00aabbccdd02|2 103 00aabbccdd03", "1 201 5550101|2 203 5550103" }, client.Run(c => new GridSteps().Run(c)));
+                Assert.Equal("102;00aabbccdd02\n103;00aabbccdd03\n", File.ReadAllText(Path.Combine(client.dir, "settingsipPhones.bns")).Replace("\r", ""));
+                Assert.Equal("201;5550101\n203;5550103\n", File.ReadAllText(Path.Combine(client.dir, "settingstrunks.bns")).Replace("\r", ""));
             }
         }
 
         public class GridSteps : ClientSide {
-            protected override string[] Steps(string[] args) {
-                Start();
-                Menu("View", "Recorder Settings");
+            protected override string[] Steps() {
+                c.Click(mf, "recSettingsMenuItem", true);
                 VoIPsettingsUI editor = mf.recSettUI.voipRecorderUI;
                 MgcpToMacControl phones = editor.mgcpControl;
                 TrunksToSipControl trunks = editor.trunkControl;
@@ -48,7 +47,7 @@ namespace Tests.RecIt {
 
                 // Opened again, the page reads the .bns files saved beside the settings file.
                 Modal(() => Field<ToolStripItem>(mf.recSettUI, "closeStripButton").PerformClick());
-                Menu("View", "Recorder Settings");
+                c.Click(mf, "recSettingsMenuItem", true);
                 editor = mf.recSettUI.voipRecorderUI;
                 string Rows(DataGridView g) => string.Join("|", g.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
                 return new[] { correct.ToString(), On(() => Rows(editor.mgcpControl.dgvMgcpBindings)), On(() => Rows(editor.trunkControl.dgvTrunkBindings)) };
@@ -57,8 +56,8 @@ namespace Tests.RecIt {
 
         [Fact]
         public void TheNicListShowsTheCaptureInterfacesAndWritesTheChoiceIntoTheEditor() {
-            using (var client = new ClientDomain()) {
-                string[] shown = client.Run<NicSteps>();
+            using (var client = ClientSide.Start(false)) {
+                string[] shown = client.Run(c => new NicSteps().Run(c));
                 // The loopback interface, chosen in the list, is the one the editor shows and saves.
                 int lo = Array.FindIndex(shown, l => l.Contains("IP: 127.0.0.1")) - 1;
                 Assert.True(lo >= 0, string.Join("\n", shown));
@@ -70,13 +69,12 @@ namespace Tests.RecIt {
         }
 
         public class NicSteps : ClientSide {
-            protected override string[] Steps(string[] args) {
-                Start();
-                Menu("View", "Recorder Settings");
+            protected override string[] Steps() {
+                c.Click(mf, "recSettingsMenuItem", true);
                 VoIPsettingsUI editor = mf.recSettUI.voipRecorderUI;
                 string[] listed = null;
                 // A click on the interface box opens the list; Apply takes the selected line.
-                Modal(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor.cmbNIC, new object[] { EventArgs.Empty }),
+                Modal(() => Click(editor.cmbNIC),
                     f => {
                         ListBox list = All(f).OfType<ListBox>().First();
                         listed = list.Items.Cast<string>().ToArray();

@@ -10,9 +10,9 @@ namespace Tests.RecIt {
     public class SettingsTests {
         [Fact]
         public void OpenRecentSaveSaveAsAndCloseWithTheUnsavedChangesQuestion() {
-            using (var client = new ClientDomain()) {
-                Assert.Equal(new[] { "15500", "16000", "15500", "16000" }, client.Run<FileSteps>());
-                string other = client.File("other.xml");
+            using (var client = ClientSide.Start(false)) {
+                Assert.Equal(new[] { "15500", "16000", "15500", "16000" }, client.Run(c => new FileSteps().Run(c)));
+                string other = File.ReadAllText(Path.Combine(client.dir, "other.xml"));
                 Assert.Contains("<SrvPort>16000</SrvPort>", other);
                 Assert.Contains("<max_days>30</max_days>", other);
                 Assert.Equal(Path.Combine(client.dir, "other.xml"), File.ReadAllLines(Path.Combine(client.dir, "recent.txt"))[0]);
@@ -22,12 +22,12 @@ namespace Tests.RecIt {
         [Fact]
         public void GetFromServerFillsTheEditorAndGridsApplyToServerSendsAllAndTheServiceRestarts() {
             using (var svc = new global::Tests.RecItSvc.Service())
-            using (var client = new ClientDomain()) {
+            using (var client = ClientSide.Start(true)) {
                 File.WriteAllText(Path.Combine(svc.dir, "ipphones.bns"), "101;00aabbccdd01\n");
                 File.WriteAllText(Path.Combine(svc.dir, "trunks.bns"), "201;5550100\n");
                 File.WriteAllText(Path.Combine(client.dir, "bl.txt"), "666");
                 svc.Start();
-                string[] shown = client.Run<ServerSteps>(svc.dir);
+                string[] shown = client.Run(c => new ServerSteps().Run(c));
                 Assert.Equal("101 00aabbccdd01|201 5550100|15500", shown[0]);
                 Assert.Contains("The service found the sent settings incorrect:", shown[1]);
                 Assert.Contains("none.db doesn't exist", shown[1]);
@@ -46,10 +46,9 @@ namespace Tests.RecIt {
         }
 
         public class ServerSteps : ClientSide {
-            protected override string[] Steps(string[] args) {
-                Start();
+            protected override string[] Steps() {
                 Connect();
-                Menu("View", "Recorder Settings");
+                c.Click(mf, "recSettingsMenuItem", true);
                 SettingsRecordersUI page = mf.recSettUI;
                 VoIPsettingsUI editor = page.voipRecorderUI;
                 DataGridView phones = editor.mgcpControl.dgvMgcpBindings, trunks = editor.trunkControl.dgvTrunkBindings;
@@ -84,9 +83,8 @@ namespace Tests.RecIt {
         }
 
         public class FileSteps : ClientSide {
-            protected override string[] Steps(string[] args) {
-                Start();
-                Menu("View", "Recorder Settings");
+            protected override string[] Steps() {
+                c.Click(mf, "recSettingsMenuItem", true);
                 SettingsRecordersUI page = mf.recSettUI;
                 VoIPsettingsUI editor = page.voipRecorderUI;
                 TextBox port = Field<TextBox>(editor, "txbSrvPort");
@@ -106,7 +104,7 @@ namespace Tests.RecIt {
                 Modal(() => Click("closeStripButton"));
                 Assert.False(PageShown());
 
-                Menu("View", "Recorder Settings");
+                c.Click(mf, "recSettingsMenuItem", true);
                 page = mf.recSettUI;
                 editor = page.voipRecorderUI;
                 port = Field<TextBox>(editor, "txbSrvPort");

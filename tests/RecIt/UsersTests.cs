@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using global::RecIt;
@@ -10,11 +11,11 @@ namespace Tests.RecIt {
         [Fact]
         public void UsersAddedEditedAndDeletedAreSavedAndAppliedAndTheNewOneLogsIn() {
             using (var svc = new global::Tests.RecItSvc.Service())
-            using (var client = new ClientDomain()) {
+            using (var client = ClientSide.Start(true)) {
                 svc.Start();
-                Assert.Equal("Admin|Operator op@example.com", client.Run<UserSteps>()[0]);
+                Assert.Equal("Admin|Operator op@example.com", client.Run(c => new UserSteps().Run(c))[0]);
                 // Connected, the page edits the service's settings, kept beside the program.
-                string saved = client.File("currentserversettings.xml");
+                string saved = File.ReadAllText(Path.Combine(client.dir, "currentserversettings.xml"));
                 Assert.Contains("<Login>op</Login>", saved);
                 Assert.Contains("<Email1>op@example.com</Email1>", saved);
                 Assert.Contains("<smtpServer>127.0.0.1</smtpServer>", saved);
@@ -29,7 +30,7 @@ namespace Tests.RecIt {
         }
 
         public class UserSteps : ClientSide {
-            static Action<Form> Fill(string name, string login, string email) => f => {
+            Action<Form> Fill(string name, string login, string email) => f => {
                 Field<TextBox>(f, "txbxUserName").Text = name;
                 Field<TextBox>(f, "txbxUserLogin").Text = login;
                 Field<TextBox>(f, "txbxUserPsw").Text = "pw";
@@ -40,10 +41,9 @@ namespace Tests.RecIt {
                 Press("Apply")(f);
             };
 
-            protected override string[] Steps(string[] args) {
-                Start();
+            protected override string[] Steps() {
                 Connect();
-                Menu("View", "Users");
+                c.Click(mf, "usersMenuItem", true);
                 UsersUI_Controls users = mf.usersUI.usersUiControls;
                 DataGridView grid = users.dgvUsers;
                 ToolStripItemCollection menu = grid.ContextMenuStrip.Items;
