@@ -56,6 +56,7 @@ namespace Tests.RecIt {
                 shown[3] = On(() => All(viewer).OfType<RichTextBox>().First().Text);
                 On(() => viewer.Close());
                 viewed();
+                Dispose(viewer);
                 On(() => dialog.Close());
                 closed();
                 return shown;

@@ -77,7 +77,13 @@ namespace Tests.RecIt {
                 return next == answers.Length;
             }, 30000);
             end();
+            // The dialogs the program leaves undisposed (message boxes, file dialogs): Mono's finalizer
+            // of one lays out the window that owned it, which is gone when the domain is unloaded.
+            foreach (Form f in seen)
+                Dispose(f);
         }
+
+        protected void Dispose(Form f) => On(() => { if (!f.IsDisposed) f.Dispose(); });
 
         /// <summary>Waits until a window of type T is shown.</summary>
         protected T Shown<T>(Func<T, bool> which) where T : Form {
