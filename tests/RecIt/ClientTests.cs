@@ -2,7 +2,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
+using BradaTro.Serialization;
 using RecIt;
+using Service = Tests.RecItSvc.Service;
 using Xunit;
 using LoginForm = RecIt.LoginForm.LoginForm;
 
@@ -42,6 +44,62 @@ namespace Tests.RecIt {
                     c.Click(login, "btnApply");
                     ClientProgram.Wait(() => c.Text(login, "lblResult") == "CONNECTION ERROR");
                     return c.IsShown<LoginForm>() ? c.Text(login, "lblResult") : "closed";
+                }));
+            }
+        }
+
+        [Fact]
+        public void ARightLoginOpensTheMainWindowAndClosesTheDialog() {
+            using (new Service().Start())
+            using (var client = new Client(Client.Stored(Service.Port, "Admin", "Admin"))) {
+                Assert.Equal("Admin True False", client.Run(c => {
+                    c.Click(c.Window<LoginForm>(), "btnApply");
+                    MainForm mf = c.Window<MainForm>();
+                    ClientProgram.Wait(() => !c.IsShown<LoginForm>());
+                    return mf.currentUser.Login + " " + mf.userRights._EditConfig + " " + c.IsShown<LoginForm>();
+                }));
+            }
+        }
+
+        [Fact]
+        public void AWrongPasswordIsRejectedAndTheDialogStays() {
+            using (new Service().Start())
+            using (var client = new Client(Client.Stored(Service.Port, "Admin", "nimdA"))) {
+                Assert.Equal("LOGIN REJECTED True False", client.Run(c => {
+                    LoginForm login = c.Window<LoginForm>();
+                    c.Click(login, "btnApply");
+                    ClientProgram.Wait(() => c.Text(login, "lblResult") == "LOGIN REJECTED");
+                    return c.Text(login, "lblResult") + " " + c.IsShown<LoginForm>() + " " + c.IsShown<MainForm>();
+                }));
+            }
+        }
+
+        [Fact]
+        public void AStoredLoginLogsInByItself() {
+            using (new Service().Start())
+            using (var client = new Client(Client.Stored(Service.Port, "Admin", "Admin", useNextTime: true))) {
+                Assert.Equal("Admin", client.Run(c => c.Window<MainForm>().currentUser.Login));
+            }
+        }
+
+        [Fact]
+        public void ActivationIsEnabledOnceTheServiceReportsTheActivationState() {
+            using (new Service().Start())
+            using (var client = new Client(Client.Stored(Service.Port, "Admin", "Admin"))) {
+                // The Connect dialog's stored port.
+                ObjectToXmlSerialization.SerializeObjSettings(System.IO.Path.Combine(client.dir, "preferences.pfs"), new Preferences { lastServerPort = Service.Port.ToString() });
+                Assert.Equal("False True", client.Run(c => {
+                    c.Click(c.Window<LoginForm>(), "btnApply");
+                    MainForm mf = c.Window<MainForm>();
+                    bool before = c.On(mf, () => mf.helpStripMenuActivationItem.Enabled);
+                    // Recorder Run, Start, and in the Connect dialog the server 127.0.0.1.
+                    c.Click(mf, "recRunMenuItem", true);
+                    mf.BeginInvoke((System.Action)(() => mf.recRun.btPage.btnApply.PerformClick()));
+                    NetForm connect = c.Window<NetForm>();
+                    c.On(connect, () => { connect.rbtService.Checked = true; connect.cmbPC.Text = "127.0.0.1"; return 0; });
+                    c.Click(connect, "btnOK");
+                    ClientProgram.Wait(() => c.On(mf, () => mf.helpStripMenuActivationItem.Enabled));
+                    return before + " " + c.On(mf, () => mf.helpStripMenuActivationItem.Enabled);
                 }));
             }
         }
