@@ -52,6 +52,7 @@ namespace Tests.RecIt {
         public void Dispose() {
             program.Close();
             AppDomain.Unload(domain);
+            Directory.Delete(dir, true);
         }
     }
 
