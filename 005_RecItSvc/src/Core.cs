@@ -834,6 +834,9 @@ namespace RecItSvc
         {
             if (tcpConsole!=null)
                 tcpConsole.Close();
+            // Closed here, not by its finalizer, which would reach client sockets already finalized.
+            if (server != null)
+                server.Dispose();
             Dispose();
         }
         /// <summary>

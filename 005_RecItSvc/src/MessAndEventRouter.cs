@@ -481,17 +481,18 @@ namespace RecItSvc
 
         void CloseRemoveClient(ConnectionInfo connection)
         {
-            for (int i = 0; i < RegUserList.registeredUserList.Count; i++)
+            // One snapshot: other threads (login timer, socket closes, the server's Dispose) change the list meanwhile.
+            RegisteredUser[] users = RegUserList.registeredUserList.ToArray();
+            for (int i = 0; i < users.Length; i++)
             {
-                if (RegUserList.registeredUserList[i].Connection.Name == connection.Name)
+                if (users[i].Connection.Name == connection.Name)
                 {
                     LogUtils.WriteLog("Connection State: ", "Client: " + connection.Name + " removed from Registered Users List", settings);
-                     TcpConsole.WriteLine("\r\nClient: " + RegUserList.registeredUserList[i].clientType + " EndPoint: " + connection.rEndPoint.ToString() + 
+                     TcpConsole.WriteLine("\r\nClient: " + users[i].clientType + " EndPoint: " + connection.rEndPoint.ToString() + 
                          " removed from Registered Users List");
-                    RegisteredUser user = RegUserList.registeredUserList[i];
                     // Removed before it is closed: the close comes back here through ClientClosedEvt.
-                    RegUserList.registeredUserList.RemoveAt(i);
-                    user.Close();
+                    RegUserList.registeredUserList.Remove(users[i]);
+                    users[i].Close();
                     
                     break;
                 }

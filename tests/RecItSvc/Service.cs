@@ -239,4 +239,44 @@ namespace Tests.RecItSvc {
             pbx.Close();
         }
     }
+
+    /// <summary>An SMTP server on 127.0.0.1 that takes one mail and keeps its text.</summary>
+    sealed class SmtpSink : IDisposable {
+        readonly TcpListener listener;
+        public volatile string Mail;
+
+        public SmtpSink(int port) {
+            listener = new TcpListener(System.Net.IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        void Serve() {
+            try {
+                using (var client = listener.AcceptTcpClient()) {
+                    var reader = new StreamReader(client.GetStream());
+                    var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    writer.WriteLine("220 sink");
+                    string line, data = null;
+                    while ((line = reader.ReadLine()) != null) {
+                        if (data != null) {
+                            if (line != ".") { data += line + "\n"; continue; }
+                            Mail = data;
+                            data = null;
+                            writer.WriteLine("250 queued");
+                        } else if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase)) {
+                            data = "";
+                            writer.WriteLine("354 go on");
+                        } else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase)) {
+                            writer.WriteLine("221 bye");
+                            break;
+                        } else writer.WriteLine("250 ok");
+                    }
+                }
+            } catch (Exception) {
+            }
+        }
+
+        public void Dispose() => listener.Stop();
+    }
 }

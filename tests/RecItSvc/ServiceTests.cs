@@ -295,5 +295,65 @@ namespace Tests.RecItSvc {
                 sync.Stop();
             }
         }
+
+        [Fact]
+        public void TheConsoleCommandsAnswer() {
+            svc = new Service(s => {
+                s.PBX_IP = "127.0.0.1";
+                s.smtpServer = "127.0.0.1";
+                s.smtpPort = 1234;
+                s.smtpFrom = "recorder@example.test";
+                s.smtpPassword = "secret";
+            });
+            File.WriteAllText(Path.Combine(svc.dir, "ipphones.bns"), "101;00aabbccdd01\n");
+            svc.Start();
+            using (var client = new Client())
+            using (var call = new SipCall(42300))
+            using (var sink = new SmtpSink(1234)) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                call.Connect();
+                client.Next("State", 2);
+
+                Assert.Contains("Show this help", svc.Command("help"));
+                Assert.Contains("<SrvIP>127.0.0.1</SrvIP>", svc.Command("print settings"));
+                Assert.Contains("Actions:", svc.Command("get actions"));
+                File.WriteAllText(Path.Combine(svc.dir, "bl.txt"), "666\n");
+                File.WriteAllText(Path.Combine(svc.dir, "wl.txt"), "101\n");
+                svc.Command("reload lists");
+                Assert.Contains("666", svc.Command("get bl"));
+                Assert.Contains("101", svc.Command("get wl"));
+                Assert.Contains("Channel 3", svc.Command("get channels"));
+                Assert.Contains("Filters defined at network interface: lo", svc.Command("get filters"));
+                Assert.Matches("IP Phone +101 +00aabbccdd01", svc.Command("get ip phones"));
+                Assert.Contains("Nr: 0  connection id: " + client.All("State")[0]["message"]["UniqueID"].InnerText, svc.Command("get indexes"));
+                Assert.Contains("License not found.", svc.Command("get lic"));
+                Assert.Contains("Private process memory: ", svc.Command("get memory"));
+                Assert.Contains("is NOT shared.", svc.Command("get share"));
+                Assert.Contains("Received packets: ", svc.Command("get stat"));
+                Assert.Contains("User Type                     RecIt Application", svc.Command("get users"));
+                Assert.Contains("SIP CONNECTION Channel Index 0", svc.Command("get sip connections"));
+                svc.Command("get mgcp connections");
+                svc.Command("get device state -a");
+                svc.Command("parse lcdp", "Enter parameter");
+                Assert.Contains("Parsed from lcdp Phone: 101", svc.Command("lcdp(20000103313031)"));
+                svc.Command("test lists", "calleR");
+                svc.Command("666", "calleE");
+                Assert.Contains("Call should NOT be recorded.\n666 found in Black list", svc.Command("201"));
+                svc.Command("send mail", "addresses");
+                svc.Command("ops@example.test", "subj");
+                svc.Command("Test", "body");
+                svc.Command("Mail from the console");
+                Until(() => sink.Mail != null);
+                Assert.Contains("Mail from the console", sink.Mail);
+                Assert.Contains("has not been shared.", svc.Command("share"));
+                svc.Command("set debug level", "Enter debug log level");
+                Assert.Contains("Debug log level: 3", svc.Command("3"));
+                Assert.Contains("OutToTcp = False", svc.Command("setservice"));
+                Assert.Contains("OutToTcp = False", svc.Command("resetservice"));
+                call.Hangup();
+                Assert.True(svc.Exit() == 0, svc.Output);
+            }
+        }
     }
 }

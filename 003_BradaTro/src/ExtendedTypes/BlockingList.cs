@@ -168,11 +168,11 @@ namespace BradaTro.ExtendedTypes
 
         public new void  Clear()
         {
-            // Take blocks while empty, so another consumer emptying the list between the Count
-            // check and Take can stall this loop.
+            // TryTake, not Take: another consumer may empty the list between the Count check and the take.
+            T item;
             while (Count > 0)
             {
-                T item = this.Take();
+                this.TryTake(out item);
             }
         }
     

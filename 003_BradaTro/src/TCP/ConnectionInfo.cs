@@ -19,7 +19,8 @@ namespace BradaTro.TCP
         {
             if (socket != null)
             {
-                socket.Shutdown(SocketShutdown.Both);
+                // Shutdown throws when the peer has gone already (Linux: not connected); the socket is closed all the same.
+                try { socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
                 socket.Close();
             }
 
