@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using SIP_Recorder;
+using Tests.SIPRecorder;
 using Xunit;
 
 namespace Tests.RecItSvc {
@@ -188,95 +189,27 @@ namespace Tests.RecItSvc {
     /// (101) on 127.0.0.1:5062, the PBX on 127.0.0.1:5060, the media on rtp and rtp + 2.
     /// </summary>
     sealed class SipCall : IDisposable {
-        readonly UdpClient phone = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 5062));
-        readonly UdpClient pbx = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 5060));
+        readonly Loopback net = new Loopback();
         readonly string id = Guid.NewGuid().ToString("N") + "@127.0.0.1";
-        const string From = "\"Alice\" <sip:101@127.0.0.1>;tag=a1", To = "<sip:201@127.0.0.1>;tag=b1";
+        const string From = "\"Alice\" <sip:101@127.0.0.1>;tag=a1", To = "<sip:201@127.0.0.1>";
         readonly int rtp;
 
         public SipCall(int rtp) { this.rtp = rtp; }
 
-        static void Send(UdpClient from, int to, string text) {
-            byte[] bytes = Encoding.ASCII.GetBytes(text.Replace("\n", "\r\n"));
-            from.Send(bytes, bytes.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, to));
-        }
-
-        void Sip(UdpClient from, int to, string first, string cseq, int media = 0) {
-            string sdp = media == 0 ? "" : $"v=0\no=- 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio {media} RTP/AVP 0\n";
-            Send(from, to, $"{first}\nVia: SIP/2.0/UDP 127.0.0.1:5062;branch=z9hG4bK{cseq.GetHashCode():x}\nFrom: {From}\n" +
-                $"To: {(first.StartsWith("INVITE") ? "<sip:201@127.0.0.1>" : To)}\nCall-ID: {id}\nCSeq: {cseq}\n" +
-                (sdp.Length > 0 ? "Content-Type: application/sdp\n" : "") + $"Content-Length: {sdp.Replace("\n", "\r\n").Length}\n\n{sdp}");
-        }
-
         public void Connect() {
-            Sip(phone, 5060, "INVITE sip:201@127.0.0.1 SIP/2.0", "1 INVITE", rtp);
-            Sip(pbx, 5062, "SIP/2.0 180 Ringing", "1 INVITE");
-            Sip(pbx, 5062, "SIP/2.0 200 OK", "1 INVITE", rtp + 2);
-            Sip(phone, 5060, "ACK sip:201@127.0.0.1 SIP/2.0", "1 ACK");
+            net.Send(5062, 5060, RecorderRun.Sip("INVITE sip:201@127.0.0.1 SIP/2.0", id, From, To, "1 INVITE", Loopback.Sdp(rtp)));
+            net.Send(5060, 5062, RecorderRun.Sip("SIP/2.0 200 OK", id, From, To + ";tag=b1", "1 INVITE", Loopback.Sdp(rtp + 2)));
+            net.Send(5062, 5060, RecorderRun.Sip("ACK sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "1 ACK"));
         }
 
-        /// <summary>count PCMU packets each way, the phone's payload bytes 0x80, the far end's 0xFF.</summary>
+        /// <summary>count PCMU packets each way: the phone's bytes 0x80, the far end's 0xFF.</summary>
         public void Talk(int count) {
-            using (var a = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, rtp)))
-            using (var b = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, rtp + 2)))
-                for (int i = 0; i < count; i++) {
-                    foreach (var (from, to, value) in new[] { (a, rtp + 2, (byte)0x80), (b, rtp, (byte)0xFF) }) {
-                        byte[] p = new byte[12 + 160];
-                        p[0] = 0x80; p[2] = (byte)(i >> 8); p[3] = (byte)i;
-                        p[4] = (byte)(i * 160 >> 24); p[5] = (byte)(i * 160 >> 16); p[6] = (byte)(i * 160 >> 8); p[7] = (byte)(i * 160);
-                        p[11] = value;
-                        for (int j = 12; j < p.Length; j++) p[j] = value;
-                        from.Send(p, p.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, to));
-                    }
-                    Thread.Sleep(2);
-                }
+            net.SendRtp(rtp, rtp + 2, 0, 0x80, count, 7);
+            net.SendRtp(rtp + 2, rtp, 0, 0xFF, count, 8);
         }
 
-        public void Hangup() => Sip(phone, 5060, "BYE sip:201@127.0.0.1 SIP/2.0", "2 BYE");
+        public void Hangup() => net.Send(5062, 5060, RecorderRun.Sip("BYE sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "2 BYE"));
 
-        public void Dispose() {
-            phone.Close();
-            pbx.Close();
-        }
-    }
-
-    /// <summary>An SMTP server on 127.0.0.1 that takes one mail and keeps its text.</summary>
-    sealed class SmtpSink : IDisposable {
-        readonly TcpListener listener;
-        public volatile string Mail;
-
-        public SmtpSink(int port) {
-            listener = new TcpListener(System.Net.IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        void Serve() {
-            try {
-                using (var client = listener.AcceptTcpClient()) {
-                    var reader = new StreamReader(client.GetStream());
-                    var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-                    writer.WriteLine("220 sink");
-                    string line, data = null;
-                    while ((line = reader.ReadLine()) != null) {
-                        if (data != null) {
-                            if (line != ".") { data += line + "\n"; continue; }
-                            Mail = data;
-                            data = null;
-                            writer.WriteLine("250 queued");
-                        } else if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase)) {
-                            data = "";
-                            writer.WriteLine("354 go on");
-                        } else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase)) {
-                            writer.WriteLine("221 bye");
-                            break;
-                        } else writer.WriteLine("250 ok");
-                    }
-                }
-            } catch (Exception) {
-            }
-        }
-
-        public void Dispose() => listener.Stop();
+        public void Dispose() => net.Dispose();
     }
 }

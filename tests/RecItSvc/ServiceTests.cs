@@ -6,6 +6,7 @@ using System.Threading;
 using System.Xml;
 using BradaTro.Serialization;
 using SIP_Recorder;
+using Tests.SIPRecorder;
 using Xunit;
 
 namespace Tests.RecItSvc {
@@ -309,7 +310,7 @@ namespace Tests.RecItSvc {
             svc.Start();
             using (var client = new Client())
             using (var call = new SipCall(42300))
-            using (var sink = new SmtpSink(1234)) {
+            using (var sink = new SmtpSink()) {
                 client.Login("Admin!Admin");
                 client.Next("LOGINRESULT");
                 call.Connect();
@@ -344,8 +345,7 @@ namespace Tests.RecItSvc {
                 svc.Command("ops@example.test", "subj");
                 svc.Command("Test", "body");
                 svc.Command("Mail from the console");
-                Until(() => sink.Mail != null);
-                Assert.Contains("Mail from the console", sink.Mail);
+                Until(() => sink.mails.Any(m => m.Contains("Mail from the console")));
                 Assert.Contains("has not been shared.", svc.Command("share"));
                 svc.Command("set debug level", "Enter debug log level");
                 Assert.Contains("Debug log level: 3", svc.Command("3"));

@@ -81,7 +81,7 @@ namespace Tests.SIPRecorder {
 
         const string Alice = "\"Alice\" <sip:101@127.0.0.1>;tag=a1";
 
-        static string Sip(string first, string callId, string from, string to, string cseq, string body = "") =>
+        internal static string Sip(string first, string callId, string from, string to, string cseq, string body = "") =>
             $"{first}\nVia: SIP/2.0/UDP 127.0.0.1:5062;branch=z9hG4bK{cseq.Replace(' ', '-')}\nFrom: {from}\nTo: {to}\nCall-ID: {callId}\nCSeq: {cseq}\n" +
             (body.Length > 0 ? "Content-Type: application/sdp\n" : "") + $"Content-Length: {body.Replace("\n", "\r\n").Length}\n\n{body}";
 
