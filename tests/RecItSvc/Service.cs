@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using SIP_Recorder;
+using Tests.SIPRecorder;
 using Xunit;
 
 namespace Tests.RecItSvc {
@@ -18,7 +19,7 @@ namespace Tests.RecItSvc {
     /// network namespace; its console is this object's standard input and output.
     /// </summary>
     sealed class Service : IDisposable {
-        public const int Port = 15500;
+        public const int Port = 12002;
         public readonly string dir = TestSupport.NewFolder();
         public Process process;
         readonly StringBuilder output = new StringBuilder();
@@ -142,9 +143,13 @@ namespace Tests.RecItSvc {
             closed = true;
         }
 
-        public void Send(params (string tag, string value)[] elements) {
-            string text = "<message>" + string.Concat(elements.Select(e => "<" + e.tag + ">" + e.value + "</" + e.tag + ">")) + "</message>";
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+        public void Send(params (string tag, string value)[] elements) =>
+            SendRaw(string.Concat(elements.Select(e => "<" + e.tag + ">" + e.value + "</" + e.tag + ">")));
+
+        public int LocalPort => ((System.Net.IPEndPoint)tcp.Client.LocalEndPoint).Port;
+
+        public void SendRaw(string elements) {
+            byte[] bytes = Encoding.UTF8.GetBytes("<message>" + elements + "</message>");
             tcp.GetStream().Write(bytes, 0, bytes.Length);
         }
 
@@ -177,5 +182,34 @@ namespace Tests.RecItSvc {
         }
 
         public void Dispose() => tcp.Close();
+    }
+
+    /// <summary>
+    /// A SIP call on the loopback interface, as the recorder captures it: the caller's phone
+    /// (101) on 127.0.0.1:5062, the PBX on 127.0.0.1:5060, the media on rtp and rtp + 2.
+    /// </summary>
+    sealed class SipCall : IDisposable {
+        readonly Loopback net = new Loopback();
+        readonly string id = Guid.NewGuid().ToString("N") + "@127.0.0.1";
+        const string From = "\"Alice\" <sip:101@127.0.0.1>;tag=a1", To = "<sip:201@127.0.0.1>";
+        readonly int rtp;
+
+        public SipCall(int rtp) { this.rtp = rtp; }
+
+        public void Connect() {
+            net.Send(5062, 5060, RecorderRun.Sip("INVITE sip:201@127.0.0.1 SIP/2.0", id, From, To, "1 INVITE", Loopback.Sdp(rtp)));
+            net.Send(5060, 5062, RecorderRun.Sip("SIP/2.0 200 OK", id, From, To + ";tag=b1", "1 INVITE", Loopback.Sdp(rtp + 2)));
+            net.Send(5062, 5060, RecorderRun.Sip("ACK sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "1 ACK"));
+        }
+
+        /// <summary>count PCMU packets each way: the phone's bytes 0x80, the far end's 0xFF.</summary>
+        public void Talk(int count) {
+            net.SendRtp(rtp, rtp + 2, 0, 0x80, count, 7);
+            net.SendRtp(rtp + 2, rtp, 0, 0xFF, count, 8);
+        }
+
+        public void Hangup() => net.Send(5062, 5060, RecorderRun.Sip("BYE sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "2 BYE"));
+
+        public void Dispose() => net.Dispose();
     }
 }
