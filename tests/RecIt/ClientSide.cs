@@ -19,7 +19,7 @@ namespace Tests.RecIt {
 
         /// <summary>
         /// The client logged in as Admin to the service on 127.0.0.1 (or as consolemode, without
-        /// it), its settings file the build's (those of the service: 127.0.0.1:15500).
+        /// it), its settings file the build's (those of the service: 127.0.0.1:12002).
         /// </summary>
         internal static Client Start(bool service) {
             var client = new Client(Client.Stored(RecItSvc.Service.Port, service ? "Admin" : "consolemode", service ? "Admin" : ""));

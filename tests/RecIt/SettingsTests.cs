@@ -11,7 +11,7 @@ namespace Tests.RecIt {
         [Fact]
         public void OpenRecentSaveSaveAsAndCloseWithTheUnsavedChangesQuestion() {
             using (var client = ClientSide.Start(false)) {
-                Assert.Equal(new[] { "15500", "16000", "15500", "16000" }, client.Run(c => new FileSteps().Run(c)));
+                Assert.Equal(new[] { "12002", "16000", "12002", "16000" }, client.Run(c => new FileSteps().Run(c)));
                 string other = File.ReadAllText(Path.Combine(client.dir, "other.xml"));
                 Assert.Contains("<SrvPort>16000</SrvPort>", other);
                 Assert.Contains("<max_days>30</max_days>", other);
@@ -28,7 +28,7 @@ namespace Tests.RecIt {
                 File.WriteAllText(Path.Combine(client.dir, "bl.txt"), "666");
                 svc.Start();
                 string[] shown = client.Run(c => new ServerSteps().Run(c));
-                Assert.Equal("101 00aabbccdd01|201 5550100|15500", shown[0]);
+                Assert.Equal("101 00aabbccdd01|201 5550100|12002", shown[0]);
                 Assert.Contains("The service found the sent settings incorrect:", shown[1]);
                 Assert.Contains("none.db doesn't exist", shown[1]);
                 Assert.Equal("Bindings", shown[2]);
@@ -63,7 +63,10 @@ namespace Tests.RecIt {
                 TextBox records = Field<TextBox>(editor, "txbRecords_path");
                 string path = On(() => records.Text);
                 On(() => records.Text = "none.db");
+                DataGridViewRow shownRow = On(() => phones.Rows[0]);
                 Modal(() => page.applyToServerStripButton.PerformClick(), Press("OK"), Press("OK", f => shown[1] = Texts(f)));
+                // The service's settings and bindings follow: the grids are read again.
+                Until(() => On(() => phones.RowCount == 1 && phones.Rows[0] != shownRow));
 
                 On(() => {
                     records.Text = path;
