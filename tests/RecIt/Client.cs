@@ -20,6 +20,8 @@ namespace Tests.RecIt {
         public readonly string dir = TestSupport.NewFolder();
         readonly AppDomain domain;
         readonly ClientProgram program;
+        // The client moves the process's current folder into its copy, which Dispose deletes.
+        readonly string currentDirectory = Environment.CurrentDirectory;
 
         public Client(LoginSettings stored = null) {
             string from = AppDomain.CurrentDomain.BaseDirectory;
@@ -52,6 +54,7 @@ namespace Tests.RecIt {
         public void Dispose() {
             program.Close();
             AppDomain.Unload(domain);
+            Environment.CurrentDirectory = currentDirectory;
             Directory.Delete(dir, true);
         }
     }

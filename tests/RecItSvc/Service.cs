@@ -34,6 +34,8 @@ namespace Tests.RecItSvc {
             }
             if (change != null) {
                 RecSettings settings = Settings;
+                // records_path's default is beside the program: the copy's, not this process's.
+                settings.records_path = Path.Combine(dir, "Records", "records.db");
                 change(settings);
                 using (var cfg = new CfgManager(SettingsFile)) cfg.SerializeSettings(settings, SettingsFile);
             }
