@@ -120,7 +120,7 @@ namespace RecIt
             Controls.Add(pboxConnection);
             pboxConnection.BringToFront();
 
-            Shown += MainForm_Shown;
+            Load += MainForm_Load;
             FormClosing += MainForm_FormClosing;
         }
 
@@ -174,6 +174,9 @@ namespace RecIt
             recSettUI = new SettingsRecordersUI(this);
             recSettUI.SetUpControls();
             recSettUI.SetupBindingsFiles(lastSettingsFiles[0]);
+            recSettUI.voipRecorderUI.ReflectSettingsToScreen();
+            recSettUI.voipRecorderUI.mgcpControl.ReflectSettingsToScreen();
+            recSettUI.voipRecorderUI.trunkControl.ReflectSettingsToScreen();
             TopTabControl.SelectedTab = recSettUI.btPage;
         }
 
@@ -202,7 +205,8 @@ namespace RecIt
             Close();
         }
 
-        private void MainForm_Shown(object sender, EventArgs e)
+        // Program closes the login dialog then.
+        private void MainForm_Load(object sender, EventArgs e)
         {
             if (EventMainFormLoaded != null)
                 EventMainFormLoaded();

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Xml;
 using BradaTro.Serialization;
 using SIP_Recorder;
+using Tests.SIPRecorder;
 using Xunit;
 
 namespace Tests.RecItSvc {
@@ -203,6 +204,155 @@ namespace Tests.RecItSvc {
                 call.Talk(5);
                 Assert.Throws<System.Net.Sockets.SocketException>(() => listener.Receive(ref from));
                 call.Hangup();
+            }
+        }
+
+        [Fact]
+        public void TheLicenceIsReportedNotActivatedWithItsOptionsAndAKeyIsRefused() {
+            svc = new Service().Start();
+            using (var client = new Client()) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                client.Send(("ACTIVATE_KEY_STATE_REQUEST", ""));
+                Assert.StartsWith("License Check Requested From: 127.0.0.1", client.Next("Information")["message"]["Information"].InnerText);
+                XmlElement state = client.Next("ACTIVATION_STATE_ACK")["message"];
+                Assert.StartsWith("NOT_ACTIVATED?", state["ACTIVATION_STATE_ACK"].InnerText);
+                Assert.All(Enumerable.Range(0, 4), i => Assert.NotNull(state["MainParameter" + i]));
+                Assert.Equal(16, state.ChildNodes.Cast<XmlElement>().Count(e => e.HasAttribute("Trial")));
+
+                client.Send(("ACTIVATE_KEY", ""), ("REGISTRATION_KEY", "AAAA-BBBB-CCCC-DDDD"));
+                Assert.StartsWith("NOT_ACTIVATED?", client.Next("ACTIVATION_STATE_ACK", 2)["message"]["ACTIVATION_STATE_ACK"].InnerText);
+            }
+        }
+
+        [Fact]
+        public void ACstaServersSynchroDataReachesTheRecorderAndARecordingComesAsBase64() {
+            svc = new Service(s => s.PBX_IP = "127.0.0.1").Start();
+            byte[] wav = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(svc.dir, "Records", "rec1.wav"), wav);
+            using (var user = new Client())
+            using (var csta = new Client())
+            using (var call = new SipCall(42200)) {
+                user.Login("Admin!Admin");
+                user.Next("LOGINRESULT");
+                csta.Login("CSTASERVER");
+                Assert.Equal("APPROVED", csta.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
+                Assert.Matches("User IP +127.0.0.1:" + csta.LocalPort + "\\r?\n.*\\r?\n.*\\r?\nUser Type +CSTA_SERVER", svc.Command("get users"));
+
+                call.Connect();
+                string id = user.Next("State")["message"]["UniqueID"].InnerText;
+                var synchro = new global::BradaTro.Call.RecitSynchroData { ParentCallNr = 77, Protocol = "SIP", CallDirection = "INC", RecitUniqueID = id, CallingDevice = "5550100" };
+                int mark = svc.Mark;
+                csta.Send(("CALL_SYNCHRO_DATA", BinaryObjectSerialization.Serialization(synchro)), ("LOCAL_CALLS_DISABLED", "false"), ("TO_COMMAND", "Synchro"));
+                Assert.Contains(id, svc.WaitFor("Check SIP connection", mark));
+                call.Hangup();
+
+                user.Send(("TO_COMMAND", "S64Request"), ("AudioFile", "rec1"));
+                XmlElement reply = user.Next("S64Reply")["message"];
+                Assert.Equal(Convert.ToBase64String(wav), reply["AudioFileValue"].InnerText);
+            }
+        }
+
+        [Fact]
+        public void TheStateIsPushedEveryFiveSecondsAndEachMinuteExpiredRecordsGoAndInactivityIsMailed() {
+            svc = new Service(s => {
+                s.max_days = 1;
+                s.inactivityPeriod = 0;
+                s.sendEmailErrorNotifications = true;
+                s.usersMailList[0].GetEmailNotifications = true;
+                s.usersMailList[0].Email1 = "admin@example.test";
+            });
+            string old = Path.Combine(svc.dir, "Records", "old.wav");
+            File.WriteAllBytes(old, new byte[1000]);
+            using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
+                db.Open();
+                new System.Data.SQLite.SQLiteCommand("INSERT INTO records (ID, COMMENT) VALUES ('old', 'SIP')", db).ExecuteNonQuery();
+            }
+            var sync = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 15985);
+            sync.Start();
+            try {
+                // The minute's work comes sooner on a clock ten times as fast that starts a day
+                // after the file was written, 20 seconds before minute 5.
+                svc.Start(env: new[] { ("LD_PRELOAD", "/usr/lib/x86_64-linux-gnu/faketime/libfaketimeMT.so.1"),
+                    ("FAKETIME", "@" + DateTime.Now.AddDays(2).ToString("yyyy-MM-dd") + " 10:04:40 x10"), ("NO_FAKE_STAT", "1") });
+                using (var client = new Client()) {
+                    client.Login("NOTREQUIRED");
+                    using (var pushed = sync.AcceptTcpClient()) {
+                        var reader = new StreamReader(pushed.GetStream());
+                        string push = "";
+                        while (!push.Contains("</message>")) push += (char)reader.Read();
+                        Assert.Contains("<recordsQty>1</recordsQty><locale>en</locale><IP_Address>127.0.0.1", push);
+                    }
+                    svc.WaitFor("Mailer. Email added: admin@example.test", 0, 15000);
+                    Until(() => !File.Exists(old));
+                    using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
+                        db.Open();
+                        Assert.Equal("Expired Audio File has been deleted", new System.Data.SQLite.SQLiteCommand("SELECT COMMENT FROM records WHERE ID = 'old'", db).ExecuteScalar());
+                    }
+                    // An unactivated licence is no change.
+                    Assert.Empty(client.All("LICENSE_CHANGED"));
+                }
+            } finally {
+                sync.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheConsoleCommandsAnswer() {
+            svc = new Service(s => {
+                s.PBX_IP = "127.0.0.1";
+                s.smtpServer = "127.0.0.1";
+                s.smtpPort = 1234;
+                s.smtpFrom = "recorder@example.test";
+                s.smtpPassword = "secret";
+            });
+            File.WriteAllText(Path.Combine(svc.dir, "ipphones.bns"), "101;00aabbccdd01\n");
+            svc.Start();
+            using (var client = new Client())
+            using (var call = new SipCall(42300))
+            using (var sink = new SmtpSink()) {
+                client.Login("Admin!Admin");
+                client.Next("LOGINRESULT");
+                call.Connect();
+                client.Next("State", 2);
+
+                Assert.Contains("Show this help", svc.Command("help"));
+                Assert.Contains("<SrvIP>127.0.0.1</SrvIP>", svc.Command("print settings"));
+                Assert.Contains("Actions:", svc.Command("get actions"));
+                File.WriteAllText(Path.Combine(svc.dir, "bl.txt"), "666\n");
+                File.WriteAllText(Path.Combine(svc.dir, "wl.txt"), "101\n");
+                svc.Command("reload lists");
+                Assert.Contains("666", svc.Command("get bl"));
+                Assert.Contains("101", svc.Command("get wl"));
+                Assert.Contains("Channel 3", svc.Command("get channels"));
+                Assert.Contains("Filters defined at network interface: lo", svc.Command("get filters"));
+                Assert.Matches("IP Phone +101 +00aabbccdd01", svc.Command("get ip phones"));
+                Assert.Contains("Nr: 0  connection id: " + client.All("State")[0]["message"]["UniqueID"].InnerText, svc.Command("get indexes"));
+                Assert.Contains("License not found.", svc.Command("get lic"));
+                Assert.Contains("Private process memory: ", svc.Command("get memory"));
+                Assert.Contains("is NOT shared.", svc.Command("get share"));
+                Assert.Contains("Received packets: ", svc.Command("get stat"));
+                Assert.Contains("User Type                     RecIt Application", svc.Command("get users"));
+                Assert.Contains("SIP CONNECTION Channel Index 0", svc.Command("get sip connections"));
+                svc.Command("get mgcp connections");
+                svc.Command("get device state -a");
+                svc.Command("parse lcdp", "Enter parameter");
+                Assert.Contains("Parsed from lcdp Phone: 101", svc.Command("lcdp(20000103313031)"));
+                svc.Command("test lists", "calleR");
+                svc.Command("666", "calleE");
+                Assert.Contains("Call should NOT be recorded.\n666 found in Black list", svc.Command("201"));
+                svc.Command("send mail", "addresses");
+                svc.Command("ops@example.test", "subj");
+                svc.Command("Test", "body");
+                svc.Command("Mail from the console");
+                Until(() => sink.mails.Any(m => m.Contains("Mail from the console")));
+                Assert.Contains("has not been shared.", svc.Command("share"));
+                svc.Command("set debug level", "Enter debug log level");
+                Assert.Contains("Debug log level: 3", svc.Command("3"));
+                Assert.Contains("OutToTcp = False", svc.Command("setservice"));
+                Assert.Contains("OutToTcp = False", svc.Command("resetservice"));
+                call.Hangup();
+                Assert.True(svc.Exit() == 0, svc.Output);
             }
         }
     }
