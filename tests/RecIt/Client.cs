@@ -26,8 +26,11 @@ namespace Tests.RecIt {
         public Client(LoginSettings stored = null) {
             string from = AppDomain.CurrentDomain.BaseDirectory;
             // The build without the state a run of the client or the service leaves beside it.
+            // Native libraries are linked, not copied: a second copy of one this process has loaded
+            // already (libsqlite3mc.so, by the tests' own recorders) crashes it.
             foreach (string file in Directory.GetFiles(from).Where(f => !new[] { "logsettings.xml", "recent.txt", "preferences.pfs", "settings.xml" }.Contains(Path.GetFileName(f))))
-                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+                if (file.EndsWith(".so")) link(file, Path.Combine(dir, Path.GetFileName(file)));
+                else File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             if (stored != null)
                 ObjectToXmlSerialization.SerializeObjSettings(Path.Combine(dir, "logsettings.xml"), stored);
             domain = AppDomain.CreateDomain("RecIt", null, new AppDomainSetup { ApplicationBase = dir + Path.DirectorySeparatorChar });
@@ -44,6 +47,9 @@ namespace Tests.RecIt {
             s.Logins.Add(login);
             return s;
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int link(string from, string to);
 
         public T Run<T>(Func<ClientProgram, T> f) => program.Run(f);
         public T Run<A, T>(A arg, Func<ClientProgram, A, T> f) => program.Run(arg, f);
