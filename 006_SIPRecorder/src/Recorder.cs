@@ -866,6 +866,7 @@ namespace SIP_Recorder
             VoipRecLib.EvtAudioBufferReceived += new cbRtpPacketReceived(cbAudioBuffer);
             VoipRecLib.EvtGetWavFileName += new cbGetWavFileName(cbGetWavFileName);
             VoipRecLib.EvtGetRawDataFileName += new cbGetRawDatFileName(On_EvtGetRawDataFileName);
+            VoipRecLib.EvtArrayItemCleared += new cbArrayItemCleared(VoipRecLib_EvtArrayItemCleared);
             if (!settings.demo)
             {
                 license = vrl.license;
@@ -996,6 +997,7 @@ namespace SIP_Recorder
                     VoipRecLib.EvtInCallDTMF -= new cbCallDTMF(cbCallDTMF);
                     VoipRecLib.EvtGetWavFileName -= new cbGetWavFileName(cbGetWavFileName);
                     VoipRecLib.EvtGetRawDataFileName -= new cbGetRawDatFileName(On_EvtGetRawDataFileName);
+                    VoipRecLib.EvtArrayItemCleared -= new cbArrayItemCleared(VoipRecLib_EvtArrayItemCleared);
                     VoipRecLib.EvtRecordCompletetd -= new cbCallRecordCompleted(cbCallRecordCompleted);
                     VoipRecLib.EvtStartRecord -= new cbRecording(cbStartRecord);
                     VoipRecLib.EvtAudioBufferReceived -= new cbRtpPacketReceived(cbAudioBuffer);

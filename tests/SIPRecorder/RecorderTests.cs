@@ -61,6 +61,18 @@ namespace Tests.SIPRecorder {
             }
         }
 
+        [Fact]
+        public void AConnectionLeftBehindRaisesTheArraysAlarmWhenACallEnds() {
+            string log = Path.Combine(Environment.CurrentDirectory, "capturedStates.txt");
+            File.Delete(log);
+            using (var run = new RecorderRun()) {
+                VoipRecLib.sipConnections["left@127.0.0.1"] = new SipConnection();
+                run.SipCall();
+                Thread.Sleep(500);
+                Assert.Contains("Alarm! Arrays disbalance: 1", File.ReadAllText(log));
+            }
+        }
+
         /// <summary>On a thread of its own, so that no stack keeps the closed recorder from its finalizer.</summary>
         static void StartStopAndClose() {
             var t = new Thread(() => { using (var first = new RecorderRun()) first.recorder.rStop(); });
