@@ -56,6 +56,13 @@ namespace Tests.BradaTro {
             WaitFor(() => clientGot.Count == 4);
             Assert.Equal(new[] { "<message><PLSLOGIN>PLSLOGIN</PLSLOGIN></message>", "<message><C>split</C></message>", "<message>3</message>", "<message>4</message>" }, clientGot.ToArray());
 
+            // A client that goes without notice is reported closed.
+            string closed = null;
+            server.ClientClosedEvt += (c, cause) => closed = cause;
+            using (var raw = new TcpClient("127.0.0.1", port)) { }
+            WaitFor(() => closed != null);
+            Assert.Equal("Normal. Without notify.", closed);
+
             // Closing the server closes its clients' connections.
             server.Dispose();
             client.Dispose();

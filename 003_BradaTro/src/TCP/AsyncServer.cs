@@ -177,6 +177,8 @@ namespace BradaTro.TCP
             {
                 en              = (ConnectionInfo)result.AsyncState;
                 rvdSz            = en.socket.EndReceive(result);
+                // A read of 0 bytes: the client has closed its end without notice.
+                if (rvdSz == 0) { OnClienClosed(en, "Normal. Without notify."); return; }
 
                 if (rvdSz > 0)
                     en.rvdMess.Append(Encoding.UTF8.GetString(en.Buffer, 0, rvdSz)).Replace("\n", char_bs.ToString() + "n").Replace("\r", char_bs.ToString() + "r");
