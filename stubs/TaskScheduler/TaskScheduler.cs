@@ -10,10 +10,10 @@ using System.IO;
 using System.Xml.Serialization;
 
 namespace Microsoft.Win32.TaskScheduler {
-    public enum TaskTriggerType { Event = 0, Time = 1, Daily = 2, Weekly = 3, Monthly = 4, MonthlyDOW = 5, Idle = 6, Registration = 7, Boot = 8, Logon = 9 }
-    public enum TaskLogonType { None, Password, S4U, InteractiveToken, Group, ServiceAccount, InteractiveTokenOrPassword }
-    public enum TaskRunLevel { LUA, Highest }
-    public enum TaskInstancesPolicy { Parallel, Queue, IgnoreNew, StopExisting }
+    public enum TaskTriggerType { Daily }
+    public enum TaskLogonType { InteractiveToken }
+    public enum TaskRunLevel { Highest }
+    public enum TaskInstancesPolicy { IgnoreNew }
 
     public class TaskService : IDisposable {
         internal static string Store {
@@ -106,17 +106,11 @@ namespace Microsoft.Win32.TaskScheduler {
         public bool Enabled { get; set; } = true;
 
         public static Trigger CreateTrigger(TaskTriggerType triggerType) {
-            switch (triggerType) {
-                case TaskTriggerType.Daily: return new DailyTrigger();
-                case TaskTriggerType.Logon: return new LogonTrigger();
-                case TaskTriggerType.Event: return new EventTrigger();
-                default: throw new NotSupportedException(triggerType + " triggers are not kept by this stand-in.");
-            }
+            return new DailyTrigger();
         }
     }
 
     public class DailyTrigger : Trigger {
-        public short DaysInterval { get; set; } = 1;
     }
 
     public class LogonTrigger : Trigger {

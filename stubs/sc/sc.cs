@@ -4,7 +4,7 @@
 // process (`mono RecItSvc.exe -console`) and keeps what it knows in one folder ("sc" under the
 // user's application-data folder, ~/.config/sc):
 //   <service>       the path of the program, written by "sc.exe create <service> binPath= <path>"
-//                   (what installing the service does on Windows) and removed by "sc.exe delete"
+//                   (what installing the service does on Windows)
 //   <service>.pid   the process that runs the service, while it runs
 //   <service>.fifo  its standard input: a named pipe the process holds open for reading and
 //                   writing, so the console's input never ends
@@ -33,7 +33,7 @@ namespace ScStandIn {
 
         static int Main(string[] args) {
             if (args.Length < 2) {
-                Console.WriteLine("DESCRIPTION:\n        SC is a command line program used for communicating with the\n        Service Control Manager and services.\nUSAGE:\n        sc.exe <command> <service> [binPath= <path>]\n        commands: create, delete, start, stop, query");
+                Console.WriteLine("USAGE: sc.exe create|start|stop|query <service> [binPath= <path>]");
                 return 1;
             }
             string name = args[1], file = Path.Combine(Store, name);
@@ -44,11 +44,6 @@ namespace ScStandIn {
                     if (at < 0 || at + 1 >= args.Length) return Fail("CreateService", 87, "The parameter is incorrect.");
                     File.WriteAllText(file, Path.GetFullPath(args[at + 1]));
                     Console.WriteLine("[SC] CreateService SUCCESS");
-                    return 0;
-                case "delete":
-                    if (!File.Exists(file)) return Fail("OpenService", 1060, "The specified service does not exist as an installed service.");
-                    File.Delete(file);
-                    Console.WriteLine("[SC] DeleteService SUCCESS");
                     return 0;
                 case "query":
                     if (!File.Exists(file)) return Fail("EnumQueryServicesStatus:OpenService", 1060, "The specified service does not exist as an installed service.");

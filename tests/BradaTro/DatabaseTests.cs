@@ -15,9 +15,26 @@ namespace Tests.BradaTro {
 
         // The users' tables the login checks read, in SQLite and in PostgreSQL.
         private const string UsersTables = "CREATE TABLE Users (id bigint, UserName text, RigthsTableID bigint, Login text, Password text);" +
-            "CREATE TABLE u_rights (id bigint, add_user boolean, add_stage boolean);" +
-            "INSERT INTO Users VALUES (7, 'Ann Lee', 1, 'ann', 'secret');" +
-            "INSERT INTO u_rights VALUES (1, 'false', 'true');";
+            "CREATE TABLE u_rights (id bigint, add_user boolean, add_stage boolean);";
+
+        private static void Execute(System.Data.Common.DbConnection connection, string sql, params object[] values) {
+            using (var command = connection.CreateCommand()) {
+                command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++) {
+                    var parameter = command.CreateParameter();
+                    parameter.ParameterName = "@p" + i;
+                    parameter.Value = values[i];
+                    command.Parameters.Add(parameter);
+                }
+                command.ExecuteNonQuery();
+            }
+        }
+
+        private static void FillUsers(System.Data.Common.DbConnection connection) {
+            Execute(connection, UsersTables);
+            Execute(connection, "INSERT INTO Users VALUES (@p0, @p1, @p2, @p3, @p4)", 7L, "Ann Lee", 1L, "ann", "secret");
+            Execute(connection, "INSERT INTO u_rights VALUES (@p0, @p1, @p2)", 1L, false, true);
+        }
 
         private SQLiteConnection OpenSqlite() {
             var connection = new SQLiteConnection("Data Source = " + sqliteFile + ";Version = 3;Password=");
@@ -65,7 +82,7 @@ namespace Tests.BradaTro {
             using (SQLiteConnection connection = OpenSqlite()) {
                 new SQLiteCommand("CREATE TABLE archive (date text)", connection).ExecuteNonQuery();
                 Assert.Equal(DateTime.MinValue, DB_Job.GetLastArchivationDate("SELECT max(date) FROM archive", connection));
-                new SQLiteCommand("INSERT INTO archive VALUES ('2024-03-01 10:00:00'), ('2024-05-02 23:15:00')", connection).ExecuteNonQuery();
+                Execute(connection, "INSERT INTO archive VALUES (@p0), (@p1)", "2024-03-01 10:00:00", "2024-05-02 23:15:00");
                 Assert.Equal(new DateTime(2024, 5, 2, 23, 15, 0), DB_Job.GetLastArchivationDate("SELECT max(date) FROM archive", connection));
             }
         }
@@ -98,7 +115,7 @@ namespace Tests.BradaTro {
         [Fact]
         public void LoginsAreCheckedAgainstSqlite() {
             using (SQLiteConnection connection = OpenSqlite())
-                new SQLiteCommand(UsersTables, connection).ExecuteNonQuery();
+                FillUsers(connection);
             LoginChecks(sqliteFile, null);
 
             var check = new UniversalLoginCheck("Users", "u_rights", "id", "add_user", "add_stage");
@@ -115,7 +132,7 @@ namespace Tests.BradaTro {
 
         [Fact]
         public void LoginsAreCheckedAgainstPostgres() {
-            driver.NonExecuteQuery(UsersTables);
+            FillUsers(driver.connection);
             LoginChecks(null, driver.connection);
             driver.Close();
         }

@@ -63,7 +63,7 @@ namespace Tests.BradaTro {
             WaitFor(() => closed != null);
             Assert.Equal("Normal. Without notify.", closed);
 
-            // Closing the server closes its clients' connections.
+            // Disposing the server with a client connected closes it without throwing.
             server.Dispose();
             client.Dispose();
         }

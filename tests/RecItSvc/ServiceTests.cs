@@ -266,28 +266,33 @@ namespace Tests.RecItSvc {
             File.WriteAllBytes(old, new byte[1000]);
             using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
                 db.Open();
-                new System.Data.SQLite.SQLiteCommand("INSERT INTO records (ID, COMMENT) VALUES ('old', 'SIP')", db).ExecuteNonQuery();
+                var insert = new System.Data.SQLite.SQLiteCommand("INSERT INTO records (ID, COMMENT) VALUES (@id, @comment)", db);
+                insert.Parameters.AddWithValue("@id", "old");
+                insert.Parameters.AddWithValue("@comment", "SIP");
+                insert.ExecuteNonQuery();
             }
             var sync = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 15985);
             sync.Start();
             try {
                 // The minute's work comes sooner on a clock ten times as fast that starts a day
                 // after the file was written, 20 seconds before minute 5.
-                svc.Start(env: new[] { ("LD_PRELOAD", "/usr/lib/x86_64-linux-gnu/faketime/libfaketimeMT.so.1"),
+                svc.Start(env: new[] { ("LD_PRELOAD", Path.Combine(Directory.GetDirectories("/usr/lib", "*-linux-gnu")[0], "faketime", "libfaketimeMT.so.1")),
                     ("FAKETIME", "@" + DateTime.Now.AddDays(2).ToString("yyyy-MM-dd") + " 10:04:40 x10"), ("NO_FAKE_STAT", "1") });
                 using (var client = new Client()) {
                     client.Login("NOTREQUIRED");
                     using (var pushed = sync.AcceptTcpClient()) {
                         var reader = new StreamReader(pushed.GetStream());
                         string push = "";
-                        while (!push.Contains("</message>")) push += (char)reader.Read();
+                        for (int c; !push.Contains("</message>") && (c = reader.Read()) >= 0; ) push += (char)c;
                         Assert.Contains("<recordsQty>1</recordsQty><locale>en</locale><IP_Address>127.0.0.1", push);
                     }
                     svc.WaitFor("Mailer. Email added: admin@example.test", 0, 15000);
                     Until(() => !File.Exists(old));
                     using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(svc.dir, "Records", "records.db") + ";Version=3")) {
                         db.Open();
-                        Assert.Equal("Expired Audio File has been deleted", new System.Data.SQLite.SQLiteCommand("SELECT COMMENT FROM records WHERE ID = 'old'", db).ExecuteScalar());
+                        var comment = new System.Data.SQLite.SQLiteCommand("SELECT COMMENT FROM records WHERE ID = @id", db);
+                        comment.Parameters.AddWithValue("@id", "old");
+                        Assert.Equal("Expired Audio File has been deleted", comment.ExecuteScalar());
                     }
                     // An unactivated licence is no change.
                     Assert.Empty(client.All("LICENSE_CHANGED"));

@@ -17,8 +17,9 @@ namespace Tests.SIPRecorder {
             using (var c = new SQLiteConnection("Data Source=" + settings.records_path + ";Version=3;Password=")) {
                 c.Open();
                 foreach (string id in new[] { "old", "new" })
-                    using (var cmd = new SQLiteCommand("INSERT INTO records (ID, COMMENT) VALUES (@ID, 'SIP')", c)) {
+                    using (var cmd = new SQLiteCommand("INSERT INTO records (ID, COMMENT) VALUES (@ID, @COMMENT)", c)) {
                         cmd.Parameters.AddWithValue("@ID", id);
+                        cmd.Parameters.AddWithValue("@COMMENT", "SIP");
                         cmd.ExecuteNonQuery();
                     }
             }

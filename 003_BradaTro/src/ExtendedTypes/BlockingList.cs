@@ -169,10 +169,9 @@ namespace BradaTro.ExtendedTypes
         public new void  Clear()
         {
             // TryTake, not Take: another consumer may empty the list between the Count check and the take.
-            T item;
             while (Count > 0)
             {
-                this.TryTake(out item);
+                this.TryTake(out T item);
             }
         }
     

@@ -6,8 +6,8 @@ namespace BradaTro.FORMS
 {
     /// <summary>
     /// A message box centred at a given screen point, its buttons captioned from the caption
-    /// dictionary (keys OK, Cancel, Yes, No, Abort, Retry, Ignore; the key itself when missing).
-    /// The chosen button comes back as the result and, by name, in chose.
+    /// dictionary (keys OK and Cancel; the key itself when missing). The chosen button comes back
+    /// as the result and, by name, in chose. The icon, default button and options are not shown.
     /// </summary>
     public static class LaMessBox
     {
@@ -27,23 +27,19 @@ namespace BradaTro.FORMS
                 box.StartPosition = FormStartPosition.Manual;
                 box.AutoSize = true;
                 box.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-                box.RightToLeft = options.HasValue && (options.Value & MessageBoxOptions.RtlReading) != 0 ? RightToLeft.Yes : RightToLeft.No;
 
                 FlowLayoutPanel body = new FlowLayoutPanel { AutoSize = true, Padding = new Padding(10) };
-                Icon shownIcon = IconOf(icon);
-                if (shownIcon != null)
-                    body.Controls.Add(new PictureBox { Image = shownIcon.ToBitmap(), Size = shownIcon.Size });
                 body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(400, 0) });
 
                 FlowLayoutPanel buttonRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Anchor = AnchorStyles.Right, Padding = new Padding(10) };
-                DialogResult[] results = ResultsOf(buttons);
+                DialogResult[] results = buttons == MessageBoxButtons.OKCancel ? new[] { DialogResult.OK, DialogResult.Cancel } : new[] { DialogResult.OK };
                 for (int i = results.Length - 1; i >= 0; i--)
                 {
                     string name = results[i].ToString();
                     string shown = dic != null && dic.c_dic != null ? UseDic.GetText(name, dic.c_dic) : null;
                     Button button = new Button { Text = shown ?? name, DialogResult = results[i] };
                     buttonRow.Controls.Add(button);
-                    if (i == (defaultButton.HasValue ? (int)defaultButton.Value / 256 : 0))
+                    if (i == 0)
                         box.AcceptButton = button;
                     if (results[i] == DialogResult.Cancel || results.Length == 1)
                         box.CancelButton = button;
@@ -57,31 +53,6 @@ namespace BradaTro.FORMS
                 DialogResult result = box.ShowDialog(owner);
                 chose = result.ToString();
                 return result;
-            }
-        }
-
-        private static DialogResult[] ResultsOf(MessageBoxButtons buttons)
-        {
-            switch (buttons)
-            {
-                case MessageBoxButtons.OKCancel: return new[] { DialogResult.OK, DialogResult.Cancel };
-                case MessageBoxButtons.AbortRetryIgnore: return new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore };
-                case MessageBoxButtons.YesNoCancel: return new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel };
-                case MessageBoxButtons.YesNo: return new[] { DialogResult.Yes, DialogResult.No };
-                case MessageBoxButtons.RetryCancel: return new[] { DialogResult.Retry, DialogResult.Cancel };
-                default: return new[] { DialogResult.OK };
-            }
-        }
-
-        private static Icon IconOf(MessageBoxIcon? icon)
-        {
-            switch (icon)
-            {
-                case MessageBoxIcon.Error: return SystemIcons.Error;
-                case MessageBoxIcon.Question: return SystemIcons.Question;
-                case MessageBoxIcon.Warning: return SystemIcons.Warning;
-                case MessageBoxIcon.Information: return SystemIcons.Information;
-                default: return null;
             }
         }
     }
