@@ -243,7 +243,7 @@ namespace RecItSvc
             {
                 cMan.SerializeSettings(newSettings, "receivedSettings.xml");
             }
-            mRouter.core.settings = newSettings;
+            mRouter.core.settings = Recorder.settings = newSettings;
             mRouter.core.settings.appLogFile = mRouter.core.settings.rec_log_path + "\\log.txt";
             mRouter.core.settings.errorLogFile = mRouter.core.settings.rec_log_path + "\\errors.txt";
 

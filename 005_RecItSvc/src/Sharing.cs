@@ -10,7 +10,6 @@ namespace RecItSvc
     public class AllSharing
     {
         public string Name;
-        public string Path;
         public uint AccessMask;
 
         /// <summary>
@@ -25,7 +24,7 @@ namespace RecItSvc
                     foreach (ManagementObject share in searcher.Get())
                     {
                         if (string.Equals((string)share["Path"], folder, StringComparison.OrdinalIgnoreCase))
-                            return new AllSharing { Name = (string)share["Name"], Path = folder, AccessMask = share["AccessMask"] == null ? 0 : (uint)share["AccessMask"] };
+                            return new AllSharing { Name = (string)share["Name"], AccessMask = share["AccessMask"] == null ? 0 : (uint)share["AccessMask"] };
                     }
                 }
             }

@@ -651,7 +651,7 @@ namespace SIP_Recorder
         public VoipRecLib vrl = null; //MAIN WORKING OBJECT
         public SipFilters sipFilters = null;
 
-        public Tuple<string, int[], BradaTro.Settings.Options[]> license = null;
+        public Tuple<string, int[], BradaTro.Settings.Options[]> license { get { return vrl.license; } set { vrl.license = value; } }
         public MNTasMirror mnt_mirror = null;
         public Recorder(RecSettings _settings, string psw)
         {

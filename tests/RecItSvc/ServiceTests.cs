@@ -110,6 +110,7 @@ namespace Tests.RecItSvc {
                 Assert.Contains("none.db", client.Next("NEW_SERVER_SETTINGS_INCORRECT").InnerText);
                 settings.records_path = records;
                 settings.locale = "ru";
+                settings.PBX_IP = "127.0.0.1";
                 client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
                 Until(() => svc.Settings?.locale == "ru");
                 Assert.True(File.Exists(Path.Combine(svc.dir, "receivedSettings.xml")));
@@ -124,6 +125,13 @@ namespace Tests.RecItSvc {
                     op.WaitClosed();
                 }
                 Assert.Contains(svc.Settings.usersMailList, u => u.Login == "op");
+                // The recorder reads the same new settings: a call's direction is resolved by the PBX address sent.
+                using (var call = new SipCall(42400)) {
+                    int mark = svc.Mark;
+                    call.Connect();
+                    svc.WaitFor("RequestedUri: 127.0.0.1 ", mark);
+                    call.Hangup();
+                }
 
                 client.SendRaw("<IPPHONES>NEWFILE</IPPHONES><EXT Nr0=\"00aabbccdd01\">101</EXT>");
                 client.SendRaw("<TRUNKS>NEWFILE</TRUNKS><TRUNK Nr0=\"5550100\">201</TRUNK>");
@@ -333,14 +341,16 @@ namespace Tests.RecItSvc {
                 Assert.Contains("Filters defined at network interface: lo", svc.Command("get filters"));
                 Assert.Matches("IP Phone +101 +00aabbccdd01", svc.Command("get ip phones"));
                 Assert.Contains("Nr: 0  connection id: " + client.All("State")[0]["message"]["UniqueID"].InnerText, svc.Command("get indexes"));
-                Assert.Contains("License not found.", svc.Command("get lic"));
+                Assert.Contains("Activation State: NOT_ACTIVATED", svc.Command("get lic"));
                 Assert.Contains("Private process memory: ", svc.Command("get memory"));
                 Assert.Contains("is NOT shared.", svc.Command("get share"));
                 Assert.Contains("Received packets: ", svc.Command("get stat"));
                 Assert.Contains("User Type                     RecIt Application", svc.Command("get users"));
                 Assert.Contains("SIP CONNECTION Channel Index 0", svc.Command("get sip connections"));
-                svc.Command("get mgcp connections");
-                svc.Command("get device state -a");
+                // Phone 101 goes off hook.
+                using (var net = new Loopback()) net.Send(2427, 2727, "NTFY 1000 d1@00aabbccdd01 MGCP 1.0\nX: 1\nO: KY/fk0200\n");
+                Until(() => svc.Command("get mgcp connections").Contains("MGCP CONNECTION Channel Index"));
+                Assert.Matches("Phone: 101\\s+Device state: ", svc.Command("get device state -a"));
                 svc.Command("parse lcdp", "Enter parameter");
                 Assert.Contains("Parsed from lcdp Phone: 101", svc.Command("lcdp(20000103313031)"));
                 svc.Command("test lists", "calleR");
