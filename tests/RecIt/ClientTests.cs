@@ -2,7 +2,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
-using BradaTro.Serialization;
 using RecIt;
 using Service = Tests.RecItSvc.Service;
 using Xunit;
@@ -83,28 +82,6 @@ namespace Tests.RecIt {
         }
 
         [Fact]
-        public void ActivationIsEnabledOnceTheServiceReportsTheActivationState() {
-            using (new Service().Start())
-            using (var client = new Client(Client.Stored(Service.Port, "Admin", "Admin"))) {
-                // The Connect dialog's stored port.
-                ObjectToXmlSerialization.SerializeObjSettings(System.IO.Path.Combine(client.dir, "preferences.pfs"), new Preferences { lastServerPort = Service.Port.ToString() });
-                Assert.Equal("False True", client.Run(c => {
-                    c.Click(c.Window<LoginForm>(), "btnApply");
-                    MainForm mf = c.Window<MainForm>();
-                    bool before = c.On(mf, () => mf.helpStripMenuActivationItem.Enabled);
-                    // Recorder Run, Start, and in the Connect dialog the server 127.0.0.1.
-                    c.Click(mf, "recRunMenuItem", true);
-                    mf.BeginInvoke((System.Action)(() => mf.recRun.btPage.btnApply.PerformClick()));
-                    NetForm connect = c.Window<NetForm>();
-                    c.On(connect, () => { connect.rbtService.Checked = true; connect.cmbPC.Text = "127.0.0.1"; return 0; });
-                    c.Click(connect, "btnOK");
-                    ClientProgram.Wait(() => c.On(mf, () => mf.helpStripMenuActivationItem.Enabled));
-                    return before + " " + c.On(mf, () => mf.helpStripMenuActivationItem.Enabled);
-                }));
-            }
-        }
-
-        [Fact]
         public void SwitchingTheLanguageRelabelsTheDialog() {
             using (var client = new Client()) {
                 string[] labels = client.Run(c => {
@@ -164,7 +141,8 @@ namespace Tests.RecIt {
                 client.Run(c => {
                     MainForm mf = c.Window<MainForm>();
                     c.Click(mf, "recRunMenuItem", true);
-                    c.Click(mf, "exitMenuItem", true);
+                    // What the window's close box does.
+                    c.On(mf, () => { mf.Close(); return 0; });
                     return 0;
                 });
                 Assert.True(client.Ended());

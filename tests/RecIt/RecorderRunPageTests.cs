@@ -49,7 +49,8 @@ namespace Tests.RecIt {
             using (var client = ClientSide.Start(true)) {
                 svc.Start();
                 string[] shown = client.Run(c => new ServerSteps().Go(c, 0));
-                Assert.Equal(new[] { "4", "True" }, shown.Take(2));
+                // Help -> Activation is enabled once the service has reported the activation state.
+                Assert.Equal(new[] { "4", "False True" }, shown.Take(2));
                 Assert.Contains("Started at NIC: 1", shown[2]);
                 Assert.Contains("RecIt Application", svc.Command("get users"));
                 File.WriteAllText(Path.Combine(svc.dir, "bl.txt"), "666\n");
@@ -177,8 +178,9 @@ namespace Tests.RecIt {
                 switch (part) {
                     case 0:
                         c.Click(mf, "recRunMenuItem", true);
+                        string before = On(() => mf.helpStripMenuActivationItem.Enabled.ToString());
                         ConnectToServer();
-                        return new[] { On(() => Page.dgvCalls.RowCount.ToString()), On(() => mf.helpStripMenuActivationItem.Enabled.ToString()), Log };
+                        return new[] { On(() => Page.dgvCalls.RowCount.ToString()), before + " " + On(() => mf.helpStripMenuActivationItem.Enabled.ToString()), Log };
                     case 1:
                         Click("btnReloadLists");
                         break;

@@ -20,6 +20,8 @@ namespace Tests.RecIt {
                 Assert.Contains("<Email1>op@example.com</Email1>", saved);
                 Assert.Contains("<smtpServer>127.0.0.1</smtpServer>", saved);
                 Assert.DoesNotContain("Temp", saved);
+                Assert.Contains("<sendEmailErrorNotifications>true</sendEmailErrorNotifications>", saved);
+                Assert.Contains("<UseNextTime>true</UseNextTime>", File.ReadAllText(Path.Combine(client.dir, "logsettings.xml")));
                 // USERS_SETTINGS: the new user logs in to the service.
                 ClientSide.Until(() => svc.Settings?.usersMailList.Any(u => u.Login == "op") == true);
                 using (var op = new global::Tests.RecItSvc.Client()) {
@@ -61,6 +63,7 @@ namespace Tests.RecIt {
                 Select("Temp");
                 Modal(() => menu[2].PerformClick(), Press("Yes"));
                 On(() => users.txbxSmtpHost.Text = "127.0.0.1");
+                On(() => users.chbxSendNotifications.Checked = users.chbxUseNextTime.Checked = true);
                 Modal(() => Field<ToolStripItem>(mf.usersUI, "saveToolStripButton").PerformClick());
                 Modal(() => mf.usersUI.applyToServerStripButton.PerformClick());
                 return new[] { On(() => string.Join("|", grid.Rows.Cast<DataGridViewRow>().Select(r => (r.Cells["Name"].Value + " " + r.Cells["Email1"].Value).Trim()))) };
