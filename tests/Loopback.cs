@@ -37,6 +37,26 @@ namespace Tests {
         public static string Sdp(int port, int pt = 0) =>
             $"v=0\no=- 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio {port} RTP/AVP {pt}\n";
 
+        /// <summary>A SIP message from the phone on 5062 (Via) with these headers and body.</summary>
+        public static string Sip(string first, string callId, string from, string to, string cseq, string body = "") =>
+            $"{first}\nVia: SIP/2.0/UDP 127.0.0.1:5062;branch=z9hG4bK{cseq.Replace(' ', '-')}\nFrom: {from}\nTo: {to}\nCall-ID: {callId}\nCSeq: {cseq}\n" +
+            (body.Length > 0 ? "Content-Type: application/sdp\n" : "") + $"Content-Length: {body.Replace("\n", "\r\n").Length}\n\n{body}";
+
+        /// <summary>
+        /// Phone 00aabbccdd0n on 2427 goes off hook and dials 201 (NTFY tid to tid + 3); the call agent on
+        /// 2727 sends CRCX tid + 4 with media on rtp; once offered() returns, the phone's 200 with media on rtp + 2.
+        /// </summary>
+        public void MgcpConnect(int n, int rtp, int tid, Action offered) {
+            string ep = "d1@00aabbccdd0" + n;
+            foreach (string key in new[] { "fk0200", "fk0732", "fk0730", "fk0731" })
+                Send(2427, 2727, $"NTFY {tid++} {ep} MGCP 1.0\nX: 1\nO: KY/{key}\n");
+            Send(2727, 2427, $"CRCX {tid} {ep} MGCP 1.0\nC: A3C47F2{n}\nM: sendrecv\n\n" + Sdp(rtp));
+            offered();
+            Send(2427, 2727, $"200 {tid} OK\nI: FDE234C{n}\n\n" + Sdp(rtp + 2));
+        }
+
+        public void MgcpHangup(int n, int tid) => Send(2727, 2427, $"DLCX {tid} d1@00aabbccdd0{n} MGCP 1.0\nC: A3C47F2{n}\nI: FDE234C{n}\n");
+
         public void Dispose() {
             foreach (var s in sockets.Values) s.Close();
         }

@@ -135,6 +135,8 @@ namespace VRL
         private readonly Dictionary<string, CallRecording> recordings = new Dictionary<string, CallRecording>();
         /// <summary>Last packet seen for each tracked call, by connection id.</summary>
         private readonly Dictionary<string, DateTime> lastSeen = new Dictionary<string, DateTime>();
+        /// <summary>The RecordCompleted events handed to the worker, in order.</summary>
+        private System.Threading.Tasks.Task completions = System.Threading.Tasks.Task.FromResult(0);
 
         public PacketProcessing(VoipRecLib vrl)
         {
@@ -280,15 +282,15 @@ namespace VRL
                 return;
             }
 
-            // The endpoint of the CRCX's session description is the last one it added.
-            IPEndPoint requestEndPoint = mconnection.rtpEndPointList.LastOrDefault();
+            // The endpoint of the answer's session description: what the phone sends.
+            IPEndPoint answerEndPoint = null;
             if (MGCP_Message.sdp?.Connection != null)
             {
                 foreach (LumiSoft.Net.SDP.SDP_MediaDescription media in MGCP_Message.sdp.MediaDescriptions)
                 {
                     if (media.MediaType != "audio") continue;
-                    IPEndPoint ep = new IPEndPoint(IPAddress.Parse(MGCP_Message.sdp.Connection.Address), media.Port);
-                    if (!mconnection.rtpEndPointList.Contains(ep)) mconnection.rtpEndPointList.Add(ep);
+                    answerEndPoint = new IPEndPoint(IPAddress.Parse(MGCP_Message.sdp.Connection.Address), media.Port);
+                    if (!mconnection.rtpEndPointList.Contains(answerEndPoint)) mconnection.rtpEndPointList.Add(answerEndPoint);
                     break;
                 }
             }
@@ -301,7 +303,7 @@ namespace VRL
             VoipRecLib.On_EvtCallConnected(mconnection.chnIndex, mconnection.protocol, mconnection.CallerIP?.ToString(), mconnection.CallerID,
                 mconnection.CalleeIP?.ToString(), mconnection.CalleeID, mconnection.InitTime, mconnection.ConnectTime, mconnection.connectionID,
                 audioFile, (int)mconnection.callDir);
-            StartRecording(mconnection.connectionID, mconnection.protocol, mconnection.chnIndex, audioFile, mconnection.rtpEndPointList, requestEndPoint);
+            StartRecording(mconnection.connectionID, mconnection.protocol, mconnection.chnIndex, audioFile, mconnection.rtpEndPointList, answerEndPoint);
             PrintMgcpConnectionList();
         }
 
@@ -312,7 +314,7 @@ namespace VRL
         {
             mconnection.EndTime = captureTime;
             mconnection.connectionState = ConnectionState.deleted;
-            FinishRecording(mconnection.connectionID, mconnection.protocol, mconnection.chnIndex, mconnection.CanceledByCallSynchro);
+            FinishRecording(mconnection.connectionID, mconnection.CanceledByCallSynchro);
             VoipRecLib.On_EvtCallIdle(mconnection.chnIndex, mconnection.protocol, mconnection.CallerIP?.ToString(), mconnection.CallerID,
                 mconnection.CalleeIP?.ToString(), mconnection.CalleeID, mconnection.InitTime, mconnection.ConnectTime, mconnection.EndTime,
                 mconnection.connectionID, AudioFilePath(mconnection.audioFolder, mconnection.audioFileName), 1, reason, (int)mconnection.callDir,
@@ -384,7 +386,7 @@ namespace VRL
                 if (!sconnection.CallConnected) EndSipCall(sconnection, response.StatusCode == 486 || response.StatusCode == 600 ? 4 : -1);
                 return;
             }
-            AddSdpEndPoint(message, sconnection.rtpEndPointList);
+            IPEndPoint answerEndPoint = AddSdpEndPoint(message, sconnection.rtpEndPointList);
             if (sconnection.CallConnected) return;
 
             sconnection.CallConnected = true;
@@ -392,7 +394,7 @@ namespace VRL
             string audioFile = AudioFilePath(VoipRecLib.audioFolder, sconnection.audioFileName);
             VoipRecLib.On_EvtCallConnected(sconnection.chnIndex, "SIP", sconnection.CallerIP, sconnection.From.Address.ToStringValue(),
                 sconnection.CalleeIP, sconnection.To.Address.ToStringValue(), sconnection.InitTime, sconnection.ConnectTime, callID, audioFile, (int)sconnection.callDir);
-            StartRecording(callID, "SIP", sconnection.chnIndex, audioFile, sconnection.rtpEndPointList, sconnection.rtpEndPointList.FirstOrDefault());
+            StartRecording(callID, "SIP", sconnection.chnIndex, audioFile, sconnection.rtpEndPointList, answerEndPoint);
         }
 
         private void SipInvite(SIP_Request request, IPPacket ip, UdpPacket udp)
@@ -415,6 +417,7 @@ namespace VRL
             sconnection.callDir = host != null && (host == VoipRecLib.pbxIP || host == vrl.natIP) ? MgcpConnection.CallDirection.incoming : MgcpConnection.CallDirection.outgoing;
             AddSdpEndPoint(request, sconnection.rtpEndPointList);
             sconnection.chnIndex = VoipRecLib.connectionsArray.Add(sconnection.connectionID);
+            if (sconnection.chnIndex == -1) return;
             string callerID = sconnection.From.Address.ToStringValue(), calleeID = sconnection.To.Address.ToStringValue();
             sconnection.audioFileName = VoipRecLib.On_EvtGetWavFileName(sconnection.chnIndex, "SIP", sconnection.connectionID, callerID, calleeID);
             VoipRecLib.sipConnections.Add(sconnection.connectionID, sconnection);
@@ -425,10 +428,10 @@ namespace VRL
             VoipRecLib.On_EvtUsedConnectionsQty(VoipRecLib.sipConnections.Count, VoipRecLib.mgcpConnections.Count);
         }
 
-        /// <summary>Adds the audio address of the message's session description, if it has one.</summary>
-        private static void AddSdpEndPoint(SIP_Message message, List<IPEndPoint> endPoints)
+        /// <summary>Adds the audio address of the message's session description, if it has one, and returns it.</summary>
+        private static IPEndPoint AddSdpEndPoint(SIP_Message message, List<IPEndPoint> endPoints)
         {
-            if (message.Data.Length == 0) return;
+            if (message.Data.Length == 0) return null;
             LumiSoft.Net.SDP.SDP_Message sdp;
             try
             {
@@ -436,20 +439,21 @@ namespace VRL
             }
             catch (FormatException)
             {
-                return;
+                return null;
             }
             LumiSoft.Net.SDP.SDP_MediaDescription media = sdp?.MediaDescriptions.FirstOrDefault(m => m.MediaType == "audio");
             LumiSoft.Net.SDP.SDP_Connection connection = media?.Connection ?? sdp?.Connection;
-            if (connection == null) return;
+            if (media == null || connection == null) return null;
             IPEndPoint ep = new IPEndPoint(IPAddress.Parse(connection.Address), media.Port);
             if (!endPoints.Contains(ep)) endPoints.Add(ep);
+            return ep;
         }
 
         private void EndSipCall(SipConnection sconnection, int reason)
         {
             sconnection.EndTime = captureTime;
             sconnection.Finalized = true;
-            FinishRecording(sconnection.connectionID, "SIP", sconnection.chnIndex, sconnection.CanceledByCallSynchro);
+            FinishRecording(sconnection.connectionID, sconnection.CanceledByCallSynchro);
             VoipRecLib.On_EvtCallIdle(sconnection.chnIndex, "SIP", sconnection.CallerIP, sconnection.From.Address.ToStringValue(), sconnection.CalleeIP,
                 sconnection.To.Address.ToStringValue(), sconnection.InitTime, sconnection.ConnectTime, sconnection.EndTime, sconnection.connectionID,
                 AudioFilePath(VoipRecLib.audioFolder, sconnection.audioFileName), 1, reason, (int)sconnection.callDir, "");
@@ -469,17 +473,23 @@ namespace VRL
         private void FreeChannel(string connectionID)
         {
             lastSeen.Remove(connectionID);
-            if (VoipRecLib.connectionsArray != null && VoipRecLib.connectionsArray.Remove(connectionID) != -1)
+            if (VoipRecLib.connectionsArray.Remove(connectionID) != -1)
                 VoipRecLib.On_EvtArrayItemCleared();
             VoipRecLib.On_EvtUsedConnectionsQty(VoipRecLib.sipConnections.Count, VoipRecLib.mgcpConnections.Count);
         }
 
         /// <summary>
-        /// Every 10 s of capture time: a call with no packet for expirySeconds is ended and
-        /// reported through RequestExpired.
+        /// A call that another part removed (the MGCP state machine, the host) has its recording
+        /// finished and its channel freed. Every 10 s of capture time: a call with no packet for
+        /// expirySeconds is ended and reported through RequestExpired.
         /// </summary>
         private void CheckExpired()
         {
+            foreach (string id in lastSeen.Keys.Where(k => !VoipRecLib.mgcpConnections.ContainsKey(k) && !VoipRecLib.sipConnections.ContainsKey(k)).ToList())
+            {
+                FinishRecording(id, false);
+                FreeChannel(id);
+            }
             if ((captureTime - lastExpiryCheck).TotalSeconds < 10) return;
             lastExpiryCheck = captureTime;
             foreach (var item in lastSeen.Where(x => (captureTime - x.Value).TotalSeconds > expirySeconds).ToList())
@@ -496,7 +506,6 @@ namespace VRL
                     VoipRecLib.On_EvtRequestExpired(sconnection.chnIndex);
                     EndSipCall(sconnection, 5);
                 }
-                else lastSeen.Remove(item.Key);
             }
         }
 
@@ -508,7 +517,7 @@ namespace VRL
         /// Opens the WAV of a connected call, when it holds a licensed channel and the host has
         /// not cancelled it.
         /// </summary>
-        private void StartRecording(string connectionID, string protocol, int chnIndex, string audioFile, List<IPEndPoint> endPoints, IPEndPoint requestEndPoint)
+        private void StartRecording(string connectionID, string protocol, int chnIndex, string audioFile, List<IPEndPoint> endPoints, IPEndPoint answerEndPoint)
         {
             if (chnIndex < 0 || chnIndex >= vrl.licensedChnQty || string.IsNullOrEmpty(audioFile) || recordings.ContainsKey(connectionID))
                 return;
@@ -517,7 +526,7 @@ namespace VRL
                 recordings[connectionID] = new CallRecording(audioFile + ".wav", captureTime)
                 {
                     connectionID = connectionID, protocol = protocol, chnIndex = chnIndex,
-                    endPoints = endPoints, requestEndPoint = requestEndPoint
+                    endPoints = endPoints, answerEndPoint = answerEndPoint
                 };
             }
             catch (Exception ex)
@@ -528,9 +537,11 @@ namespace VRL
 
         /// <summary>
         /// Closes the WAV of a call and hands it to the host: StartRecord's answer comes back with
-        /// RecordCompleted. A call cancelled by the host loses its file instead.
+        /// RecordCompleted, raised on a worker (one completion after another), so the host's
+        /// conversion and database work do not hold up capture. A call cancelled by the host
+        /// loses its file instead.
         /// </summary>
-        private void FinishRecording(string connectionID, string protocol, int chnIndex, bool cancelled)
+        private void FinishRecording(string connectionID, bool cancelled)
         {
             CallRecording rec;
             if (!recordings.TryGetValue(connectionID, out rec)) return;
@@ -541,14 +552,35 @@ namespace VRL
                 File.Delete(rec.fileName);
                 return;
             }
-            object channel = VoipRecLib.On_EvtStartRecord(chnIndex);
+            object channel = VoipRecLib.On_EvtStartRecord(rec.chnIndex);
             if (channel != null)
+                completions = completions.ContinueWith(t => CompleteRecord(channel, rec.chnIndex, rec.protocol, total));
+        }
+
+        private void CompleteRecord(object channel, int chnIndex, string protocol, TimeSpan total)
+        {
+            try
+            {
                 VoipRecLib.On_EvtRecordCompletetd(channel, chnIndex, protocol, total);
+            }
+            catch (Exception ex)
+            {
+                LogUtils.WriteErrLog(ex, "[RecordCompleted] " + ex.StackTrace, true, vrl.errorFile);
+            }
+        }
+
+        /// <summary>Capture has stopped: every open recording is finished and handed to the host.</summary>
+        public void FinishRecordings()
+        {
+            lock (sync)
+                foreach (string id in recordings.Keys.ToList())
+                    FinishRecording(id, false);
         }
 
         /// <summary>
         /// RTP of a connected call: live listening gets the datagram, PCMU/PCMA payloads go into
-        /// the call's WAV. Direction 0 is what the party of the setup request's SDP sends.
+        /// the call's WAV. Direction 1 is what the answering party (the SDP of the 2xx to the
+        /// INVITE or CRCX) sends, direction 0 the other party, whichever address it moves to.
         /// </summary>
         private void ProcessRtp(IPPacket ip, UdpPacket udp)
         {
@@ -558,7 +590,7 @@ namespace VRL
             CallRecording rec = recordings.Values.FirstOrDefault(r => r.endPoints.Contains(src) || r.endPoints.Contains(dst));
             if (rec == null) return;
             lastSeen[rec.connectionID] = captureTime;
-            int direction = src.Equals(rec.requestEndPoint) ? 0 : 1;
+            int direction = src.Equals(rec.answerEndPoint) ? 1 : 0;
 
             if (VoipRecLib.listenedChannelsList != null && VoipRecLib.listenedChannelsList.Contains(rec.chnIndex))
                 VoipRecLib.On_EvtAudioBufferReceived(rec.chnIndex, rec.protocol, rec.connectionID, direction, udp);
@@ -604,7 +636,7 @@ namespace VRL
             public int chnIndex;
             public bool inProgress;
             public List<IPEndPoint> endPoints;
-            public IPEndPoint requestEndPoint;
+            public IPEndPoint answerEndPoint;
 
             private readonly WaveFileWriter writer;
             private readonly DateTime start;

@@ -42,7 +42,7 @@ namespace VRL
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
             if (!File.Exists(path)) return new List<string>();
-            return File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).Distinct().ToList();
+            return File.ReadAllLines(path).Where(l => l.Length > 0).ToList();
         }
 
         /// <summary>The users of the black (BL) or white (WL) list, one a line.</summary>
@@ -88,11 +88,8 @@ namespace VRL
         {
             string host = string.IsNullOrEmpty(VoipRecLib.pbxIP) ? "127.0.0.1" : VoipRecLib.pbxIP;
             SIP_Request request = new SIP_Request("INVITE", new SIP_Uri(callee, host));
-            request.AddHeader("Via", "SIP/2.0/UDP " + host + ":5060;branch=z9hG4bK" + Guid.NewGuid().ToString("N"));
             request.From = new SIP_t_From(new SIP_t_NameAddress("", new SIP_Uri(caller, host)), Guid.NewGuid().ToString("N").Substring(0, 8));
             request.To = new SIP_t_To(new SIP_t_NameAddress("", new SIP_Uri(callee, host)));
-            request.CallID = Guid.NewGuid().ToString("N") + "@" + host;
-            request.CSeq = new SIP_t_CSeq(1, "INVITE");
             return request;
         }
     }

@@ -53,17 +53,10 @@ namespace VRL
         /// <param name="InitTime">The timestamp of the ring signal while offering or answering a call.</param>
         /// <param name="UniqueID">A unique ID for the call, common to all files and channels associated with the call.</param>
         /// <param name="AudioFile">Name of the file to store transcoded audio associated with the call (16-bit PCM). The type of compression is defined by AudioFileFormat parameter (or udf_GetFileName callback). Together with the audio file, the metadata file will be created with the same name and extension .raw. To disable recording of the actual audio (and corresponding metadata), set an empty value as a return value of udf_GetFileName callback. In the latter case it is still possible to manually build audio files using raw data files and raw2wav.exe utility.</param>
-        /// <param name="CallDir">The direction of the call from the point of view of VRL. In SIP older versions it was indicated by 0 and 1 - in the current version the values are extended w.r.t. /VrlCallDir/ and are the following: <br/>
-        /// 0 – inbound call or offered call <br/>
+        /// <param name="CallDir">The direction of the call from the point of view of VRL, as MgcpConnection.CallDirection and Vr2Directions number it: <br/>
+        /// 0 – unknown direction <br/>
         /// 1 – outbound calls <br/>
-        /// 2 – internal call to the monitoring extension <br/>
-        /// 3 – internal call initiated by the moniiroted phone. <br/>
-        /// 4 – external inbound call or offered call. <br/>
-        /// 5 – external outbound calls. <br/>
-        /// 6 – external call, unknown direction.<br/>
-        /// 7 – internal call, unknown direction. <br/>
-        /// 8 – missed call.<br/>
-        /// 9 – unknown direction.
+        /// 2 – inbound call or offered call
         /// </param>
         /// <param name="comment">Optional comment. Works for MGCP protocol connections.</param>
         public static void On_EvtCallOffered(int ChanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, string UniqueID, string AudioFile, int CallDir, string connectionID, string comment = "")
@@ -396,6 +389,7 @@ namespace VRL
             // Free handler
             nic0.OnPacketArrival -= new PacketArrivalEventHandler(packetProcessor.OnPacketArrival);
             nic0.StopCapture();            
+            packetProcessor.FinishRecordings();
             // Read after stopping, so IsCapturing reflects the device's actual state.
             this.IsCapturing = nic0.Started;            
             nic0.Close();

@@ -184,7 +184,6 @@ namespace LumiSoft.Net.SIP.Message
         public string CallID
         {
             get { return GetHeader("Call-ID"); }
-            set { SetHeader("Call-ID", value); }
         }
 
         /// <summary>From, parsed from the header on each read (null if absent); setting it rewrites the header.</summary>
@@ -201,11 +200,10 @@ namespace LumiSoft.Net.SIP.Message
             set { SetHeader("To", value?.ToStringValue()); }
         }
 
-        /// <summary>CSeq, parsed from the header on each read (null if absent); setting it rewrites the header.</summary>
+        /// <summary>CSeq, parsed from the header on each read (null if absent).</summary>
         public SIP_t_CSeq CSeq
         {
             get { string v = GetHeader("CSeq"); return v == null ? null : SIP_t_CSeq.Parse(v); }
-            set { SetHeader("CSeq", value?.ToStringValue()); }
         }
 
         /// <summary>The Via values as written, topmost first.</summary>
@@ -491,8 +489,5 @@ namespace LumiSoft.Net.SIP.Message
             if (parts.Length != 2) throw new FormatException("Invalid CSeq: " + value);
             return new SIP_t_CSeq(int.Parse(parts[0]), parts[1]);
         }
-
-        /// <summary>"314159 INVITE".</summary>
-        public string ToStringValue() { return SequenceNumber + " " + RequestMethod; }
     }
 }

@@ -199,9 +199,9 @@ namespace Tests.RecItSvc {
         public SipCall(int rtp) { this.rtp = rtp; }
 
         public void Connect() {
-            net.Send(5062, 5060, RecorderRun.Sip("INVITE sip:201@127.0.0.1 SIP/2.0", id, From, To, "1 INVITE", Loopback.Sdp(rtp)));
-            net.Send(5060, 5062, RecorderRun.Sip("SIP/2.0 200 OK", id, From, To + ";tag=b1", "1 INVITE", Loopback.Sdp(rtp + 2)));
-            net.Send(5062, 5060, RecorderRun.Sip("ACK sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "1 ACK"));
+            net.Send(5062, 5060, Loopback.Sip("INVITE sip:201@127.0.0.1 SIP/2.0", id, From, To, "1 INVITE", Loopback.Sdp(rtp)));
+            net.Send(5060, 5062, Loopback.Sip("SIP/2.0 200 OK", id, From, To + ";tag=b1", "1 INVITE", Loopback.Sdp(rtp + 2)));
+            net.Send(5062, 5060, Loopback.Sip("ACK sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "1 ACK"));
         }
 
         /// <summary>count PCMU packets each way: the phone's bytes 0x80, the far end's 0xFF.</summary>
@@ -210,7 +210,7 @@ namespace Tests.RecItSvc {
             net.SendRtp(rtp + 2, rtp, 0, 0xFF, count, 8);
         }
 
-        public void Hangup() => net.Send(5062, 5060, RecorderRun.Sip("BYE sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "2 BYE"));
+        public void Hangup() => net.Send(5062, 5060, Loopback.Sip("BYE sip:201@127.0.0.1 SIP/2.0", id, From, To + ";tag=b1", "2 BYE"));
 
         public void Dispose() => net.Dispose();
     }

@@ -81,15 +81,11 @@ namespace Tests.SIPRecorder {
 
         const string Alice = "\"Alice\" <sip:101@127.0.0.1>;tag=a1";
 
-        internal static string Sip(string first, string callId, string from, string to, string cseq, string body = "") =>
-            $"{first}\nVia: SIP/2.0/UDP 127.0.0.1:5062;branch=z9hG4bK{cseq.Replace(' ', '-')}\nFrom: {from}\nTo: {to}\nCall-ID: {callId}\nCSeq: {cseq}\n" +
-            (body.Length > 0 ? "Content-Type: application/sdp\n" : "") + $"Content-Length: {body.Replace("\n", "\r\n").Length}\n\n{body}";
-
         /// <summary>INVITE from the phone on 5062 to the PBX on 5060, the PBX's 200 and the ACK; media on rtp and rtp + 2.</summary>
         public void SipConnect(string callId, string requestUri = "sip:201@127.0.0.1", string from = Alice, string to = "<sip:201@127.0.0.1>", int rtp = 41000) {
-            net.Send(5062, 5060, Sip($"INVITE {requestUri} SIP/2.0", callId, from, to, "1 INVITE", Loopback.Sdp(rtp)));
-            net.Send(5060, 5062, Sip("SIP/2.0 200 OK", callId, from, to + ";tag=b1", "1 INVITE", Loopback.Sdp(rtp + 2)));
-            net.Send(5062, 5060, Sip($"ACK {requestUri} SIP/2.0", callId, from, to + ";tag=b1", "1 ACK"));
+            net.Send(5062, 5060, Loopback.Sip($"INVITE {requestUri} SIP/2.0", callId, from, to, "1 INVITE", Loopback.Sdp(rtp)));
+            net.Send(5060, 5062, Loopback.Sip("SIP/2.0 200 OK", callId, from, to + ";tag=b1", "1 INVITE", Loopback.Sdp(rtp + 2)));
+            net.Send(5062, 5060, Loopback.Sip($"ACK {requestUri} SIP/2.0", callId, from, to + ";tag=b1", "1 ACK"));
         }
 
         /// <summary>
@@ -107,23 +103,12 @@ namespace Tests.SIPRecorder {
         }
 
         public void SipHangup(string callId, string requestUri = "sip:201@127.0.0.1", string from = Alice, string to = "<sip:201@127.0.0.1>") =>
-            net.Send(5062, 5060, Sip($"BYE {requestUri} SIP/2.0", callId, from, to + ";tag=b1", "2 BYE"));
+            net.Send(5062, 5060, Loopback.Sip($"BYE {requestUri} SIP/2.0", callId, from, to + ";tag=b1", "2 BYE"));
 
-        /// <summary>
-        /// Phone 00aabbccdd01 (extension 101 in ipphones.bns) on 2427 dials 201; the call agent on 2727
-        /// connects it (CRCX with media on 40000, the phone's 200 with media on 40002).
-        /// </summary>
-        public void MgcpConnect() {
-            const string ep = "d1@00aabbccdd01";
-            int tid = 1000;
-            foreach (string key in new[] { "fk0200", "fk0732", "fk0730", "fk0731" })
-                net.Send(2427, 2727, $"NTFY {tid++} {ep} MGCP 1.0\nX: 1\nO: KY/{key}\n");
-            net.Send(2727, 2427, $"CRCX {tid} {ep} MGCP 1.0\nC: A3C47F21\nM: sendrecv\n\n" + Loopback.Sdp(40000));
-            Wait(SipStates.OnCallOffered);
-            net.Send(2427, 2727, $"200 {tid} OK\nI: FDE234C1\n\n" + Loopback.Sdp(40002));
-        }
+        /// <summary>Phone 00aabbccdd01 (extension 101 in ipphones.bns) dials 201 and is connected (media on 40000 and 40002).</summary>
+        public void MgcpConnect() => net.MgcpConnect(1, 40000, 1000, () => Wait(SipStates.OnCallOffered));
 
-        public void MgcpHangup() => net.Send(2727, 2427, "DLCX 1100 d1@00aabbccdd01 MGCP 1.0\nC: A3C47F21\nI: FDE234C1\n");
+        public void MgcpHangup() => net.MgcpHangup(1, 1100);
 
         public void Dispose() {
             Recorder.EvtNewCallDetails -= OnCall;

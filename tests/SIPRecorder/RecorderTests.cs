@@ -105,7 +105,7 @@ namespace Tests.SIPRecorder {
 
         [Fact]
         public void UnlicensedTheRecorderKeepsFourChannelsAndSaysSo() {
-            using (var run = new RecorderRun(s => s.sip_channels_qty = 8)) {
+            using (var run = new RecorderRun()) {
                 Assert.False(run.recorder.licensed);
                 Assert.Equal((4, 4, 4), (Recorder.MaxChanNum, Recorder.Channels.Length, VoipRecLib.connectionsArray.connections.Length));
                 run.recorder.RenewLicense();

@@ -15,19 +15,14 @@ namespace Tests.VRL {
 
         static string Ep(int n) => "d1@00aabbccdd0" + n;
 
-        /// <summary>Off hook, dial 201, CRCX with SDP (media on rtpBase) and its 200 (media on rtpBase + 2).</summary>
+        /// <summary>Phone n (extension 10n) dials 201 and is connected: media on rtpBase (far end) and rtpBase + 2 (phone).</summary>
         void Connect(int n, int rtpBase, int tid) {
             cap.vrl.SetMgcpPhonesReference("00aabbccdd0" + n, "10" + n);
-            cap.Send(2427, 2727, $"NTFY {tid} {Ep(n)} MGCP 1.0\nX: 1\nO: KY/fk0200\n");
-            foreach (string key in new[] { "fk0732", "fk0730", "fk0731" })
-                cap.Send(2427, 2727, $"NTFY {++tid} {Ep(n)} MGCP 1.0\nX: 1\nO: KY/{key}\n");
-            cap.Send(2727, 2427, $"CRCX {++tid} {Ep(n)} MGCP 1.0\nC: A3C47F2{n}\nM: sendrecv\n\n" + VrlCapture.Sdp(rtpBase));
-            cap.Wait("CallOffered", n);
-            cap.Send(2427, 2727, $"200 {tid} OK\nI: FDE234C{n}\n\n" + VrlCapture.Sdp(rtpBase + 2));
+            cap.net.MgcpConnect(n, rtpBase, tid, () => cap.Wait("CallOffered", n));
             cap.Wait("CallConnected", n);
         }
 
-        void Hangup(int n, int tid) => cap.Send(2727, 2427, $"DLCX {tid} {Ep(n)} MGCP 1.0\nC: A3C47F2{n}\nI: FDE234C{n}\n");
+        void Hangup(int n, int tid) => cap.net.MgcpHangup(n, tid);
 
         [Fact]
         public void AnMgcpCallIsTrackedRecordedAndReported() {
@@ -35,12 +30,15 @@ namespace Tests.VRL {
             Connect(1, 40000, 1000);
             cap.vrl.SetChannelForListening(0);
             // PCMU 0xFF is silence: the far end speaks, the phone is silent.
-            cap.SendRtp(40000, 40002, 0, 0x80, 50, 111);
-            cap.SendRtp(40002, 40000, 0, 0xFF, 50, 222);
-            cap.Send(2727, 2427, $"MDCX 1100 {Ep(1)} MGCP 1.0\nC: A3C47F21\nI: FDE234C1\nM: sendrecv\n\n" + VrlCapture.Sdp(40000));
+            cap.net.SendRtp(40000, 40002, 0, 0x80, 50, 111);
+            cap.net.SendRtp(40002, 40000, 0, 0xFF, 50, 222);
+            // The MDCX moves the far end to 40004: what it sends from there is still direction 0.
+            cap.net.Send(2727, 2427, $"MDCX 1100 {Ep(1)} MGCP 1.0\nC: A3C47F21\nI: FDE234C1\nM: sendrecv\n\n" + Loopback.Sdp(40004));
             cap.Wait("CallModified");
+            cap.net.SendRtp(40004, 40002, 0, 0xFF, 5, 333);
             Hangup(1, 1101);
             object[] idle = cap.Wait("CallIdle")[0];
+            object[] completed = cap.Wait("RecordCompleted")[0];
 
             object[] offered = cap.All("CallOffered")[0];
             Assert.Equal(0, offered[0]);
@@ -54,15 +52,16 @@ namespace Tests.VRL {
             Assert.Equal(1, cap.All("CallInProgress").Count);
             // The listened channel gets every datagram, marked with its direction.
             var heard = cap.All("AudioBuffer");
-            Assert.Equal(50, heard.Count(h => (int)h[3] == 0));
+            Assert.Equal(55, heard.Count(h => (int)h[3] == 0));
             Assert.Equal(50, heard.Count(h => (int)h[3] == 1));
 
-            // StartRecord's answer comes back with RecordCompleted, before CallIdle frees the channel.
+            // StartRecord's answer comes back with RecordCompleted (raised off the capture thread);
+            // StartRecord comes before CallIdle frees the channel.
             object[] start = cap.All("StartRecord")[0];
-            object[] completed = cap.All("RecordCompleted")[0];
             Assert.Same(start[1], completed[0]);
+            Assert.NotEqual(start[2], completed[4]);
             var order = cap.events.Select(e => e.name).ToList();
-            Assert.True(order.IndexOf("StartRecord") < order.IndexOf("RecordCompleted") && order.IndexOf("RecordCompleted") < order.IndexOf("CallIdle"));
+            Assert.True(order.IndexOf("StartRecord") < order.IndexOf("CallIdle"));
             Assert.Equal(1, cap.All("ArrayItemCleared").Count);
             Assert.Empty(VoipRecLib.mgcpConnections);
             Assert.Equal(-1, VoipRecLib.connectionsArray.GetIdx(Ep(1)));
@@ -77,23 +76,40 @@ namespace Tests.VRL {
                 Assert.Equal(wav.TotalTime, (TimeSpan)completed[3]);
                 // The file runs from the connect on: silence until the far end's second of speech (sent at once).
                 Assert.InRange(wav.TotalTime, TimeSpan.FromSeconds(1), end - connect + TimeSpan.FromSeconds(1));
-                var samples = new short[wav.Length / 2];
-                var bytes = new byte[wav.Length];
-                wav.Read(bytes, 0, bytes.Length);
-                Buffer.BlockCopy(bytes, 0, samples, 0, bytes.Length);
-                short speech = NAudio.Codecs.MuLawDecoder.MuLawToLinearSample(0x80);
-                int first = Array.IndexOf(samples, speech);
-                Assert.Equal(8000, samples.Count(s => s == speech));
-                Assert.Equal(first + 7999, Array.LastIndexOf(samples, speech));
-                Assert.All(samples.Take(first), s => Assert.Equal(0, s));
             }
+            var samples = cap.Samples("call1.wav");
+            short speech = NAudio.Codecs.MuLawDecoder.MuLawToLinearSample(0x80);
+            int first = Array.IndexOf(samples, speech);
+            Assert.Equal(8000, samples.Count(s => s == speech));
+            Assert.Equal(first + 7999, Array.LastIndexOf(samples, speech));
+            Assert.All(samples.Take(first), s => Assert.Equal(0, s));
+        }
+
+        [Fact]
+        public void ARecordingEndsWithACallRemovedElsewhereAndWithTheCapture() {
+            // The MGCP state machine drops some calls itself: the next packet ends the recording and frees the channel.
+            Connect(1, 40000, 1000);
+            Thread.Sleep(300);
+            VoipRecLib.mgcpConnections.Remove(Ep(1));
+            cap.net.SendRtp(40000, 40002, 0, 0x80, 1, 111);
+            cap.Wait("RecordCompleted");
+            Assert.Equal(-1, VoipRecLib.connectionsArray.GetIdx(Ep(1)));
+            // Stopping the capture finishes the WAV of a call still open.
+            Connect(2, 40010, 2000);
+            cap.net.SendRtp(40010, 40012, 0, 0x80, 50, 111);
+            cap.Wait("CallInProgress");
+            cap.vrl.FreeCapture();
+            TimeSpan total = (TimeSpan)cap.Wait("RecordCompleted", 2)[1][3];
+            Assert.NotEqual(TimeSpan.Zero, total);
+            using (var wav = new WaveFileReader(Path.Combine(cap.dir, "call2.wav")))
+                Assert.Equal(total, wav.TotalTime);
         }
 
         [Fact]
         public void PhoneKeysInACallGiveDtmfAndTheOwnerNamesTheCaller() {
             Connect(1, 40000, 1000);
-            cap.Send(2427, 2727, $"NTFY 1100 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0735\n");
-            cap.Send(2427, 2727, $"NTFY 1101 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0723\n");
+            cap.net.Send(2427, 2727, $"NTFY 1100 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0735\n");
+            cap.net.Send(2427, 2727, $"NTFY 1101 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0723\n");
             var dtmf = cap.Wait("DTMF", 5);
             // The three dialled digits, then the keys pressed in the call.
             Assert.Equal(new[] { "2", "0", "1", "5", "#" }, dtmf.Select(d => (string)d[2]));
@@ -107,17 +123,15 @@ namespace Tests.VRL {
         public void ThePauseKeyLeavesTheAudioBetweenItsPressesOut() {
             Connect(1, 40000, 1000);
             // '*' (the default pause key) pauses the recording and resumes it.
-            cap.SendRtp(40000, 40002, 0, 0x80, 25, 1);
-            cap.Send(2427, 2727, $"NTFY 1100 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk072a\n");
-            cap.SendRtp(40000, 40002, 0, 0x90, 25, 1, 25);
-            cap.Send(2427, 2727, $"NTFY 1101 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk072a\n");
-            cap.SendRtp(40000, 40002, 0, 0xA0, 25, 1, 50);
+            cap.net.SendRtp(40000, 40002, 0, 0x80, 25, 1);
+            cap.net.Send(2427, 2727, $"NTFY 1100 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk072a\n");
+            cap.net.SendRtp(40000, 40002, 0, 0x90, 25, 1, 25);
+            cap.net.Send(2427, 2727, $"NTFY 1101 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk072a\n");
+            cap.net.SendRtp(40000, 40002, 0, 0xA0, 25, 1, 50);
             Thread.Sleep(300);
             Hangup(1, 1102);
             cap.Wait("RecordCompleted");
-            byte[] bytes = File.ReadAllBytes(Path.Combine(cap.dir, "call1.wav"));
-            var samples = new short[(bytes.Length - 44) / 2];
-            Buffer.BlockCopy(bytes, 44, samples, 0, samples.Length * 2);
+            var samples = cap.Samples("call1.wav");
             int Count(byte b) => samples.Count(x => x == NAudio.Codecs.MuLawDecoder.MuLawToLinearSample(b));
             Assert.Equal(new[] { 4000, 0, 4000 }, new[] { Count(0x80), Count(0x90), Count(0xA0) });
         }
@@ -126,7 +140,7 @@ namespace Tests.VRL {
         public void DisplaySignalsAreReportedAndDecoded() {
             // "Вася" in code page 1251, a line break and "201".
             string lcdp = "lcdp(20100008C2E0F1FF0A323031)";
-            cap.Send(2727, 2427, $"RQNT 1 {Ep(1)} MGCP 1.0\nX: 1\nS: D/{lcdp}\n");
+            cap.net.Send(2727, 2427, $"RQNT 1 {Ep(1)} MGCP 1.0\nX: 1\nS: D/{lcdp}\n");
             object[] ev = cap.Wait("Lcdp")[0];
             Assert.Equal(new object[] { lcdp, Ep(1) }, ev);
             var parsed = global::VRL.Utilities.MgcpParametersLogger.ParseLCDP(lcdp);
@@ -138,10 +152,10 @@ namespace Tests.VRL {
         public void ARepeatedDatagramIsCountedOnceAsADuplicate() {
             cap.vrl.SetMgcpPhonesReference("00aabbccdd01", "101");
             ulong before = VoipRecLib.duplicatedPackets;
-            cap.Send(2427, 2727, $"NTFY 1 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0200\n");
+            cap.net.Send(2427, 2727, $"NTFY 1 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0200\n");
             string digit = $"NTFY 2 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk0737\n";
-            cap.Send(2427, 2727, digit);
-            cap.Send(2427, 2727, digit);
+            cap.net.Send(2427, 2727, digit);
+            cap.net.Send(2427, 2727, digit);
             cap.Wait("DTMF");
             Thread.Sleep(300);
             Assert.Equal(before + 1, VoipRecLib.duplicatedPackets);
@@ -152,7 +166,7 @@ namespace Tests.VRL {
         public void UnlicensedA45SecondCallGivesA30SecondWav() {
             Assert.False(VoipRecLib.IsLicensed);
             Connect(1, 40000, 1000);
-            cap.SendRtp(40000, 40002, 8, 0xD5, 45 * 50, 111);
+            cap.net.SendRtp(40000, 40002, 8, 0xD5, 45 * 50, 111);
             Thread.Sleep(500);
             Hangup(1, 1100);
             var completed = cap.Wait("RecordCompleted")[0];
@@ -160,15 +174,16 @@ namespace Tests.VRL {
         }
 
         [Fact]
-        public void AFifthSimultaneousCallGetsNoChannel() {
+        public void AFifthSimultaneousCallIsNotRecorded() {
             Assert.Equal(4, cap.vrl.licensedChnQty);
+            // A host that asks for more channels than licensed: the fifth call takes slot 4 but is not recorded.
+            VoipRecLib.connectionsArray = new ConnectionsIndexesArray(8);
             for (int n = 1; n <= 5; n++) Connect(n, 40000 + 10 * n, 1000 * n);
-            Assert.Equal(new object[] { 0, 1, 2, 3, -1 }, cap.All("CallOffered").Select(o => o[0]));
+            Assert.Equal(new object[] { 0, 1, 2, 3, 4 }, cap.All("CallOffered").Select(o => o[0]));
             for (int n = 1; n <= 5; n++) Hangup(n, 1000 * n + 100);
             cap.Wait("CallIdle", 5);
-            // Only the four calls with a channel are recorded.
             Assert.Equal(new object[] { 0, 1, 2, 3 }, cap.All("StartRecord").Select(o => o[0]).OrderBy(o => o));
-            Assert.Equal(4, cap.All("ArrayItemCleared").Count);
+            Assert.Equal(5, cap.All("ArrayItemCleared").Count);
         }
     }
 }

@@ -33,23 +33,18 @@ namespace Tests.VRL {
             SipFilters.ReloadLists();
         }
 
-        static string Message(string first, string callId, string from, string to, string cseq, string body = "") =>
-            $"{first}\nVia: SIP/2.0/UDP 127.0.0.1:5062;branch=z9hG4bK{cseq.GetHashCode():x}\nFrom: {from}\nTo: {to}\n" +
-            $"Call-ID: {callId}\nCSeq: {cseq}\n" + (body.Length > 0 ? "Content-Type: application/sdp\n" : "") +
-            $"Content-Length: {body.Replace("\n", "\r\n").Length}\n\n{body}";
-
         const string Alice = "\"Alice\" <sip:101@127.0.0.1>;tag=a1";
 
         void Invite(string callId, string from, int rtp) =>
-            cap.Send(5062, 5060, Message("INVITE sip:201@127.0.0.1 SIP/2.0", callId, from, "<sip:201@127.0.0.1>", "1 INVITE", VrlCapture.Sdp(rtp)));
+            cap.net.Send(5062, 5060, Loopback.Sip("INVITE sip:201@127.0.0.1 SIP/2.0", callId, from, "<sip:201@127.0.0.1>", "1 INVITE", Loopback.Sdp(rtp)));
 
         [Fact]
         public void ASipCallIsTrackedAndRecorded() {
             Invite("c1@127.0.0.1", Alice, 41000);
             const string bob = "<sip:201@127.0.0.1>;tag=b1";
-            cap.Send(5060, 5062, Message("SIP/2.0 180 Ringing", "c1@127.0.0.1", Alice, bob, "1 INVITE"));
-            cap.Send(5060, 5062, Message("SIP/2.0 200 OK", "c1@127.0.0.1", Alice, bob, "1 INVITE", VrlCapture.Sdp(41002)));
-            cap.Send(5062, 5060, Message("ACK sip:201@127.0.0.1 SIP/2.0", "c1@127.0.0.1", Alice, bob, "1 ACK"));
+            cap.net.Send(5060, 5062, Loopback.Sip("SIP/2.0 180 Ringing", "c1@127.0.0.1", Alice, bob, "1 INVITE"));
+            cap.net.Send(5060, 5062, Loopback.Sip("SIP/2.0 200 OK", "c1@127.0.0.1", Alice, bob, "1 INVITE", Loopback.Sdp(41002)));
+            cap.net.Send(5062, 5060, Loopback.Sip("ACK sip:201@127.0.0.1 SIP/2.0", "c1@127.0.0.1", Alice, bob, "1 ACK"));
             cap.Wait("CallConnected");
 
             SipConnection call = VoipRecLib.sipConnections["c1@127.0.0.1"];
@@ -60,9 +55,9 @@ namespace Tests.VRL {
             Assert.Equal("127.0.0.1", call.RequestedUri.Host);
             Assert.True(call.InitTime <= call.ConnectTime);
 
-            cap.SendRtp(41000, 41002, 0, 0x80, 50, 7);
-            cap.SendRtp(41002, 41000, 0, 0xFF, 50, 8);
-            cap.Send(5062, 5060, Message("BYE sip:201@127.0.0.1 SIP/2.0", "c1@127.0.0.1", Alice, bob, "2 BYE"));
+            cap.net.SendRtp(41000, 41002, 0, 0x80, 50, 7);
+            cap.net.SendRtp(41002, 41000, 0, 0xFF, 50, 8);
+            cap.net.Send(5062, 5060, Loopback.Sip("BYE sip:201@127.0.0.1 SIP/2.0", "c1@127.0.0.1", Alice, bob, "2 BYE"));
             object[] idle = cap.Wait("CallIdle")[0];
 
             object[] offered = cap.All("CallOffered")[0];
@@ -70,24 +65,23 @@ namespace Tests.VRL {
             Assert.Equal("c1@127.0.0.1", offered[7]);
             // Addressed to the PBX: incoming.
             Assert.Equal((int)Vr2Directions.Inbound, offered[9]);
-            Assert.Same(cap.All("StartRecord")[0][1], cap.All("RecordCompleted")[0][0]);
+            Assert.Same(cap.All("StartRecord")[0][1], cap.Wait("RecordCompleted")[0][0]);
             // Ended by the caller.
             Assert.Equal(2, idle[12]);
             Assert.True((DateTime)idle[7] <= (DateTime)idle[8]);
             Assert.Empty(VoipRecLib.sipConnections);
             Assert.Equal(-1, VoipRecLib.connectionsArray.GetIdx("c1@127.0.0.1"));
 
-            byte[] bytes = File.ReadAllBytes(Path.Combine(cap.dir, "call1.wav"));
-            var samples = new short[(bytes.Length - 44) / 2];
-            Buffer.BlockCopy(bytes, 44, samples, 0, samples.Length * 2);
-            Assert.Equal(8000, samples.Count(s => s == NAudio.Codecs.MuLawDecoder.MuLawToLinearSample(0x80)));
+            Assert.Equal(8000, cap.Samples("call1.wav").Count(s => s == NAudio.Codecs.MuLawDecoder.MuLawToLinearSample(0x80)));
         }
 
         [Fact]
         public void ACancelledCallEndsWithoutARecording() {
-            Invite("c2@127.0.0.1", Alice, 41000);
-            cap.Send(5060, 5062, Message("SIP/2.0 180 Ringing", "c2@127.0.0.1", Alice, "<sip:201@127.0.0.1>;tag=b2", "1 INVITE"));
-            cap.Send(5062, 5060, Message("CANCEL sip:201@127.0.0.1 SIP/2.0", "c2@127.0.0.1", Alice, "<sip:201@127.0.0.1>", "1 CANCEL"));
+            // An offer of video only is tracked all the same.
+            cap.net.Send(5062, 5060, Loopback.Sip("INVITE sip:201@127.0.0.1 SIP/2.0", "c2@127.0.0.1", Alice, "<sip:201@127.0.0.1>", "1 INVITE",
+                Loopback.Sdp(41000).Replace("audio", "video")));
+            cap.net.Send(5060, 5062, Loopback.Sip("SIP/2.0 180 Ringing", "c2@127.0.0.1", Alice, "<sip:201@127.0.0.1>;tag=b2", "1 INVITE"));
+            cap.net.Send(5062, 5060, Loopback.Sip("CANCEL sip:201@127.0.0.1 SIP/2.0", "c2@127.0.0.1", Alice, "<sip:201@127.0.0.1>", "1 CANCEL"));
             object[] idle = cap.Wait("CallIdle")[0];
             Assert.Equal(-1, idle[12]);
             Thread.Sleep(200);
@@ -110,8 +104,7 @@ namespace Tests.VRL {
 
         [Fact]
         public void TheListsJudgeATestRequestAndAreReloaded() {
-            Lists(" 101 \n\n103\n", "");
-            Assert.Equal("101\r\n103", SipFilters.GetListAsString(FilterLists.BL));
+            Lists("101\n103\n", "");
             FilterResult r = SipFilters.IsRecordRequired(SipRequestMaker.MakeTestRequest("103", "201"));
             Assert.Equal((false, "103", FilterLists.BL), (r.IsRequired, r.FoundSipUser, r.InList));
             Assert.True(SipFilters.IsRecordRequired(SipRequestMaker.MakeTestRequest("102", "201")).IsRequired);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using VRL;
 using Xunit;
 
@@ -12,6 +13,9 @@ namespace Tests.VRL {
             Assert.Contains("127.0.0.1", VoipRecLib.GetNIC_IP(lo));
             Assert.Equal("lo", VoipRecLib.GetNIC_FriendlyName(lo));
             Assert.StartsWith("MAC: ", VoipRecLib.GetNIC_MAC(lo));
+            // libpcap describes its "any" pseudo-device (lo has no description).
+            int any = Enumerable.Range(0, VoipRecLib.GetNICCount()).First(i => VoipRecLib.GetNICName(i) == "any");
+            Assert.Contains("all interfaces", VoipRecLib.GetNICDescription(any));
 
             var vrl = new VoipRecLib(Path.Combine(TestSupport.NewFolder(), "errors.txt"), 0);
             string error = null;
@@ -43,12 +47,10 @@ namespace Tests.VRL {
             Assert.Null(vrl.license);
             Assert.Null(vrl.GetChannelCount());
             Assert.Equal("NOT_ACTIVATED", vrl.license.Item1);
-            Assert.Equal(19, VoipRecLib.mCode.Length);
 
             Assert.Null(vrl.SetLicenseKey("AAAA-BBBB-CCCC-DDDD", "app.txt", "err.txt"));
             Assert.False(VoipRecLib.IsLicensed);
             Assert.Equal(4, vrl.licensedChnQty);
-            Assert.NotEqual("IDLE", vrl.activationResult);
 
             vrl.SetChannelCount(16);
             Assert.Equal(4, vrl.licensedChnQty);

@@ -23,7 +23,7 @@ namespace Tests.VRL {
         public readonly string dir = TestSupport.NewFolder();
         public readonly VoipRecLib vrl;
         public readonly ConcurrentQueue<(string name, object[] args)> events = new ConcurrentQueue<(string, object[])>();
-        readonly Loopback net = new Loopback();
+        public readonly Loopback net = new Loopback();
         int files;
 
         public VrlCapture() {
@@ -55,8 +55,9 @@ namespace Tests.VRL {
                 new cbCallInProgress((ch, p, cip, cid, eip, eid, t, ct, u, a, dir) => Add("CallInProgress", ch, p, a)),
                 new cbCallIdle((ch, p, cip, cid, eip, eid, t, ct, et, u, a, n, r, dir, dtmf) => Add("CallIdle", ch, p, cip, cid, eip, eid, t, ct, et, u, a, n, r, dir, dtmf)),
                 new cbCallDTMF((ch, p, key, str) => Add("DTMF", ch, p, key, str)),
-                new cbCallRecordCompleted((o, ch, p, total) => Add("RecordCompleted", o, ch, p, total)),
-                new cbRecording(ch => { object answer = "channel copy " + ch; Add("StartRecord", ch, answer); return answer; }),
+                // Both with the thread that raised them.
+                new cbCallRecordCompleted((o, ch, p, total) => Add("RecordCompleted", o, ch, p, total, Thread.CurrentThread)),
+                new cbRecording(ch => { object answer = "channel copy " + ch; Add("StartRecord", ch, answer, Thread.CurrentThread); return answer; }),
                 new cbRtpPacketReceived((ch, p, u, d, udp) => Add("AudioBuffer", ch, p, u, d, udp.PayloadData.Length)),
                 new cbGetWavFileName((ch, p, u, cid, eid) => "call" + Interlocked.Increment(ref files)),
                 new cbArrayItemCleared(() => Add("ArrayItemCleared")),
@@ -83,14 +84,13 @@ namespace Tests.VRL {
             return list;
         }
 
-        public void Send(int fromPort, int toPort, byte[] data) => net.Send(fromPort, toPort, data);
-
-        public void Send(int fromPort, int toPort, string text) => net.Send(fromPort, toPort, text);
-
-        public void SendRtp(int fromPort, int toPort, int pt, byte value, int count, uint ssrc, int first = 0, int pace = 50) =>
-            net.SendRtp(fromPort, toPort, pt, value, count, ssrc, first, pace);
-
-        public static string Sdp(int port, int pt = 0) => Loopback.Sdp(port, pt);
+        /// <summary>The 16-bit samples of a WAV file in the audio folder.</summary>
+        public short[] Samples(string wav) {
+            byte[] bytes = File.ReadAllBytes(Path.Combine(dir, wav));
+            var samples = new short[(bytes.Length - 44) / 2];
+            Buffer.BlockCopy(bytes, 44, samples, 0, samples.Length * 2);
+            return samples;
+        }
 
         public void Dispose() {
             vrl.FreeCapture();

@@ -42,11 +42,7 @@ namespace VRL.Utilities
                 string hex = inner.Substring(8);
                 StringBuilder sb = new StringBuilder();
                 for (int x = 0; x < 2 * len && x + 1 < hex.Length; x += 2)
-                {
-                    char c = LanguageParser.ParseChar(Convert.ToUInt32(hex.Substring(x, 2), 16));
-                    // Display control characters other than the line break are dropped.
-                    if (c == '\n' || !char.IsControl(c)) sb.Append(c);
-                }
+                    sb.Append(LanguageParser.ParseChar(Convert.ToUInt32(hex.Substring(x, 2), 16)));
                 return new LcdpParserResult { Phone = sb.ToString().Trim('\n'), TrunkNr = inner.Substring(1, 5) };
             }
             catch
