@@ -11,4 +11,6 @@ dotnet build RecIt.slnx -nologo -v q -clp:ErrorsOnly
 [ "$1" = test ] || exit 0
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 export MONO_IOMAP=all
+# A home of the tests' own: what Mono keeps there (the file dialog's last folder) stays out of the user's.
+export HOME="$(mktemp -d)"
 exec unshare -n sh -c "ip link set lo up && mono '$runner' tests/bin/Debug/net48/Tests.dll -noshadow"

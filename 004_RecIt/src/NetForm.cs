@@ -196,6 +196,9 @@ namespace RecIt
                 }
                 else
                     mf.preferenses.storeLastServerIp = false;
+                // The connection confirmed here uses the port shown in the box.
+                if (!String.IsNullOrEmpty(txbxPort.Text))
+                    mf.settings.SrvPort = mf.preferenses.lastServerPort = txbxPort.Text;
                 CfgManager cfgm = new CfgManager("preferences.pfs", mf.preferenses);
                 cfgm.SerializeObjSettings((Object)mf.preferenses);
                 mf.nfCancel = false;

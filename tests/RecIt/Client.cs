@@ -31,6 +31,8 @@ namespace Tests.RecIt {
             foreach (string file in Directory.GetFiles(from).Where(f => !new[] { "logsettings.xml", "recent.txt", "preferences.pfs", "settings.xml" }.Contains(Path.GetFileName(f))))
                 if (file.EndsWith(".so")) link(file, Path.Combine(dir, Path.GetFileName(file)));
                 else File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            // The settings file of the client's own build (here the recorder tests change the one beside them).
+            File.Copy(Path.Combine(from.Replace("/tests/bin/", "/004_RecIt/bin/"), "settings.xml"), Path.Combine(dir, "settings.xml"));
             if (stored != null)
                 ObjectToXmlSerialization.SerializeObjSettings(Path.Combine(dir, "logsettings.xml"), stored);
             domain = AppDomain.CreateDomain("RecIt", null, new AppDomainSetup { ApplicationBase = dir + Path.DirectorySeparatorChar });

@@ -19,13 +19,10 @@ namespace Tests.RecIt {
 
         /// <summary>
         /// The client logged in as Admin to the service on 127.0.0.1 (or as consolemode, without
-        /// it), its settings file the build's (those of the service: 127.0.0.1:12002).
+        /// it), with the settings file it ships (those of the service: 127.0.0.1:12002).
         /// </summary>
-        internal static Client Start(bool service) {
-            var client = new Client(Client.Stored(RecItSvc.Service.Port, service ? "Admin" : "consolemode", service ? "Admin" : ""));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml"), Path.Combine(client.dir, "settings.xml"));
-            return client;
-        }
+        internal static Client Start(bool service) =>
+            new Client(Client.Stored(RecItSvc.Service.Port, service ? "Admin" : "consolemode", service ? "Admin" : ""));
 
         public string[] Run(ClientProgram c) {
             this.c = c;
@@ -61,20 +58,27 @@ namespace Tests.RecIt {
 
         /// <summary>
         /// Runs a on the window's thread; answers each modal dialog it opens, or that a reply of the
-        /// service opens on another thread, with the next of answers.
+        /// service opens on another thread, with the next of answers. A dialog beyond them, one that
+        /// an answer opens too, fails the test with its texts.
         /// </summary>
         protected void Modal(Action a, params Action<Form>[] answers) {
             var seen = new HashSet<Form>();
-            Action end = Begin(a);
+            bool done = false;
+            Exception failed = null;
+            Action end = Begin(() => { try { a(); } finally { done = true; } });
             int next = 0;
             Until(() => {
+                if (failed != null) throw new Exception("answer failed: " + failed);
                 Form dialog = On(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != mf && f.Modal && f.Visible && !seen.Contains(f)));
                 if (dialog != null) {
-                    if (next == answers.Length) throw new Exception("unexpected dialog: " + On(() => Texts(dialog)));
+                    if (next == answers.Length) throw new Exception("unexpected dialog: " + On(() => dialog.Text + "|" +
+                        (dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) ?? Texts(dialog))));
                     seen.Add(dialog);
-                    dialog.Invoke((Action)(() => answers[next++](dialog)));
+                    Action<Form> answer = answers[next++];
+                    // Not Invoke: an answer whose dialog opens another would not return.
+                    dialog.BeginInvoke((Action)(() => { try { answer(dialog); } catch (Exception e) { failed = e; } }));
                 }
-                return next == answers.Length;
+                return next == answers.Length && done;
             }, 30000);
             end();
             // The dialogs the program leaves undisposed (message boxes, file dialogs): Mono's finalizer
@@ -100,8 +104,12 @@ namespace Tests.RecIt {
             All(f).OfType<Button>().First(b => b.Text == text).PerformClick();
         };
 
-        /// <summary>Types a path into a file dialog and presses its Open or Save button.</summary>
+        /// <summary>
+        /// Types a path into a file dialog and presses its Open or Save button, from the Personal
+        /// folder: the folder Mono's dialog remembers (~/.mono/mwf_config) may not exist.
+        /// </summary>
         public static Action<Form> FileName(string path) => f => {
+            Click(All(f).First(c => c.Text == "Personal"));
             All(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && !c.Text.Contains("*")).Text = path;
             All(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
         };

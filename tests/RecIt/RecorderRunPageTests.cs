@@ -160,13 +160,17 @@ namespace Tests.RecIt {
                 return Shown<NetForm>(f => true);
             }
 
-            /// <summary>Start, Server, the typed address, OK; waits for the licence state.</summary>
-            protected void ConnectToServer(int logins = 1) {
+            /// <summary>Start, Server, the typed address (and port), OK; waits for the licence state.</summary>
+            protected void ConnectToServer(int logins = 1, string port = null) {
                 NetForm nf = Start(out Action end);
                 On(() => nf.rbtService.PerformClick());
                 // The WinNT: scan ends with nothing found; the dialog goes on.
                 Until(() => On(() => nf.Text == Dic("connectto")));
-                On(() => { nf.cmbPC.Text = "127.0.0.1"; nf.AcceptButton.PerformClick(); });
+                On(() => {
+                    if (port != null) Field<TextBox>(nf, "txbxPort").Text = port;
+                    nf.cmbPC.Text = "127.0.0.1";
+                    nf.AcceptButton.PerformClick();
+                });
                 end();
                 Dispose(nf);
                 WaitLog("Not Licensed!", logins);
@@ -188,7 +192,9 @@ namespace Tests.RecIt {
                         On(() => Page.btPage.btnApply.PerformClick());
                         break;
                     case 3:
-                        ConnectToServer(2);
+                        // Settings that name another port: the one typed in the dialog is used.
+                        On(() => mf.settings.SrvPort = mf.preferenses.lastServerPort = "12009");
+                        ConnectToServer(2, "12002");
                         break;
                     case 4:
                         On(() => Page.btPage.btnClose.PerformClick());
