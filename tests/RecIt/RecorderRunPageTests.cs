@@ -84,13 +84,18 @@ namespace Tests.RecIt {
             using (var client = ClientSide.Start(true)) {
                 svc.Start();
                 client.Run(c => new ListenSteps().Go(c, 0));
-                byte[] wav = File.ReadAllBytes(Directory.GetFiles(host.dir, "waveout-*.wav").Single());
-                short[] samples = Enumerable.Range(0, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, 44 + 2 * i)).ToArray();
+                short[] samples = Played(host.dir);
                 // PCMU 0x80 is +32124, 0x00 -32124: the caller at half volume, the callee at a quarter.
                 Assert.True(samples.Count(s => Math.Abs(s - 16062) <= 2) >= 3000, "the caller at half volume");
                 Assert.True(samples.Count(s => Math.Abs(s + 8031) <= 2) >= 3000, "the callee at a quarter");
                 Assert.DoesNotContain(samples, s => Math.Abs(s) > 17000);
             }
+        }
+
+        /// <summary>The samples the sound stand-in has played so far: its one WAV file in dir.</summary>
+        static short[] Played(string dir) {
+            byte[] wav = File.ReadAllBytes(Directory.GetFiles(dir, "waveout-*.wav").Single());
+            return Enumerable.Range(0, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, 44 + 2 * i)).ToArray();
         }
 
         [Fact]
@@ -249,11 +254,13 @@ namespace Tests.RecIt {
                         Field<Button>(Page, "btnListen").PerformClick();
                     });
                     WaitLog("Channels are set to listen: 0");
-                    // The caller, then the callee, each played out before the other.
+                    // The caller, then the callee, each sent once the other has been played (the
+                    // capture hands packets on within its read timeout, up to a second).
+                    Func<int> sounding = () => Played(Environment.GetEnvironmentVariable("WINMM_WAVE_FILE")).Count(s => s != 0);
                     net.SendRtp(42300, 42302, 0, 0x80, 25, 1, 1);
-                    Thread.Sleep(1200);
+                    Until(() => sounding() >= 4000);
                     net.SendRtp(42302, 42300, 0, 0x00, 25, 2);
-                    Thread.Sleep(1200);
+                    Until(() => sounding() >= 7500);
                     On(() => Field<Button>(Page, "btnListen").PerformClick());
                     WaitLog("Channels are set to listen: ", 2);
                     Until(() => On(() => Field<System.Net.Sockets.UdpClient>(Page, "udpClient") == null));
