@@ -29,7 +29,7 @@ namespace AddShTask {
             if (taskID == "069166130") {
                 // Only the restart task is built with this ID. The script is written before the
                 // File.Exists check below because that task's action runs a file with this name.
-                using (StreamWriter outputFile = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "recitrestart.bat")) {
+                using (StreamWriter outputFile = new StreamWriter(exePath)) {
                     outputFile.WriteLine("sc.exe stop RecItSvc");
                     outputFile.WriteLine("TIMEOUT /T 10 /NOBREAK");
                     outputFile.WriteLine("sc.exe start RecItSvc");
@@ -81,7 +81,7 @@ namespace AddShTask {
                     td.Principal.LogonType = TaskLogonType.InteractiveToken;
                     td.Principal.RunLevel = TaskRunLevel.Highest;
 
-                    td.Triggers.Add(trigger);
+                    if (trigger != null) td.Triggers.Add(trigger);
 
                     // The event-driven task also starts at logon. A failed run is retried up to 3
                     // times, one minute apart.

@@ -7,15 +7,16 @@ namespace Tests.AddShTask {
     public class AddShTaskTests {
         private readonly string home = TestSupport.NewFolder();
         private readonly string install = TestSupport.NewFolder();
+        private readonly string program = TestSupport.NewFolder();
 
         public AddShTaskTests() {
-            // AddShTask writes recitrestart.bat beside itself, so it runs from the install folder.
+            // AddShTask runs from a folder of its own, not the install folder it is given.
             foreach (string file in new[] { "AddShTask.exe", "Microsoft.Win32.TaskScheduler.dll" })
-                File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(install, file));
+                File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(program, file));
         }
 
         private (int code, string output) Run(string arg) {
-            return TestSupport.RunMono(Path.Combine(install, "AddShTask.exe"), "\"" + arg + "\"", install, ("HOME", home));
+            return TestSupport.RunMono(Path.Combine(program, "AddShTask.exe"), "\"" + arg + "\"", program, ("HOME", home));
         }
 
         private XmlDocument Stored(string task) {
