@@ -1501,11 +1501,11 @@ namespace VRL
                 if (!VoipRecLib.mgcpConnections.ContainsKey(command.endPoint))
                 {
 
-                    // Without a connection, a CO key pressed while the device is not ringing is
-                    // treated as answering an incoming CO call. While ringing it starts an
+                    // Without a connection, a CO key pressed while the device is ringing is
+                    // treated as answering an incoming CO call. While not ringing it starts an
                     // outgoing call from this phone. The endPointStates indexer throws if the
                     // endpoint is unknown, and the catch logs it.
-                    if (VoipRecLib.endPointStates[command.endPoint].deviceMode != "device_ringing_on")
+                    if (VoipRecLib.endPointStates[command.endPoint].deviceMode == "device_ringing_on")
                     {
                         MgcpConnection mconnection = SetNewConnection(udpPacket, command, true, true);
                         if (mconnection != null)

@@ -95,7 +95,7 @@ namespace VRL
         /// <param name="ConnectTime">The timestamp of the connection start.</param>
         public static void On_EvtCallUpdated(int ChanIndex, string protocol, string CallerIP, string CallerID, string CalleeIP, string CalleeID, DateTime InitTime, DateTime ConnectTime, string UniqueID, string AudioFile, int CallDir, string comment = "")
         {
-            if (EvtCallUpdated != null) EvtCallUpdated(ChanIndex, protocol, CallerIP, CallerID, CalleeIP, CalleeID, InitTime, ConnectTime, UniqueID, AudioFile, CallDir, "");
+            if (EvtCallUpdated != null) EvtCallUpdated(ChanIndex, protocol, CallerIP, CallerID, CalleeIP, CalleeID, InitTime, ConnectTime, UniqueID, AudioFile, CallDir, comment);
         }
 
         public static event cbCallInProgress EvtCallInProgress;
@@ -717,9 +717,9 @@ namespace VRL
             if (!mgcpPhonesNumbers.ContainsKey(mac)) 
             {
                 mgcpPhonesNumbers.Add(mac, extDN);
-                // Requires that no endpoint state exists yet for "d1@" + mac, because
-                // Dictionary.Add throws on a duplicate key.
-                endPointStates.Add("d1@" + mac, new MgcpEndPointState { deviceMode = "idle" });
+                // An endpoint state kept from before the table was replaced stays as it is.
+                if (!endPointStates.ContainsKey("d1@" + mac))
+                    endPointStates.Add("d1@" + mac, new MgcpEndPointState { deviceMode = "idle" });
             }
         }
 
@@ -749,7 +749,8 @@ namespace VRL
             switch (pKey)
             {
                 // '*' maps to 10 and '#' maps to 11, matching the default of 10 set in the
-                // constructor.
+                // constructor; a digit maps to its value, as DigitDetected compares keys, and any
+                // other character (the host's 'N' for none) to -1, which no key matches.
                 case '#':
                     key = 11;
                     break;
@@ -757,7 +758,7 @@ namespace VRL
                     key = 10;
                     break;
                 default:
-                    key = Convert.ToInt16(pKey);
+                    key = (int)char.GetNumericValue(pKey);
 
                     break;
             }

@@ -119,14 +119,17 @@ namespace Tests.VRL {
             Assert.Equal("101:", cap.All("CallOffered")[0][3]);
         }
 
-        [Fact]
-        public void ThePauseKeyLeavesTheAudioBetweenItsPressesOut() {
+        [Theory]
+        [InlineData('*', "2a")]
+        [InlineData('5', "35")]
+        public void ThePauseKeyLeavesTheAudioBetweenItsPressesOut(char key, string code) {
             Connect(1, 40000, 1000);
-            // '*' (the default pause key) pauses the recording and resumes it.
+            // The pause key ('*' is the default) pauses the recording and resumes it.
+            cap.vrl.SetPauseDTMFKey(key);
             cap.net.SendRtp(40000, 40002, 0, 0x80, 25, 1);
-            cap.net.Send(2427, 2727, $"NTFY 1100 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk072a\n");
+            cap.net.Send(2427, 2727, $"NTFY 1100 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk07{code}\n");
             cap.net.SendRtp(40000, 40002, 0, 0x90, 25, 1, 25);
-            cap.net.Send(2427, 2727, $"NTFY 1101 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk072a\n");
+            cap.net.Send(2427, 2727, $"NTFY 1101 {Ep(1)} MGCP 1.0\nX: 1\nO: KY/fk07{code}\n");
             cap.net.SendRtp(40000, 40002, 0, 0xA0, 25, 1, 50);
             Thread.Sleep(300);
             Hangup(1, 1102);
@@ -134,6 +137,39 @@ namespace Tests.VRL {
             var samples = cap.Samples("call1.wav");
             int Count(byte b) => samples.Count(x => x == NAudio.Codecs.MuLawDecoder.MuLawToLinearSample(b));
             Assert.Equal(new[] { 4000, 0, 4000 }, new[] { Count(0x80), Count(0x90), Count(0xA0) });
+        }
+
+        [Fact]
+        public void ALineKeyAnswersWhileItRingsAndCallsOutOtherwise() {
+            // Phone 1's line lamp flashes (no ring signal, no call yet); phone 2's is dark.
+            cap.vrl.SetMgcpPhonesReference("00aabbccdd01", "101");
+            cap.vrl.SetMgcpPhonesReference("00aabbccdd02", "102");
+            cap.net.Send(2727, 2427, $"RQNT 1 {Ep(1)} MGCP 1.0\nX: 1\nS: D/ks(0e00,r24i)\n");
+            for (int n = 1; n <= 2; n++) {
+                cap.net.Send(2427, 2727, $"NTFY {n}1 {Ep(n)} MGCP 1.0\nX: 1\nO: KY/fk0c01\n");
+                cap.net.Send(2727, 2427, $"CRCX {n}2 {Ep(n)} MGCP 1.0\nC: A3C47F2{n}\nM: sendrecv\n\n" + Loopback.Sdp(40000 + 10 * n));
+                cap.Wait("CallOffered", n);
+            }
+            var offered = cap.All("CallOffered");
+            Assert.Equal((int)Vr2Directions.Inbound, offered[0][9]);
+            Assert.Equal("101:", offered[0][5]);
+            Assert.Equal((int)Vr2Directions.Outbound, offered[1][9]);
+            Assert.Equal("102", offered[1][3]);
+        }
+
+        [Fact]
+        public void AHangupThatAlsoStopsTheSignalsEndsTheCall() {
+            Connect(1, 40000, 1000);
+            cap.net.Send(2727, 2427, $"DLCX 1100 {Ep(1)} MGCP 1.0\nC: A3C47F21\nI: FDE234C1\nX: 2\nS:\n");
+            cap.Wait("CallIdle");
+        }
+
+        [Fact]
+        public void APhoneAddedAgainAfterTheTableWasReplacedIsTracked() {
+            cap.vrl.SetMgcpPhonesReference("00aabbccdd01", "101");
+            cap.vrl.SetMgcpPhonesReferenceTable(new System.Collections.Generic.Dictionary<string, string>());
+            Connect(1, 40000, 1000);
+            Assert.StartsWith("101", (string)cap.All("CallOffered")[0][3]);
         }
 
         [Fact]

@@ -65,8 +65,7 @@ namespace VRL.MGCP
                     {
                         EventStates eventStates =
                             new EventStates(paramLine);
-                        // E values go through the same splitter as S values, so each entry needs a
-                        // '/'.
+                        // E values go through the same splitter as S values.
                         paramValueList = eventStates.eventStatesSignalRequest.GetParameterValues();
                     }
                     break;
@@ -137,7 +136,7 @@ namespace VRL.MGCP
                     {
                         // ObservedEvents  O
                         ObservedEvents observedEvents = new ObservedEvents(paramLine);
-                        // O values are split like S values, so each entry needs a '/'.
+                        // O values are split like S values.
                         paramValueList = observedEvents.observedSignalRequest.GetParameterValues();
                     }
                     break;

@@ -5,8 +5,8 @@ namespace VRL.MGCP.MGCP_Parameters
 {
     /// <summary>
     /// Parses a comma-separated bearer list. Each entry must have a ':' before any '/', or indexing
-    /// throws. The fields hold the last entry's values, and the list receives this same instance
-    /// once per entry.
+    /// throws. The fields hold the last entry's values; with several entries, the list receives
+    /// one instance per entry, and with one entry this instance.
     /// </summary>
     class BearerInformation
     {
@@ -36,7 +36,7 @@ namespace VRL.MGCP.MGCP_Parameters
                         bearerExtValue = bearerParams[i].Split('/')[1].Split(':')[1].Trim();
                 }
 
-                bearerInfoParamsList.Add(this);
+                bearerInfoParamsList.Add(bearerParams.Length > 1 ? new BearerInformation(bearerParams[i]) : this);
             }
         }
     }

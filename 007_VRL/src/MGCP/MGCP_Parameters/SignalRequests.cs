@@ -6,7 +6,7 @@ namespace VRL.MGCP.MGCP_Parameters
 {
     /// <summary>
     /// One entry split at its first '/': the name is the part before it, the value the part up to
-    /// any second '/'.
+    /// any second '/'. An entry without '/' is a value with no name.
     /// </summary>
     class SignalRequestParameter
     {
@@ -36,8 +36,9 @@ namespace VRL.MGCP.MGCP_Parameters
         }
 
         /// <summary>
-        /// Each entry must contain '/', or indexing throws and the message parse returns null. "S:
-        /// L/rg, L/dl" gives two entries, both named "L", with values "rg" and "dl".
+        /// "S: L/rg, L/dl" gives two entries, both named "L", with values "rg" and "dl". "O: hu"
+        /// gives one entry with an empty name and the value "hu", and an empty "S:" one entry with
+        /// an empty name and value.
         /// </summary>
         public List<object> GetParameterValues()
         {
@@ -46,8 +47,9 @@ namespace VRL.MGCP.MGCP_Parameters
             for(int i = 0; i < paramList.Count; i++)
             {
                 SignalRequestParameter signalRequestParameter = new SignalRequestParameter();
-                signalRequestParameter.paramName = paramList[i].Split('/')[0].Trim();
-                signalRequestParameter.paramValue = paramList[i].Split('/')[1].Trim();
+                string[] parts = paramList[i].Split('/');
+                signalRequestParameter.paramName = parts.Length > 1 ? parts[0].Trim() : string.Empty;
+                signalRequestParameter.paramValue = parts[parts.Length > 1 ? 1 : 0].Trim();
                 paramValueList.Add(signalRequestParameter);
            
             }
