@@ -57,8 +57,8 @@ namespace SIP_Recorder
                         {
                                 // Converts to GSM 6.10 through a format conversion stream.
                                 var outFormat = new Gsm610WaveFormat();
-                                var convStream = new WaveFormatConversionStream(outFormat, reader);
-                                WaveFileWriter.CreateWaveFile(gsmFileName, convStream);
+                                using (var convStream = new WaveFormatConversionStream(outFormat, reader))
+                                        WaveFileWriter.CreateWaveFile(gsmFileName, convStream);
                         }
 
                         RecordCallIntoDB(protocol, chan, settings, wavTotalTime);
@@ -141,10 +141,10 @@ namespace SIP_Recorder
                                                 else
                                                 if (cidIn.Split(':')[1].TrimStart(' ').StartsWith("ЛИHИЯ") || cidIn.Split(':')[1].TrimStart(' ').StartsWith("ЛIHIЯ") || cidIn.Split(':')[1].TrimStart(' ').StartsWith("LINE"))
                                                 {
-                                                        if (cidIn.Split(':')[1].Split(' ').Length > 1)
+                                                        if (cidIn.Split(':')[1].TrimStart(' ').Split(' ').Length > 1)
                                                         {
                                                                 int line;
-                                                                Int32.TryParse(cidIn.Split(':')[1].Split(' ')[1].Split(':')[0], out line);
+                                                                Int32.TryParse(cidIn.Split(':')[1].TrimStart(' ').Split(' ')[1].Split(':')[0], out line);
                                                                 chan.TRUNK = line;
                                                         }
                                                         chan.CALLER_ID = cidIn.Split(':')[0];
@@ -358,7 +358,7 @@ namespace SIP_Recorder
                         }
 			// The call qualifies only if its connected time is strictly longer than
 			// minimumCallDuration seconds. AudioConvertedEvent is raised either way.
-			if (onLineSettings.sendEmailRecordNotifications && (chan.EndTime - chan.ConnectTime) > TimeSpan.FromSeconds(settings.minimumCallDuration))
+			if (onLineSettings.sendEmailRecordNotifications && (chan.EndTime - chan.ConnectTime) > TimeSpan.FromSeconds(onLineSettings.minimumCallDuration))
 			{
 				CheckEmailDelivery(chan, onLineSettings);
 					

@@ -57,11 +57,12 @@ namespace SIP_Recorder
                     this.SerializeSettings(this.settings);
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Any failure here, including a failed first write, leaves settings null, so
-                // callers must check it before use.
+                // callers must check it before use; the cause goes to mfsererror.txt.
                 settings = null;
+                BradaTro.Log.LogUtils.WriteErrLog(ex, "Config Manager first start error. \r\n" + ex.StackTrace, true, @"mfsererror.txt");
             }
         }
 
@@ -88,7 +89,7 @@ namespace SIP_Recorder
         {
             try
             {
-                using (FileStream fs = new FileStream(settings_file, FileMode.Open))
+                using (FileStream fs = new FileStream(settings_file, FileMode.Open, FileAccess.Read))
                 {
                     XmlSerializer ser = new XmlSerializer(typeof(RecSettings));
                     settings = (RecSettings)ser.Deserialize(fs);

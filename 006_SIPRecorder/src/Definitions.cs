@@ -241,7 +241,7 @@ namespace SIP_Recorder
             foreach (var user in categories)
             {
 
-                if (this.Exts.Contains("*"))
+                if (categories.Contains("*"))
                 {
                     BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\n" + "CHECK NUMBERS FOR " + number + "    ANY" + " - Found pure * in list.");
                     return true;
@@ -330,8 +330,8 @@ namespace SIP_Recorder
                 BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\n" + "USER EMAIL CHECK" + "\r\n" + Name 
                     + "\r\n" + "Start Time: " + _startTime.ToString() + "   current time: " + currentTime.TimeOfDay 
                     + "\r\n" + "End time: " + _endTime.ToString() + "   current time: " + currentTime.TimeOfDay 
-                    + "\r\n" + "Time check: " + ((currentTime.TimeOfDay > _startTime.TimeOfDay && currentTime.TimeOfDay < new TimeSpan(23,59,59)) || (currentTime.TimeOfDay > new TimeSpan(0, 0, 0) && currentTime.TimeOfDay < _endTime.TimeOfDay)  ? "Send" : "Do not send"));
-                result = result && ((currentTime.TimeOfDay > _startTime.TimeOfDay && currentTime.TimeOfDay < new TimeSpan(23,59,59)) || (currentTime.TimeOfDay > new TimeSpan(0, 0, 0) && currentTime.TimeOfDay < _endTime.TimeOfDay));
+                    + "\r\n" + "Time check: " + ((currentTime.TimeOfDay > _startTime.TimeOfDay && currentTime.TimeOfDay < new TimeSpan(1,0,0,0)) || (currentTime.TimeOfDay >= new TimeSpan(0, 0, 0) && currentTime.TimeOfDay < _endTime.TimeOfDay)  ? "Send" : "Do not send"));
+                result = result && ((currentTime.TimeOfDay > _startTime.TimeOfDay && currentTime.TimeOfDay < new TimeSpan(1,0,0,0)) || (currentTime.TimeOfDay >= new TimeSpan(0, 0, 0) && currentTime.TimeOfDay < _endTime.TimeOfDay));
             }
             return result;
         }

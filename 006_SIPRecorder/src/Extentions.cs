@@ -220,8 +220,8 @@ namespace SIP_Recorder
         /// <summary>
         /// Returns true and flags the connection as cancelled only when id and time match. The
         /// object must be of the type named by the protocol, otherwise the cast gives null and the
-        /// property access throws. This check compares only the modify command against the modified
-        /// time, not "CallUpdated".
+        /// property access throws. Replies to the modify and update commands are compared against the
+        /// modified time, as in the synchronisation.
         /// </summary>
         private bool FindAndCancel(BradaTro.Call.RecitSynchroData rsd, object con, string repliedToCommand)
         {
@@ -240,7 +240,7 @@ namespace SIP_Recorder
             {
                 var mgcpCon = con as MgcpConnection;
                 if (rsd.RecitUniqueID == mgcpCon.connectionID && 
-                    (repliedToCommand == "MGCP_CallModified" ?
+                    (repliedToCommand == "MGCP_CallModified" || repliedToCommand == "CallUpdated" ?
                     rsd.RecitConnectTimeTisks == mgcpCon.ModifiedTime.Ticks : 
                     rsd.RecitConnectTimeTisks == mgcpCon.ConnectTime.Ticks))
                 {
@@ -497,9 +497,9 @@ namespace SIP_Recorder
             {
                 // Port ids are 1000 plus the channel index, for example index 5 gives 1005.
                 channel.PORT_ID = 1000 + i; step = 1;
-                // The conversation start is stored as the milliseconds elapsed since the channel
-                // was initialised.
-                if (channel.ModTag) { step = 2; channel.ConversationStart = (int)(DateTime.Now - channel.InitTime).TotalMilliseconds; }
+                // The conversation start is stored as the milliseconds from the channel's
+                // initialisation to its connect.
+                if (channel.ModTag) { step = 2; channel.ConversationStart = (int)(channel.ConnectTime - channel.InitTime).TotalMilliseconds; }
 
                 step = 3;
                 // A request addressed to the PBX or its NAT address is treated as inbound; the
@@ -519,7 +519,7 @@ namespace SIP_Recorder
                         step = 9; channel.TRUNK = Recorder.GetTrunk(channel.EXT);
                         step = 10; if (!string.IsNullOrEmpty(channel.sipConnection.To.Address.DisplayName))
                         {
-                            step = 11; channel.EXT = channel.EXT + "<" + channel.sipConnection.From.Address.DisplayName + ">";
+                            step = 11; channel.EXT = channel.EXT + "<" + channel.sipConnection.To.Address.DisplayName + ">";
                         }
                         step = 12; BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\n RequestUri User " + channel.sipConnection.RequestedUri.User + " found in the list.");
                         return;
@@ -527,13 +527,13 @@ namespace SIP_Recorder
                     step = 100;
                     if (sipExts.Contains(((SIP_Uri)channel.sipConnection.To.Address.Uri).User))
                     {
-                        step = 101; channel.EXT = channel.sipConnection.RequestedUri.User;
-                        step = 102; channel.CALLER_ID = ((SIP_Uri)channel.sipConnection.To.Address.Uri).User;
+                        step = 101; channel.EXT = ((SIP_Uri)channel.sipConnection.To.Address.Uri).User;
+                        step = 102; channel.CALLER_ID = ((SIP_Uri)channel.sipConnection.From.Address.Uri).User;
                         step = 103; channel.DIRECTION = 2;
                         step = 104; channel.TRUNK = Recorder.GetTrunk(channel.EXT);
                         step = 105; if (!string.IsNullOrEmpty(channel.sipConnection.To.Address.DisplayName))
                         {
-                            step = 106; channel.EXT = channel.EXT + "<" + channel.sipConnection.From.Address.DisplayName + ">";
+                            step = 106; channel.EXT = channel.EXT + "<" + channel.sipConnection.To.Address.DisplayName + ">";
                         }
                         step = 107; BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("RequestUri User" + channel.sipConnection.RequestedUri.User + " NOT found in the list.");
                         step = 108; BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\n[To] header User " + ((SIP_Uri)channel.sipConnection.To.Address.Uri).User + " found in the list."); return;
@@ -571,7 +571,7 @@ namespace SIP_Recorder
                         step = 900; channel.TRUNK = Recorder.GetTrunk(channel.EXT);
                         step = 1000; if (!string.IsNullOrEmpty(channel.sipConnection.To.Address.DisplayName))
                         {
-                            step = 1100; channel.EXT = channel.EXT + "<" + channel.sipConnection.From.Address.DisplayName + ">";
+                            step = 1100; channel.EXT = channel.EXT + "<" + channel.sipConnection.To.Address.DisplayName + ">";
                         }
                         step = 1200; BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\n RequestUri User " + channel.sipConnection.RequestedUri.User + " found in the list."); return;
                     }
@@ -633,7 +633,7 @@ namespace SIP_Recorder
         {
             //If requestedUri contains current PBX IP then inbound else outbound
             if (!settings.useNAT) { requestedUriHost = Recorder.settings.PBX_IP; }
-            else { requestedUriHost = Recorder.settings.PBX_IP; requestedUriHost = Recorder.settings.natSubstituitionIP; }
+            else { requestedUriHost = Recorder.settings.PBX_IP; requestedUriHostViaNAT = Recorder.settings.natSubstituitionIP; }
             if (channel.sipConnection.RequestedUri.Host == requestedUriHost || channel.sipConnection.RequestedUri.Host == requestedUriHostViaNAT)
             {
                 channel.EXT = channel.sipConnection.RequestedUri.User;
@@ -649,7 +649,7 @@ namespace SIP_Recorder
             }
             // Same port id and conversation start rule as the extension-list path.
             channel.PORT_ID = 1000 + i;
-            if (channel.ModTag) { channel.ConversationStart = (int)(DateTime.Now - channel.InitTime).TotalMilliseconds; }
+            if (channel.ModTag) { channel.ConversationStart = (int)(channel.ConnectTime - channel.InitTime).TotalMilliseconds; }
             BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\nDirection Resolver: No SIP Extentions.\r\nDirection: " +
              (channel.DIRECTION == 1 ? "Outgoing" : (channel.DIRECTION == 2 ? "Incoming" : "Undefined")) +
             "\r\nRequestedUri: " + requestedUriHost + " Requested Via NAT Uri: " + requestedUriHostViaNAT);

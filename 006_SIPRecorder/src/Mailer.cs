@@ -13,7 +13,7 @@ namespace SIP_Recorder
 {
     public class Mailer
     {
-        private static Guid id;
+        private Guid id;
         private string smtpServer;
         private int smtpPort;
         private string smtpLogin;

@@ -121,9 +121,9 @@ namespace SIP_Recorder
                             step = 71;
                             // This is only set once ModTag is true, which happens in the
                             // connected, updated and in-progress callbacks. It holds milliseconds
-                            // since InitTime: InitTime 10:00:00.000 and now 10:00:04.250 give
-                            // 4250.
-                            Channels[i].ConversationStart = (int)(DateTime.Now - Channels[i].InitTime).TotalMilliseconds;
+                            // from InitTime to ConnectTime: InitTime 10:00:00.000 and ConnectTime
+                            // 10:00:04.250 give 4250.
+                            Channels[i].ConversationStart = (int)(Channels[i].ConnectTime - Channels[i].InitTime).TotalMilliseconds;
                         }
                     }
                     step = 8000;
@@ -267,10 +267,10 @@ namespace SIP_Recorder
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // A failure here returns -1 without raising ErrorEvent, and RunRecorder then
-                    // stops silently.
+                    // RunRecorder stops on -1, so the reason is reported first.
+                    OnError("Records DB not readable:\r\n" + settings.records_path + "\r\n" + e.Message);
                     return -1;
                 }
             }
@@ -907,8 +907,10 @@ namespace SIP_Recorder
             }
             // Demo mode forces unlicensed after the license message has already been logged.
             if (settings.demo) VoipRecLib.IsLicensed = false;
+            // A failed init has already been reported through EvtInitializationError.
             if (!vrl.InitCapture(settings.nicIndex))
             {
+                return;
             }
             vrl.StartCapture();
             MNTasMirror.On_EvtLogMess("Recording started at NIC " + settings.nicIndex);

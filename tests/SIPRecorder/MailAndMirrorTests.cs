@@ -51,6 +51,16 @@ namespace Tests.SIPRecorder {
                 Assert.Contains("name=" + Path.GetFileName(audio) + ".wav", sent);
                 Assert.Empty(PlanedActions.ActionList);
 
+                // Two mails sent at once: each one's completion removes its own action.
+                foreach (string to in new[] { "a@example.com", "b@example.com" }) {
+                    var ma = new MailArguments { emailDestinations = new[] { to }, subj = to, body = to, id = Guid.NewGuid() };
+                    PlanedActions.ActionList.Add(new P_Action { id = ma.id, ActionArgument = new ActionArguments { ActionArgument = ma, actionType = ActionTypes.sendAlarmByEmail } });
+                }
+                Recorder.planedActions.MakePlannedActions();
+                for (int i = 0; i < 100 && (sink.mails.Count < 3 || PlanedActions.ActionList.Count > 0); i++) Thread.Sleep(50);
+                Assert.Equal(3, sink.mails.Count);
+                Assert.Empty(PlanedActions.ActionList);
+
                 // The placeholder server is refused for the mailer's own account (a mail to nobody is only set up, not sent).
                 SaveSettings("smtpservr.yourcompany.com");
                 TextWriter console = Console.Out;
@@ -59,6 +69,14 @@ namespace Tests.SIPRecorder {
                 try { new Mailer(new MailArguments { emailDestinations = new string[0] }); } finally { Console.SetOut(console); }
                 Assert.Contains("Default SMTP settings used.", output.ToString());
             }
+        }
+
+        [Fact]
+        public void ACatchAllExtensionListLeavesTheCallerAndDialedListsToTheirOwnEntries() {
+            User user = Subscriber("all@example.com", u => { u.Exts.Add("*"); u.CID.Add("555"); u.Dialed.Add("666"); });
+            Assert.True(user.CheckCallConditions("201", null, null, 0, DateTime.Now));
+            Assert.True(user.CheckCallConditions(null, "555", null, 0, DateTime.Now));
+            Assert.False(user.CheckCallConditions(null, "777", "888", 0, DateTime.Now));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using NAudio.Wave;
 using SIP_Recorder;
+using Tests.VRL;
 using VRL;
 using Xunit;
 
@@ -70,6 +71,30 @@ namespace Tests.SIPRecorder {
                 run.SipCall();
                 Thread.Sleep(500);
                 Assert.Contains("Alarm! Arrays disbalance: 1", File.ReadAllText(log));
+            }
+        }
+
+        [Fact]
+        public void ARecorderThatCannotStartSaysWhyAndStaysStopped() {
+            var messages = new ConcurrentQueue<string>();
+            ErrorsHandler onError = messages.Enqueue;
+            Recorder.ErrorEvent += onError;
+            var settings = new RecSettings { nicIndex = VrlCapture.LoopbackIndex(), records_path = Path.Combine(TestSupport.NewFolder(), "records.db") };
+            File.WriteAllText(settings.records_path, "");
+            var recorder = new Recorder(settings, settings.pbx);
+            try {
+                // A records database without the records table.
+                recorder.RunRecorder();
+                Assert.False(recorder.Started);
+                Assert.Contains(messages, m => m.StartsWith("Records DB not readable:") && m.Contains("no such table"));
+                // A NIC index past the machine's NICs.
+                settings.nicIndex = 99;
+                recorder.Start();
+                Assert.False(recorder.Started);
+                Assert.Contains("VRL Initialization Error. Incorrect NIC number - more than number of NICs.", messages);
+            } finally {
+                recorder.Close();
+                Recorder.ErrorEvent -= onError;
             }
         }
 
