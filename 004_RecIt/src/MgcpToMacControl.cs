@@ -271,23 +271,29 @@ namespace RecIt
             // After Clear only the placeholder row exists, so count starts at 1 and imported rows
             // are numbered 1, 2, 3 and so on.
             int count = dgvMgcpBindings.RowCount;
-			for(int i = 0; i < settingsFromCsv.Count; i++)
+			try
 			{
-				// Rows[0] always exists here because the placeholder row is on.
-				DataGridViewRow Row = (DataGridViewRow)dgvMgcpBindings.Rows[0].Clone();
-				Row.Cells[0].Value = count;
-				// Each line needs at least two fields split by MainForm.separator. Field 0 goes to
-				// column 1 and field 1 to column 2, and any further fields are ignored. A line
-				// without the separator, an empty line included, throws and stops the import; rows
-				// added before it stay.
-				Row.Cells[1].Value = settingsFromCsv[i].Split(MainForm.separator)[0];
-				Row.Cells[2].Value = settingsFromCsv[i].Split(MainForm.separator)[1];
-				dgvMgcpBindings.Rows.Add(Row);
-                count++;
+				for(int i = 0; i < settingsFromCsv.Count; i++)
+				{
+					// Rows[0] always exists here because the placeholder row is on.
+					DataGridViewRow Row = (DataGridViewRow)dgvMgcpBindings.Rows[0].Clone();
+					Row.Cells[0].Value = count;
+					// Each line needs at least two fields split by MainForm.separator. Field 0 goes to
+					// column 1 and field 1 to column 2, and any further fields are ignored. A line
+					// without the separator, an empty line included, throws and stops the import; rows
+					// added before it stay, and the placeholder row goes.
+					Row.Cells[1].Value = settingsFromCsv[i].Split(MainForm.separator)[0];
+					Row.Cells[2].Value = settingsFromCsv[i].Split(MainForm.separator)[1];
+					dgvMgcpBindings.Rows.Add(Row);
+					count++;
+				}
 			}
-			dgvMgcpBindings.EndEdit();
-			dgvMgcpBindings.NotifyCurrentCellDirty(false);
-			dgvMgcpBindings.AllowUserToAddRows = false;
+			finally
+			{
+				dgvMgcpBindings.EndEdit();
+				dgvMgcpBindings.NotifyCurrentCellDirty(false);
+				dgvMgcpBindings.AllowUserToAddRows = false;
+			}
 		}
         #endregion
 
@@ -301,10 +307,11 @@ namespace RecIt
             using (StreamWriter fileStream = new StreamWriter(fileName))
             {
                 // Column 0 is not written, because numbering is rebuilt on load. Each line is
-                // column 1, ';', column 2, and an empty cell throws. The file is overwritten from
-                // the start, so a failure midway leaves only the lines written before it.
+                // column 1, ';', column 2, and an empty cell is written empty. The file is
+                // overwritten from the start, so a failure midway leaves only the lines written
+                // before it.
                 for (int j = 0; j < dgvMgcpBindings.RowCount; j++)
-                    fileStream.WriteLine(dgvMgcpBindings.Rows[j].Cells[1].Value.ToString() + ";" + dgvMgcpBindings.Rows[j].Cells[2].Value.ToString());
+                    fileStream.WriteLine(Convert.ToString(dgvMgcpBindings.Rows[j].Cells[1].Value) + ";" + Convert.ToString(dgvMgcpBindings.Rows[j].Cells[2].Value));
             }
 		}
          #endregion
@@ -335,13 +342,14 @@ namespace RecIt
         /// </summary>
 		public void ReflectSettingsFromScreen()
 		{
-			// Save failures are swallowed, and callers get no sign that the file was not written.
+			// A save failure is shown, so the user knows the file was not written.
 			try
 			{
 				SaveCsv(MainForm.ipPhponesFileName);
 			}
-			catch
-			{				
+			catch(Exception ex)
+			{
+				MessageBox.Show(ex.Message);
 			}
 		}
         #endregion
@@ -358,8 +366,8 @@ namespace RecIt
             Regex reg = new Regex(@"^([abcdef]|[\d]){12,12}$");
             for (int i = 0; i < dgvMgcpBindings.RowCount; i++)
             {
-                // An empty MAC cell throws instead of returning false. An empty grid returns true.
-                if (!reg.IsMatch(dgvMgcpBindings.Rows[i].Cells[2].Value.ToString()))
+                // An empty MAC cell fails too. An empty grid returns true.
+                if (!reg.IsMatch(Convert.ToString(dgvMgcpBindings.Rows[i].Cells[2].Value)))
                     return false;
             }
 			return true;

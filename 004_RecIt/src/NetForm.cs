@@ -48,8 +48,7 @@ namespace RecIt
             // This binds the port box to lastServerPort, so a port typed here is saved with the
             // preferences.
             this.txbxPort.DataBindings.Add("text", mf.preferenses, "lastServerPort");
-            // Before any scan, this copies the stored port into SrvPort, which SetUpPClist uses as
-            // the scan port.
+            // This copies the stored port into SrvPort, which the connection uses.
             if (!String.IsNullOrEmpty(mf.preferenses.lastServerPort) && mf.preferenses.lastServerPort != mf.settings.SrvPort)
             {
                 mf.settings.SrvPort = mf.preferenses.lastServerPort;
@@ -98,11 +97,15 @@ namespace RecIt
             this.UseWaitCursor = true;
             // This lets the progress bar and label paint before the scan thread starts.
             Application.DoEvents();
+            // The scan looks for the port shown in the box, as OK connects to it (SrvPort when
+            // the box is empty); a port that is not a number finds no host.
+            int port;
+            int.TryParse(String.IsNullOrEmpty(txbxPort.Text) ? mf.settings.SrvPort : txbxPort.Text, out port);
             System.Threading.Thread setUpPClist = new System.Threading.Thread(() =>
                 {
                     nwb = new NetworkBrowser.NetworkBrowser();
                     nwb.ListCompletedEvt += new NetworkBrowser.LinkCompletedHandler(nwb_ListCompletedEvt);
-                    nwb.NetworkPClist(Convert.ToInt32(mf.settings.SrvPort));
+                    nwb.NetworkPClist(port);
                 });
             setUpPClist.Start();
             setUpPClist.IsBackground = true;
@@ -132,7 +135,8 @@ namespace RecIt
                     // target and method, so this detaches the handler added in SetUpPClist.
                     timer.Elapsed -= new System.Timers.ElapsedEventHandler(timer_Elapsed);
                     nwb.ListCompletedEvt -= new LinkCompletedHandler(nwb_ListCompletedEvt);
-                    timer.Close();
+                    // Stopped, not closed: an empty list lets the server option scan again.
+                    timer.Stop();
                     btnOK.Enabled = true;
                 }
                     ));
@@ -253,6 +257,8 @@ namespace RecIt
             {
                 components.Dispose();
             }
+            if (disposing)
+                timer.Dispose();
             base.Dispose(disposing);
         }
 

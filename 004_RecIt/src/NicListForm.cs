@@ -97,9 +97,13 @@ namespace RecIt
         private void btnApply_Click(object sender, EventArgs e)
         {
             // The list rows are added in adapter index order, so a row's index is taken to be the
-            // same adapter's index in the settings combo box.
-            cmbNic.SelectedIndex = listBox1.SelectedIndex;
-            cmbNic.ForeColor = Color.Black;
+            // same adapter's index in the settings combo box. With no row selected the box keeps
+            // its adapter.
+            if (listBox1.SelectedIndex != -1)
+            {
+                cmbNic.SelectedIndex = listBox1.SelectedIndex;
+                cmbNic.ForeColor = Color.Black;
+            }
             Close();
         }
     }

@@ -280,8 +280,11 @@ public class RecRunining : IDisposable
 					outDevices.Items.Add(WaveOut.GetCapabilities(i).ProductName);
 				}
 				// The saved device is selected before SelectedIndexChanged is hooked, so restoring
-				// it neither reinitialises the player nor rewrites the settings.
-				outDevices.SelectedIndex = mf.settings.deviceToListen;
+				// it neither reinitialises the player nor rewrites the settings. A saved device
+				// that has gone gives way to the first.
+				if (deviceNumber >= WaveOut.DeviceCount)
+					deviceNumber = 0;
+				outDevices.SelectedIndex = deviceNumber;
 			}
 			else
 			{
@@ -679,7 +682,7 @@ public class RecRunining : IDisposable
 				XmlDocument xRv = new XmlDocument();
 				xRv.XmlResolver = null;
 				xRv.LoadXml(rvdMess);
-				cause = FindNode(xRv, "Cause", null, null, null, null, null);
+				cause = FindNode(xRv, "Cause", null, null, null, null, null) ?? "";
 				rtxLog.Text += "Disconnected. Cause: " + cause + "\n";
 			}
 			btnRunSvc.Enabled = btnStopSvc.Enabled = true;

@@ -401,7 +401,8 @@ namespace RecIt
                                 for( int i = 0; i < voipRecorderUI.mgcpControl.dgvMgcpBindings.RowCount; i++ ) 
                                     {
                                     elems[i + 1] = "EXT";
-                                    elemValues[i + 1] = voipRecorderUI.mgcpControl.dgvMgcpBindings.Rows[i].Cells[1].Value.ToString();
+                                    // An empty extension passes CheckMacs and goes empty.
+                                    elemValues[i + 1] = Convert.ToString(voipRecorderUI.mgcpControl.dgvMgcpBindings.Rows[i].Cells[1].Value);
                                     attrs[i + 1] = "Nr" + i.ToString();
                                     attrValues[i + 1] = voipRecorderUI.mgcpControl.dgvMgcpBindings.Rows[i].Cells[2].Value.ToString();
                                     }

@@ -237,21 +237,27 @@ namespace RecIt
 			dgvTrunkBindings.AllowUserToAddRows = true;
             // After Clear only the placeholder row exists, so numbering starts at 1.
             int count = dgvTrunkBindings.RowCount;
-			for(int i = 0; i < settingsFromCsv.Count; i++)
+			try
 			{
-				DataGridViewRow Row = (DataGridViewRow)dgvTrunkBindings.Rows[0].Clone();
-				Row.Cells[0].Value = count;
-				// Each line needs at least two fields split by MainForm.separator. Field 0 goes to
-				// column 1, field 1 to column 2, and the rest are ignored. A line without the
-				// separator throws; rows added before it stay.
-				Row.Cells[1].Value = settingsFromCsv[i].Split(MainForm.separator)[0];
-				Row.Cells[2].Value = settingsFromCsv[i].Split(MainForm.separator)[1];
-				dgvTrunkBindings.Rows.Add(Row);
-                count++;
+				for(int i = 0; i < settingsFromCsv.Count; i++)
+				{
+					DataGridViewRow Row = (DataGridViewRow)dgvTrunkBindings.Rows[0].Clone();
+					Row.Cells[0].Value = count;
+					// Each line needs at least two fields split by MainForm.separator. Field 0 goes to
+					// column 1, field 1 to column 2, and the rest are ignored. A line without the
+					// separator throws; rows added before it stay, and the placeholder row goes.
+					Row.Cells[1].Value = settingsFromCsv[i].Split(MainForm.separator)[0];
+					Row.Cells[2].Value = settingsFromCsv[i].Split(MainForm.separator)[1];
+					dgvTrunkBindings.Rows.Add(Row);
+					count++;
+				}
 			}
-			dgvTrunkBindings.EndEdit();
-			dgvTrunkBindings.NotifyCurrentCellDirty(false);
-			dgvTrunkBindings.AllowUserToAddRows = false;
+			finally
+			{
+				dgvTrunkBindings.EndEdit();
+				dgvTrunkBindings.NotifyCurrentCellDirty(false);
+				dgvTrunkBindings.AllowUserToAddRows = false;
+			}
 		}
         #endregion
 
@@ -264,11 +270,11 @@ namespace RecIt
 		{
             using (StreamWriter fileStream = new StreamWriter(fileName))
             {
-                // Column 0 is not written, because it is rebuilt on load. An empty cell throws,
-                // and since the file is overwritten, only the lines written before the failure
-                // remain.
+                // Column 0 is not written, because it is rebuilt on load. An empty cell is
+                // written empty, and since the file is overwritten, a failure midway leaves only
+                // the lines written before it.
                 for (int j = 0; j < dgvTrunkBindings.RowCount; j++)
-                    fileStream.WriteLine(dgvTrunkBindings.Rows[j].Cells[1].Value.ToString() + ";" + dgvTrunkBindings.Rows[j].Cells[2].Value.ToString());
+                    fileStream.WriteLine(Convert.ToString(dgvTrunkBindings.Rows[j].Cells[1].Value) + ";" + Convert.ToString(dgvTrunkBindings.Rows[j].Cells[2].Value));
             }
 		}
          #endregion
@@ -299,13 +305,14 @@ namespace RecIt
         /// </summary>
 		public void ReflectSettingsFromScreen()
 		{
-			// Save failures are swallowed, and callers get no sign that the file was not written.
+			// A save failure is shown, so the user knows the file was not written.
 			try
 			{
 				SaveCsv(MainForm.trunksFileName);
 			}
-			catch
-			{				
+			catch(Exception ex)
+			{
+				MessageBox.Show(ex.Message);
 			}
 		}
         #endregion
@@ -322,8 +329,8 @@ namespace RecIt
             Regex reg = new Regex(@"^([\d]){1,19}$");
             for (int i = 0; i < dgvTrunkBindings.RowCount; i++)
             {
-                // An empty cell throws instead of returning false.
-                if (!reg.IsMatch(dgvTrunkBindings.Rows[i].Cells[2].Value.ToString()) || !reg.IsMatch(dgvTrunkBindings.Rows[i].Cells[1].Value.ToString()))
+                // An empty cell fails too.
+                if (!reg.IsMatch(Convert.ToString(dgvTrunkBindings.Rows[i].Cells[2].Value)) || !reg.IsMatch(Convert.ToString(dgvTrunkBindings.Rows[i].Cells[1].Value)))
                     return false;
             }
 			return true;

@@ -55,6 +55,82 @@ namespace Tests.RecIt {
         }
 
         [Fact]
+        public void ABnsLineWithoutTheSeparatorLeavesNoEmptyRowAndAnEmptyCellIsNoRightBinding() {
+            using (var client = ClientSide.Start(false)) {
+                File.WriteAllText(Path.Combine(client.dir, "settingsipPhones.bns"), "101;00aabbccdd01\n102\n");
+                File.WriteAllText(Path.Combine(client.dir, "settingstrunks.bns"), "201;5550101\n202\n");
+                Assert.Equal(new[] { "1 101 00aabbccdd01", "1 201 5550101", "False False" }, client.Run(c => new BadLineSteps().Run(c)));
+            }
+        }
+
+        public class BadLineSteps : ClientSide {
+            protected override string[] Steps() {
+                c.Click(mf, "recSettingsMenuItem", true);
+                MgcpToMacControl phones = mf.recSettUI.voipRecorderUI.mgcpControl;
+                TrunksToSipControl trunks = mf.recSettUI.voipRecorderUI.trunkControl;
+                string Rows(DataGridView g) => string.Join("|", g.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
+                string[] shown = { On(() => Rows(phones.dgvMgcpBindings)), On(() => Rows(trunks.dgvTrunkBindings)) };
+                // Rows added, a cell of each left empty.
+                On(() => {
+                    phones.btnAddPhoneBinding.PerformClick();
+                    trunks.btnAddTrunkBinding.PerformClick();
+                    phones.dgvMgcpBindings.Rows[1].Cells[2].Value = trunks.dgvTrunkBindings.Rows[1].Cells[1].Value = null;
+                });
+                return shown.Concat(new[] { On(() => phones.CheckMacs() + " " + trunks.CheckExtsOrSip()) }).ToArray();
+            }
+        }
+
+        [Fact]
+        public void SaveWritesAPhoneWithoutExtensionAndSaysWhenABnsFileCannotBeWritten() {
+            using (var client = ClientSide.Start(false)) {
+                // A folder where the trunks' file belongs.
+                Directory.CreateDirectory(Path.Combine(client.dir, "settingstrunks.bns"));
+                string[] shown = client.Run(c => new SaveSteps().Run(c));
+                Assert.Contains("settingstrunks.bns", shown[0]);
+                Assert.Equal(";00aabbccdd03\n", shown[1].Replace("\r", ""));
+                Assert.Contains("settingsipPhones.bns", shown[2]);
+            }
+        }
+
+        public class SaveSteps : ClientSide {
+            protected override string[] Steps() {
+                c.Click(mf, "recSettingsMenuItem", true);
+                MgcpToMacControl phones = mf.recSettUI.voipRecorderUI.mgcpControl;
+                On(() => {
+                    phones.btnAddPhoneBinding.PerformClick();
+                    phones.dgvMgcpBindings.Rows[0].Cells[2].Value = "00aabbccdd03";
+                });
+                var shown = new string[3];
+                Action save = () => Field<ToolStripItem>(mf.recSettUI, "saveToolStripButton").PerformClick();
+                Modal(save, Press("OK", f => shown[0] = Field<string>(f, "msgbox_text")));
+                string phonesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settingsipPhones.bns");
+                shown[1] = File.ReadAllText(phonesFile);
+                // Now the phones' file is the one that cannot be written.
+                File.Delete(phonesFile);
+                Directory.CreateDirectory(phonesFile);
+                Directory.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settingstrunks.bns"));
+                Modal(save, Press("OK", f => shown[2] = Field<string>(f, "msgbox_text")));
+                return shown;
+            }
+        }
+
+        [Fact]
+        public void TheNicListsApplyWithoutAChoiceKeepsTheEditorsInterface() {
+            using (var client = ClientSide.Start(false))
+                Assert.Equal(new[] { "1", "1" }, client.Run(c => new NoNicSteps().Run(c)));
+        }
+
+        public class NoNicSteps : ClientSide {
+            protected override string[] Steps() {
+                c.Click(mf, "recSettingsMenuItem", true);
+                ComboBox nic = mf.recSettUI.voipRecorderUI.cmbNIC;
+                string before = On(() => nic.SelectedIndex.ToString());
+                Modal(() => Click(nic), Press("Apply"));
+                return new[] { before, On(() => nic.SelectedIndex.ToString()) };
+            }
+        }
+
+        [Fact]
         public void TheNicListShowsTheCaptureInterfacesAndWritesTheChoiceIntoTheEditor() {
             using (var client = ClientSide.Start(false)) {
                 string[] shown = client.Run(c => new NicSteps().Run(c));

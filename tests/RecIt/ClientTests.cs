@@ -82,6 +82,12 @@ namespace Tests.RecIt {
         }
 
         [Fact]
+        public void AStoredConsolemodeLoginOpensTheMainWindowByItself() {
+            using (var client = new Client(Client.Stored(FreePort(), "consolemode", "", useNextTime: true)))
+                Assert.Equal("consolemode", client.Run(c => c.Window<MainForm>().currentUser.Name));
+        }
+
+        [Fact]
         public void SwitchingTheLanguageRelabelsTheDialog() {
             using (var client = new Client()) {
                 string[] labels = client.Run(c => {

@@ -123,6 +123,21 @@ namespace Tests.RecIt {
             }
         }
 
+        [Fact]
+        public void ASavedOutputDeviceThatHasGoneGivesWayToTheFirstAndAPortThatIsNoNumberScansForNoHost() {
+            using (var client = ClientSide.Start(false))
+                Assert.Equal(new[] { "0", "start" }, client.Run(c => new DeviceAndPortSteps().Go(c, 0)));
+        }
+
+        [Fact]
+        public void AServerClosedMessageWithoutACauseDisconnects() {
+            using (var svc = new Service())
+            using (var client = ClientSide.Start(true)) {
+                svc.Start();
+                Assert.Equal("start", client.Run(c => new ClosedSteps().Go(c, 0))[0]);
+            }
+        }
+
         /// <summary>Steps on the run page in the client's domain; Go runs part n of them (0 logs in first).</summary>
         public abstract class RunSteps : ClientSide {
             protected int part;
@@ -206,6 +221,32 @@ namespace Tests.RecIt {
                         return new[] { On(() => mf.TopTabControl.TabPages.Contains(Page.btPage).ToString()) };
                 }
                 return new string[0];
+            }
+        }
+
+        public class DeviceAndPortSteps : RunSteps {
+            protected override string[] Steps() {
+                // The stand-in has one output device.
+                mf.settings.deviceToListen = 1;
+                c.Click(mf, "recRunMenuItem", true);
+                string device = On(() => Field<ComboBox>(Page, "outDevices").SelectedIndex.ToString());
+                mf.preferenses.lastServerPort = "12oo2";
+                NetForm nf = Start(out Action end);
+                On(() => nf.rbtService.PerformClick());
+                Until(() => On(() => nf.Text == Dic("connectto")));
+                On(() => Field<Button>(nf, "btnCancel").PerformClick());
+                end();
+                Dispose(nf);
+                return new[] { device, On(() => (string)Page.btPage.btnApply.Tag) };
+            }
+        }
+
+        public class ClosedSteps : RunSteps {
+            protected override string[] Steps() {
+                c.Click(mf, "recRunMenuItem", true);
+                ConnectToServer();
+                Page.messReceiver.ProcessMessage(null, "<message><ConnectionState>Message: SERVERCLOSED</ConnectionState></message>", null, false);
+                return new[] { On(() => (string)Page.btPage.btnApply.Tag) };
             }
         }
 

@@ -45,6 +45,32 @@ namespace Tests.RecIt {
             }
         }
 
+        [Fact]
+        public void ApplyToServerSendsAPhoneWithoutExtension() {
+            using (var svc = new global::Tests.RecItSvc.Service())
+            using (var client = ClientSide.Start(true)) {
+                svc.Start();
+                client.Run(c => new NoExtensionSteps().Run(c));
+                Assert.True(svc.process.WaitForExit(15000));
+                Assert.Equal(";00aabbccdd03", File.ReadAllText(Path.Combine(svc.dir, "ipphones.bns")).Trim());
+            }
+        }
+
+        public class NoExtensionSteps : ClientSide {
+            protected override string[] Steps() {
+                Connect();
+                c.Click(mf, "recSettingsMenuItem", true);
+                SettingsRecordersUI page = mf.recSettUI;
+                On(() => {
+                    page.voipRecorderUI.mgcpControl.btnAddPhoneBinding.PerformClick();
+                    page.voipRecorderUI.mgcpControl.dgvMgcpBindings.Rows[0].Cells[2].Value = "00aabbccdd03";
+                });
+                Modal(() => page.applyToServerStripButton.PerformClick(), Press("OK"));
+                Until(() => On(() => mf.recRun.tcpClient == null));
+                return new string[0];
+            }
+        }
+
         public class ServerSteps : ClientSide {
             protected override string[] Steps() {
                 Connect();

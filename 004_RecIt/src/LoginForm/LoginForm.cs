@@ -66,11 +66,16 @@ namespace RecIt.LoginForm
 
             SetupBindings();
 
+            // The stored login starts once the dialog is shown: the replies are shown through its
+            // window, and the caller subscribes EventConnectionCompleted after this constructor.
             if (settings.UseNextTime)
             {
-                this.ValidateChildren();
-                System.Threading.Thread.Sleep(550);
-                btnApply_Click(null, null);
+                this.Shown += (s, e) =>
+                {
+                    this.ValidateChildren();
+                    System.Threading.Thread.Sleep(550);
+                    btnApply_Click(null, null);
+                };
             }
         }
 
@@ -316,6 +321,8 @@ namespace RecIt.LoginForm
                 }
                 catch (Exception)
                 {
+                    // The login cannot be answered: shown as the connection's failure.
+                    tcpClient_ExceptionEvent(socket, null, SocketError.SocketError);
                 }
             }
 

@@ -16,10 +16,12 @@ namespace RecIt.NetworkBrowser
             // scan ends with what it has found.
             try
             {
-            DirectoryEntry netDE = new DirectoryEntry("WinNT:");
+            using (DirectoryEntry netDE = new DirectoryEntry("WinNT:"))
             foreach (DirectoryEntry child in netDE.Children)
+            using (child)
             {
                 foreach (DirectoryEntry client in child.Children)
+                using (client)
                 {
                     // The WinNT provider lists a Schema entry beside the computers, and it is not
                     // a host.
