@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
+using System.Threading;
 using BradaTro.DB;
 using BradaTro.ExtendedTypes;
 using BradaTro.TCP;
@@ -77,6 +78,44 @@ namespace Tests.BradaTro {
             driver.Close();
         }
 
+        private int Qty() {
+            using (var reader = driver.Query("SELECT qty FROM parts")) {
+                reader.Read();
+                return reader.GetInt32(0);
+            }
+        }
+
+        [Fact]
+        public void ExternalInsertsAndReplacingUpdatesAreSaved() {
+            driver.NonExecuteQuery("CREATE TABLE parts (id serial PRIMARY KEY, name text, qty int)");
+            driver.NonExecuteQuery("INSERT INTO parts (name, qty) VALUES ('nut', 1)");
+            var table = new DataTable("parts");
+            Assert.True(DB_Job.MakeAction(new DB_Action("SELECT * FROM parts", table) { db_action = Required_db_action.select_query }, driver));
+            // update_if_fails replaces a row that another session has changed meanwhile.
+            driver.NonExecuteQuery("UPDATE parts SET qty = 9");
+            table.Rows[0]["qty"] = 2;
+            Assert.True(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.update_if_fails }, driver.connection));
+            Assert.Equal(2, Qty());
+            table.Rows[0]["qty"] = 3;
+            Assert.True(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.insert_db_external, added_row_ObjID = 1 }, driver.connection));
+            Assert.Equal(3, Qty());
+
+            // insert_db_external does not overwrite such a change: it reports and logs the failure.
+            driver.NonExecuteQuery("UPDATE parts SET qty = 9");
+            table.Rows[0]["qty"] = 4;
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = TestSupport.NewFolder();
+            try {
+                Assert.False(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.insert_db_external, added_row_ObjID = 1 }, driver.connection));
+                for (int i = 0; i < 60 && !File.Exists("errorLog.txt"); i++) Thread.Sleep(50);
+                Assert.True(File.Exists("errorLog.txt"));
+            } finally {
+                Environment.CurrentDirectory = cwd;
+            }
+            Assert.Equal(9, Qty());
+            driver.Close();
+        }
+
         [Fact]
         public void LastArchivationDateIsReadFromSqlite() {
             using (SQLiteConnection connection = OpenSqlite()) {
@@ -110,6 +149,12 @@ namespace Tests.BradaTro {
             Assert.True(LoginLogout.CheckUserLogin(dbFile, user.Connection, LoginReply("secret"), true, false, ref cause, ref dbId, pg));
             Assert.Equal(7, dbId);
             Assert.Equal(new object[] { "ann", "Ann Lee", "RecIt", 1L, false }, new object[] { user.login, user.clientNick, user.clientType, user.rightTableID, user.admin });
+
+            // A client let in without a login gets nothing of the login before it.
+            var anonymous = new RegisteredUser { Connection = new ConnectionInfo { Name = "43" }, chkString = LoginLogout.checkString };
+            RegUserList.registeredUserList.Add(anonymous);
+            Assert.True(LoginLogout.CheckUserLogin(dbFile, anonymous.Connection, LoginReply(""), true, true, ref cause, ref dbId, pg));
+            Assert.Equal(new object[] { "", 0L, false }, new object[] { anonymous.clientNick, anonymous.rightTableID, anonymous.admin });
         }
 
         [Fact]
@@ -128,6 +173,12 @@ namespace Tests.BradaTro {
             doc.LoadXml(LoginReply("secret"));
             Assert.True(check.CheckUserLogin(sqliteFile, null, doc, true, false, ref cause, ref dbId));
             Assert.Equal(new object[] { 7L, "Ann Lee", false }, new object[] { dbId, check.userName, check.admin });
+
+            // The manager's check takes the password too.
+            doc.LoadXml(LoginReply("guess").Replace("RecIt", "sli_manager"));
+            Assert.False(check.SimplifiedCheckLogin(sqliteFile, null, doc, LoginLogout.checkString));
+            doc.LoadXml(LoginReply("secret").Replace("RecIt", "sli_manager"));
+            Assert.True(check.SimplifiedCheckLogin(sqliteFile, null, doc, LoginLogout.checkString));
         }
 
         [Fact]

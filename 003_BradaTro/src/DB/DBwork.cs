@@ -219,7 +219,7 @@ namespace BradaTro.DB
        
         /// <summary>
         /// A closed connection is opened here and left open afterwards. Only Init_DS, Init_DT,
-        /// Insert_Record, Refresh_DS and Refresh_DT let exceptions reach this method.
+        /// Insert_Record, Update_Record, Refresh_DS and Refresh_DT let exceptions reach this method.
         /// </summary>
         public static bool Resolve(DB_Action db_action, NpgsqlConnection connection)
         {
@@ -565,10 +565,10 @@ namespace BradaTro.DB
                 mydb_action.pgConnection != null ? mydb_action.pgConnection : connection))
             using (NpgsqlCommandBuilder commandBuilder = new NpgsqlCommandBuilder(dataAdapter))
             {
+                // On a conflict with a change made meanwhile the row is replaced: the generated
+                // statements find their row by the primary key alone.
+                commandBuilder.ConflictOption = ConflictOption.OverwriteChanges;
                 dataAdapter.UpdateCommand = commandBuilder.GetUpdateCommand();
-                // The text is appended to the generated UPDATE statement and sent to PostgreSQL as
-                // is.
-                dataAdapter.UpdateCommand.CommandText += " ON CONFLICT REPLACE";
                 dataAdapter.DeleteCommand = commandBuilder.GetDeleteCommand();
                 try
                 {
@@ -600,6 +600,8 @@ namespace BradaTro.DB
             using (NpgsqlDataAdapter dataAdapter
                 = new NpgsqlDataAdapter("SELECT * FROM " + mydb_action.datatable.TableName + " WHERE id = " + mydb_action.added_row_ObjID.ToString(),
                 mydb_action.pgConnection != null ? mydb_action.pgConnection : connection))
+            // The builder gives the adapter its update and insert commands
+            using (NpgsqlCommandBuilder commandBuilder = new NpgsqlCommandBuilder(dataAdapter))
             {
                 try
                 {
@@ -621,7 +623,8 @@ namespace BradaTro.DB
                             changedRows.Add(" Violation Row: " + changedRow["id"].ToString());
                         }
                     }
-
+                    LogUtils.WriteErrLog(e, "UpdateDB Error: " + mydb_action.from_method, true, "errorLog.txt");
+                    throw;
                 }
             }       
            

@@ -266,14 +266,15 @@ namespace BradaTro.TCP
             }
         }
 
-        public bool SimplifiedCheckLogin(ConnectionInfo connection, XmlDocument doc, string generatedScheck)
+        public bool SimplifiedCheckLogin(string dbFileName, ConnectionInfo connection, XmlDocument doc, string generatedScheck)
         {
             string login = xmlParser.FindNode(doc, "LOGIN_NAME", null, null, null, null, null);
             string password = xmlParser.FindNode(doc, "LOGIN_PSW", null, null, null, null, null);
             string ct = xmlParser.FindNode(doc, "CLIENT_TYPE", null, null, null, null, null);
             string check = xmlParser.FindNode(doc, "CHECK", null, null, null, null, null);
 
-            if (CheckString(generatedScheck, check))
+            if (CheckString(generatedScheck, check)
+                && CheckLoginPsw(dbFileName, login, password, userTableName, rightsTableName, idColumnName, rightToCheckName1, rightToCheckName2) != -1)
             {
                 if (!string.IsNullOrEmpty(ct) && ct == "sli_manager")
                 {

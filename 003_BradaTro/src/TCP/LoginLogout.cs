@@ -71,7 +71,8 @@ namespace BradaTro.TCP
                 string client_type;
 
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(rvdMess);
+                try { doc.LoadXml(rvdMess); }
+                catch (XmlException) { cause = "Not XML document in Received Message"; return false; }
                 string temp = XmlUtils.xmlParser.FindNode(doc, "PLSLOGIN_ACK");
                 if (temp == null)
                 {
@@ -83,6 +84,10 @@ namespace BradaTro.TCP
                 client_type = XmlUtils.xmlParser.FindNode(doc, "CLIENT_TYPE");
                 string checkStringIn = XmlUtils.xmlParser.FindNode(doc, "CHECK");
 
+                // The name and rights of an earlier login must not pass to this one
+                userName = "";
+                rightTableID = 0;
+                admin = false;
                 // Get Id in the User's State Table if login-rightTable exist
                 if (!noLogin)
                 {
