@@ -3,11 +3,14 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BradaTro.ExtendedTypes;
 using BradaTro.Settings;
 using BradaTro.TCP;
+using BradaTro.TCP.TcpConsole;
 using Xunit;
 using Console = BradaTro.TCP.TcpConsole.TcpConsole;
 
@@ -56,16 +59,73 @@ namespace Tests.BradaTro {
             WaitFor(() => clientGot.Count == 4);
             Assert.Equal(new[] { "<message><PLSLOGIN>PLSLOGIN</PLSLOGIN></message>", "<message><C>split</C></message>", "<message>3</message>", "<message>4</message>" }, clientGot.ToArray());
 
+            // A character whose bytes come in two reads arrives whole, on both sides.
+            byte[] letter = Encoding.UTF8.GetBytes("<message>é</message>");
+            connection.socket.Send(letter, 10, SocketFlags.None);
+            Thread.Sleep(200);
+            connection.socket.Send(letter, 10, letter.Length - 10, SocketFlags.None);
+            WaitFor(() => clientGot.Count == 5);
+            Assert.Equal("<message>é</message>", clientGot.Last());
+
             // A client that goes without notice is reported closed.
             string closed = null;
             server.ClientClosedEvt += (c, cause) => closed = cause;
-            using (var raw = new TcpClient("127.0.0.1", port)) { }
+            using (var raw = new TcpClient("127.0.0.1", port)) {
+                raw.GetStream().Write(letter, 0, 10);
+                Thread.Sleep(200);
+                raw.GetStream().Write(letter, 10, letter.Length - 10);
+                WaitFor(() => serverGot.Count == 4);
+                Assert.Equal("<message>é</message>", serverGot.Last());
+            }
             WaitFor(() => closed != null);
             Assert.Equal("Normal. Without notify.", closed);
 
             // Disposing the server with a client connected closes it without throwing.
             server.Dispose();
             client.Dispose();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void DisposeAServer(int port) {
+            new AsyncServer("127.0.0.1", port, 20).Dispose();
+        }
+
+        [Fact]
+        public void AFailedAcceptAndADisposedServerLeaveTheOthersAlone() {
+            const int port = 15103;
+            var accepted = new ConcurrentQueue<ConnectionInfo>();
+            var server = new AsyncServer("127.0.0.1", port, 20);
+            server.SetupServerSocket();
+            server.ClientAcceptedEvent += (c, m, e, err) => accepted.Enqueue(c);
+            // A client resets its connection before the server accepts it; the next one is still accepted.
+            using (var reset = new TcpClient("127.0.0.1", port)) {
+                reset.LingerState = new LingerOption(true, 0);
+            }
+            Thread.Sleep(200);
+            server.Start();
+            using (var next = new TcpClient("127.0.0.1", port)) {
+                WaitFor(() => accepted.Any(c => c.rEndPoint is IPEndPoint ep && ep.Port == ((IPEndPoint)next.Client.LocalEndPoint).Port));
+            }
+            server.Dispose();
+
+            // A server disposed and then collected leaves the users registered since in the list.
+            DisposeAServer(port);
+            var users = RegUserList.registeredUserList = new BlockingList<RegisteredUser>();
+            users.Add(new RegisteredUser());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(1, users.Count);
+        }
+
+        [Fact]
+        public void UdpSenderSendsABroadcastWhenAskedTo() {
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Any, 15104)))
+            using (var sender = new UDP_Sender(SocketOptionName.Broadcast)) {
+                receiver.Client.ReceiveTimeout = 5000;
+                sender.Send(new byte[] { 1, 2 }, new IPEndPoint(IPAddress.Parse("127.255.255.255"), 15104));
+                IPEndPoint from = null;
+                Assert.Equal(new byte[] { 1, 2 }, receiver.Receive(ref from));
+            }
         }
 
         [Fact]
@@ -112,6 +172,12 @@ namespace Tests.BradaTro {
 
                             input.GetStream().Write(Encoding.UTF8.GetBytes("show channels"), 0, 13);
                             Assert.Equal("show channels", Console.ReadLine());
+
+                            // The remote console closes its connection while a line is awaited.
+                            Task<string> read = Task.Run(() => Console.ReadLine());
+                            input.Close();
+                            Assert.True(read.Wait(5000));
+                            Assert.Equal("remoteclosed", read.Result);
                         }
                     }
                 }

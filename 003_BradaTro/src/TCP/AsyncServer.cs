@@ -158,6 +158,8 @@ namespace BradaTro.TCP
             catch (SocketException exc1)
             {
                 OnException(en, exc1.Message, exc1.SocketErrorCode);
+                // A client that failed during its accept must not stop the server accepting others
+                Start();
             }
             catch (Exception exc2)
             {
@@ -180,13 +182,15 @@ namespace BradaTro.TCP
                 // A read of 0 bytes: the client has closed its end without notice.
                 if (rvdSz == 0) { OnClienClosed(en, "Normal. Without notify."); return; }
 
+                // The connection's decoder keeps the bytes of a character split between two reads
+                char[] chars = new char[en.decoder.GetCharCount(en.Buffer, 0, rvdSz)];
                 if (rvdSz > 0)
-                    en.rvdMess.Append(Encoding.UTF8.GetString(en.Buffer, 0, rvdSz)).Replace("\n", char_bs.ToString() + "n").Replace("\r", char_bs.ToString() + "r");
+                    en.rvdMess.Append(chars, 0, en.decoder.GetChars(en.Buffer, 0, rvdSz, chars, 0)).Replace("\n", char_bs.ToString() + "n").Replace("\r", char_bs.ToString() + "r");
 
                 en.content = en.rvdMess.ToString();
                 int eom_pos = en.content.LastIndexOf("</message>");
                 // Message ends witk "</message>". Now it must have been received totally
-                if (en.rvdMess.Length == eom_pos + "</message>".Length)
+                if (eom_pos >= 0 && en.rvdMess.Length == eom_pos + "</message>".Length)
                 {
                     int messCount = 0;
                     foreach (Match M in Regex.Matches(en.content, "<message>(.*?)</message>"))
@@ -255,8 +259,8 @@ namespace BradaTro.TCP
             {
                 Thread.Sleep(5);
                 connection.bytesToSend = byteMessage.Length;
-                connection.socket.BeginSend(byteMessage, 0, byteMessage.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
                 connection.ready2send = false;
+                connection.socket.BeginSend(byteMessage, 0, byteMessage.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
             }
             catch (SocketException exc) { OnException(connection, exc.Message, exc.SocketErrorCode); } 
             catch (Exception exc)       { OnException(connection, exc.Message, SocketError.SocketError); }
@@ -366,6 +370,7 @@ namespace BradaTro.TCP
             {
                 serverSocket.Close();
             }
+            GC.SuppressFinalize(this);
         }
         ~AsyncServer()
         {

@@ -15,6 +15,7 @@ namespace BradaTro.TCP
         private   int    port;
         public    static string host;
         private StringBuilder rvdMess = new StringBuilder();
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
         private   byte[] rcvBuffer;
         public  int rcvBufferSize = 32768;
         public    IPEndPoint myEndPoint;
@@ -171,7 +172,9 @@ namespace BradaTro.TCP
                 if (read != 0)
                 {
                     String rvdMessFragment = "";
-                    rvdMessFragment = Encoding.UTF8.GetString(rcvBuffer, 0, read);
+                    // The decoder keeps the bytes of a character split between two reads
+                    char[] chars = new char[decoder.GetCharCount(rcvBuffer, 0, read)];
+                    rvdMessFragment = new string(chars, 0, decoder.GetChars(rcvBuffer, 0, read, chars, 0));
                     if (rvdMessFragment.StartsWith("<?xml version"))
                     {
                         int l = rvdMessFragment.IndexOf("?>");

@@ -27,6 +27,7 @@ namespace BradaTro.TCP
         }
         public EndPoint rEndPoint;
         public System.Text.StringBuilder rvdMess;
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
         public string content;
         public long dbId = -1;
         public int isAliveCiuntdown;

@@ -515,6 +515,12 @@ namespace BradaTro.TCP.TcpConsole
                         System.Console.WriteLine("DEBUG. Method [ReadLine] exit with received command:    " + res);
                         return res;
                     }
+                    // Read returned 0: the remote console has closed the connection.
+                    res = "remoteclosed";
+                    remoteConsoleIsConnected = false;
+                    if (tcpOpened)
+                        CloseTcp();
+                    return res;
                 }
 
                 System.Console.WriteLine("DEBUG. Method [ReadLine] exit.");
