@@ -28,6 +28,10 @@ namespace Tests.BradaTro {
             Assert.Equal(-1, list.IndexOf(2050));
             list.Clear();
             Assert.Equal(0, list.Count);
+
+            foreach (int i in new[] { 1, 2, 3 }) list.Add(i);
+            list[1] = 7;
+            Assert.Equal(new[] { 1, 7, 3 }, list);
         }
     }
 }

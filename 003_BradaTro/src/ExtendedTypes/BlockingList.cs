@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 namespace BradaTro.ExtendedTypes
 {
     /// <summary>
-    /// Indexing, IndexOf and removal work on ToArray snapshots, so every call copies the whole
+    /// Reading by index, IndexOf and removal work on ToArray snapshots, so every call copies the whole
     /// collection and sees only the state at the moment of the copy.
     /// </summary>
     public class BlockingList<T> : BlockingCollection<T>
@@ -25,9 +25,11 @@ namespace BradaTro.ExtendedTypes
 
             set
             {
-                // The value is written into a temporary array copy, so the collection itself is
-                // not changed.
-                this.ToArray()[index] = value;
+                // Each item is taken once and put back at the end, the one at the index as the
+                // value, so the order is kept.
+                for (int i = 0, n = this.Count; i < n; i++)
+                    if (this.TryTake(out T item))
+                        this.Add(i == index ? value : item);
             }
         }
 
