@@ -30,12 +30,16 @@ namespace Tests.BradaTro {
             Assert.Same(presets[1], preset.weekPlan.WorkDays[DayOfWeek.Sunday]);
             Assert.Equal(TimeSpan.FromHours(3), preset.GetWorkTimeInRange(At(1, 8), At(1, 12), true));
 
-            // A plan missing from the presets falls back to 8 to 17.
+            // A plan missing from the presets falls back to 8 to 17; a week from Sunday still works Monday to Friday.
             var fallback = new StandardWeekTimeTable(false);
             fallback.MakeStandart("855", presets);
-            Assert.Equal("8-5", fallback.weekPlan.WorkDays[DayOfWeek.Sunday].Name);
-            Assert.True(fallback.weekPlan.WorkDays[DayOfWeek.Friday].IsDayOff);
-            Assert.Equal(TimeSpan.FromHours(7), fallback.GetWorkTimeInRange(At(7, 8), At(7, 17), true));
+            Assert.Equal("8-5", fallback.weekPlan.WorkDays[DayOfWeek.Friday].Name);
+            Assert.True(fallback.weekPlan.WorkDays[DayOfWeek.Sunday].IsDayOff);
+            Assert.Equal(TimeSpan.FromHours(7), fallback.GetWorkTimeInRange(At(5, 8), At(5, 17), true));
+            var fromSunday = new StandardWeekTimeTable(false);
+            fromSunday.MakeStandart(At(1, 9), At(1, 18));
+            Assert.Equal(TimeSpan.FromHours(5), fromSunday.GetWorkTimeInRange(At(5, 10), At(5, 16), true));
+            Assert.Equal(TimeSpan.Zero, fromSunday.GetWorkTimeInRange(At(7, 10), At(7, 16), true));
         }
     }
 }

@@ -38,14 +38,14 @@ namespace BradaTro.Schedules
             }
             else
             {
-                // Not ISO 8601 - StartWeek from Sunday
-                for (int i = 0; i < 5; i++)
+                // Not ISO 8601 - StartWeek from Sunday; the work days are still Monday to Friday
+                for (int i = 1; i < 6; i++)
                 {
                     weekPlan.WorkDays.Add((DayOfWeek)i, 
                             new DailyTimePlan(whStart, whStart.AddHours(9), whStart.AddHours(4), whStart.AddHours(5)));
                 }
 
-                weekPlan.WorkDays.Add(DayOfWeek.Friday,
+                weekPlan.WorkDays.Add(DayOfWeek.Sunday,
                         new DailyTimePlan(whStart, whStart, whStart, whStart));
 
                 weekPlan.WorkDays.Add(DayOfWeek.Saturday,
@@ -103,14 +103,14 @@ namespace BradaTro.Schedules
             }
             else
             {
-                // Not ISO 8601 - StartWeek from Sunday
-                for (int i = 0; i < 5; i++)
+                // Not ISO 8601 - StartWeek from Sunday; the work days are still Monday to Friday
+                for (int i = 1; i < 6; i++)
                 {
                     weekPlan.WorkDays.Add((DayOfWeek)i,
                               workDayPlan != null ? workDayPlan : new DailyTimePlan(DateTime.MinValue.AddHours(8), DateTime.MinValue.AddHours(17), DateTime.MinValue.AddHours(12), DateTime.MinValue.AddHours(14)) { Name = "8-5" });
                 }
 
-                weekPlan.WorkDays.Add(DayOfWeek.Friday,
+                weekPlan.WorkDays.Add(DayOfWeek.Sunday,
                         dayOffPlan != null ? dayOffPlan : new DailyTimePlan("DayOff", DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, true));
 
                 weekPlan.WorkDays.Add(DayOfWeek.Saturday,
