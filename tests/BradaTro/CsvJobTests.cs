@@ -37,6 +37,14 @@ namespace Tests.BradaTro {
             Assert.Equal("+37122", Assert.Single(list).Phone);
 
             Assert.Equal("No fields", Assert.Single(CSV_Job.CheckFile(File("short.csv", "Phone,Text", "1,a"))).MissMatchedField);
+            Assert.Equal("No fields", Assert.Single(CSV_Job.CheckFile(File("empty.csv"))).MissMatchedField);
+
+            // A row with a phone only lacks its text.
+            string lone = File("lone.csv", "Phone,Text,Priority", "0037122");
+            Assert.Equal("Field: TEXT", Assert.Single(CSV_Job.CheckFile(lone)).MissMatchedField);
+            list.Clear();
+            CSV_Job.FromFileToSmsList(lone, ref list, false);
+            Assert.Empty(list);
         }
 
         [Fact]
@@ -50,6 +58,11 @@ namespace Tests.BradaTro {
             Assert.StartsWith(string.Join(sep, "\"0037122\"", "\"Say \"\"hi\"\" now\"", "\"0\"", "\"-1\"", "\"False\""), lines[1]);
             Assert.Contains("\"" + sms.SmsID + "\"", lines[1]);
             Assert.Empty(CSV_Job.CheckFile(file));
+
+            // The exported row reads back as it was.
+            var list = new ObservableCollection<Sms>();
+            CSV_Job.FromFileToSmsList(file, ref list, false);
+            Assert.Equal(new object[] { "+37122", "Say \"hi\" now", sms.SmsID }, new object[] { list[0].Phone, list[0].Text, list[0].SmsID });
         }
     }
 }

@@ -57,7 +57,7 @@ namespace BradaTro.SMS {
                                                                                             MissMatchedField = "Field: " + fieldNames[0]};
                             errorList.Add(cde);
                         }
-                        if(String.IsNullOrEmpty(currentline.Split(ciSeparator)[1])) {
+                        if(currentline.Split(ciSeparator).Length < 2 || String.IsNullOrEmpty(currentline.Split(ciSeparator)[1])) {
                             CsvErrorDescriiption cde = new CsvErrorDescriiption(){ RowNr = rowNumber,
                                                                                             MissMatchedField = "Field: " + fieldNames[1]};
                             errorList.Add(cde);
@@ -78,7 +78,7 @@ namespace BradaTro.SMS {
             Encoding coding = GetEncoding(fileName);
             using(StreamReader sr = new StreamReader(fileName, coding)) {
                 string firstline = sr.ReadLine();
-                fields = firstline.Split(separator).Length;
+                fields = (firstline ?? "").Split(separator).Length;
                 if(fields >= 3) {
                     fieldNames = new string[fields];
                     Array.Copy(firstline.Split(separator), fieldNames, fields);
@@ -113,13 +113,13 @@ namespace BradaTro.SMS {
                 if(String.IsNullOrEmpty(currentline))
                     continue;
                 if(i != 0) {
-                    if(String.IsNullOrEmpty(currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")])) {
+                    if(currentline.Split(separator).Length <= fieldNames.ToList().IndexOf("PHONE") || String.IsNullOrEmpty(currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")])) {
                         CsvErrorDescriiption cde = new CsvErrorDescriiption(){RowNr = i,
                                                                               MissMatchedField = "Field: " + fieldNames[fieldNames.ToList().IndexOf("PHONE")]};
                         errorList.Add(cde);
                         isOk = true;
                     }
-                    if(String.IsNullOrEmpty(currentline.Split(separator)[fieldNames.ToList().IndexOf("TEXT")])) {
+                    if(currentline.Split(separator).Length <= fieldNames.ToList().IndexOf("TEXT") || String.IsNullOrEmpty(currentline.Split(separator)[fieldNames.ToList().IndexOf("TEXT")])) {
                         CsvErrorDescriiption cde = new CsvErrorDescriiption(){RowNr = i,
                                                                               MissMatchedField = "Field: " + fieldNames[fieldNames.ToList().IndexOf("TEXT")] };
                         errorList.Add(cde);
@@ -139,10 +139,10 @@ namespace BradaTro.SMS {
                         }
                         // A leading "00" becomes "+", e.g. "00123456" gives "+123456"; other
                         // numbers are kept as written.
-                        string phonenumber = currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")].StartsWith("00") ?
-                                                                                      currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")].Remove(0, 2).Insert(0, "+")
-                                                                                      : currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")];
-                        string txt = currentline.Split(separator)[fieldNames.ToList().IndexOf("TEXT")];
+                        string phonenumber = UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")]).StartsWith("00") ?
+                                                                                      UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")]).Remove(0, 2).Insert(0, "+")
+                                                                                      : UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("PHONE")]);
+                        string txt = UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("TEXT")]);
                         // In the text, "|" becomes ";" and "^!" becomes a line break. Split
                         // ignores quotes, so a separator inside a value shifts the later columns.
                         Sms sms = new Sms(){SmsCurrentState = SmsState.idle,
@@ -157,14 +157,14 @@ namespace BradaTro.SMS {
                                     // ToUInt32 throws on negative or non-numeric text, and the
                                     // caught exception leaves the default -1 in place.
                                     try {
-                                        sms.WaitForDelivery = (int)Convert.ToUInt32(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORDELIVERY")]);
+                                        sms.WaitForDelivery = (int)Convert.ToUInt32(UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORDELIVERY")]));
                                     }catch {}
                                 }
                             }
                             if(fieldNames.Contains("WAITFORCONFIRM")) {
                                 if(!String.IsNullOrEmpty(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORCONFIRM")])) {
                                     try {
-                                        sms.WaitForConfirm = (int)Convert.ToUInt32(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORCONFIRM")]);
+                                        sms.WaitForConfirm = (int)Convert.ToUInt32(UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORCONFIRM")]));
                                         // A reply code is made whenever WaitForConfirm or
                                         // WaitForDeliveryToUser parses; if both parse, the second
                                         // code replaces the first.
@@ -175,7 +175,7 @@ namespace BradaTro.SMS {
                             if(fieldNames.Contains("WAITFORDELIVERYTOUSER")) {
                                 if(!String.IsNullOrEmpty(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORDELIVERYTOUSER")])) {
                                     try {
-                                        sms.WaitForDeliveryToUser = (int)Convert.ToUInt32(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORDELIVERYTOUSER")]);
+                                        sms.WaitForDeliveryToUser = (int)Convert.ToUInt32(UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("WAITFORDELIVERYTOUSER")]));
                                         sms.SmsReplyCode = GenerateReplyID();
                                     } catch {}
                                 }
@@ -186,7 +186,7 @@ namespace BradaTro.SMS {
                                     // capped at 9; negative values pass through unchanged.
                                     int set = 0;
                                     try {
-                                        set = Convert.ToInt16(currentline.Split(separator)[fieldNames.ToList().IndexOf("PRIORITY")]);
+                                        set = Convert.ToInt16(UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("PRIORITY")]));
                                         if(set > 9) set = 9;
                                     }catch { }
                                     sms.Priority = set;
@@ -197,7 +197,7 @@ namespace BradaTro.SMS {
                                     Guid sid = Guid.Empty;
                                     // An unparsable SMSID keeps the new Guid assigned at
                                     // construction.
-                                    if(Guid.TryParse(currentline.Split(separator)[fieldNames.ToList().IndexOf("SMSID")],out sid)) {
+                                    if(Guid.TryParse(UnquoteValue(currentline.Split(separator)[fieldNames.ToList().IndexOf("SMSID")]),out sid)) {
                                         sms.SmsID = sid;
                                     }
                                     
@@ -267,6 +267,14 @@ namespace BradaTro.SMS {
             return String.Concat('"',
               value.TrimStart(new char[] { '"' }).TrimEnd(new char[] { '"' }).Replace("\"", "\"\""),
             '"');
+        }
+
+        /// <summary>
+        /// Reads a value as QuoteValue writes it: "a""b" gives a"b; a value without quotes stays.
+        /// </summary>
+        private static string UnquoteValue(string value) {
+            return value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\"") ?
+              value.Substring(1, value.Length - 2).Replace("\"\"", "\"") : value;
         }
 
         /// <summary>
