@@ -100,13 +100,14 @@ namespace Tests.BradaTro {
             Assert.True(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.insert_db_external, added_row_ObjID = 1 }, driver.connection));
             Assert.Equal(3, Qty());
 
-            // insert_db_external does not overwrite such a change: it reports and logs the failure.
+            // insert_db_external and update_db do not overwrite such a change: they report and log the failure.
             driver.NonExecuteQuery("UPDATE parts SET qty = 9");
             table.Rows[0]["qty"] = 4;
             string cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = TestSupport.NewFolder();
             try {
-                Assert.False(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.insert_db_external, added_row_ObjID = 1 }, driver.connection));
+                Assert.False(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.insert_db_external, added_row_ObjID = 1 }, driver));
+                Assert.False(DB_Job.MakeAction(new DB_Action("", table) { db_action = Required_db_action.update_db }, driver.connection));
                 for (int i = 0; i < 60 && !File.Exists("errorLog.txt"); i++) Thread.Sleep(50);
                 Assert.True(File.Exists("errorLog.txt"));
             } finally {

@@ -184,7 +184,7 @@ namespace BradaTro.DB
 
 
         /// <summary>
-        /// Any exception becomes false; this overload returns true even when Resolve reports false.
+        /// Any exception becomes false, as does a false from Resolve.
         /// </summary>
         public static bool MakeAction(DB_Action db_action, PG_Driver dbDriver)
         {
@@ -192,8 +192,7 @@ namespace BradaTro.DB
             try
             {
                 mydb_action = db_action;
-                Resolve(db_action,dbDriver.connection);
-                return true;
+                return Resolve(db_action,dbDriver.connection);
             }
             catch
             {
@@ -218,8 +217,8 @@ namespace BradaTro.DB
 
        
         /// <summary>
-        /// A closed connection is opened here and left open afterwards. Only Init_DS, Init_DT,
-        /// Insert_Record, Update_Record, Refresh_DS and Refresh_DT let exceptions reach this method.
+        /// A closed connection is opened here and left open afterwards. The updates log their
+        /// failures; all but SelectWithQuery let exceptions reach this method.
         /// </summary>
         public static bool Resolve(DB_Action db_action, NpgsqlConnection connection)
         {
@@ -521,6 +520,7 @@ namespace BradaTro.DB
                             changedRows.Add(" Violation Row: " + changedRow["id"].ToString());
                         }
                     }
+                    throw;
                 }
             }             
         }
@@ -554,6 +554,7 @@ namespace BradaTro.DB
                     {
                         LogUtils.WriteErrLog(e, "UpdateDB Error. From Method: " + mydb_action.from_method + 
                             "\r\nUpdate command: \n" + dataAdapter.UpdateCommand.CommandText, true, "errorLog.txt");
+                        throw;
                     }
                 }
         }
@@ -589,7 +590,7 @@ namespace BradaTro.DB
                             changedRows.Add(" Violation Row: " + changedRow["id"].ToString());
                         }
                     }
-
+                    throw;
                 }
             }      
 
