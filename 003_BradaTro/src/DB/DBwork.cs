@@ -184,7 +184,7 @@ namespace BradaTro.DB
 
 
         /// <summary>
-        /// Any exception becomes false; this overload returns true even when Resolve reports false.
+        /// Any exception becomes false, as does a false from Resolve.
         /// </summary>
         public static bool MakeAction(DB_Action db_action, PG_Driver dbDriver)
         {
@@ -192,8 +192,7 @@ namespace BradaTro.DB
             try
             {
                 mydb_action = db_action;
-                Resolve(db_action,dbDriver.connection);
-                return true;
+                return Resolve(db_action,dbDriver.connection);
             }
             catch
             {
@@ -218,8 +217,8 @@ namespace BradaTro.DB
 
        
         /// <summary>
-        /// A closed connection is opened here and left open afterwards. Only Init_DS, Init_DT,
-        /// Insert_Record, Refresh_DS and Refresh_DT let exceptions reach this method.
+        /// A closed connection is opened here and left open afterwards. The updates log their
+        /// failures; all but SelectWithQuery let exceptions reach this method.
         /// </summary>
         public static bool Resolve(DB_Action db_action, NpgsqlConnection connection)
         {
@@ -521,6 +520,7 @@ namespace BradaTro.DB
                             changedRows.Add(" Violation Row: " + changedRow["id"].ToString());
                         }
                     }
+                    throw;
                 }
             }             
         }
@@ -554,6 +554,7 @@ namespace BradaTro.DB
                     {
                         LogUtils.WriteErrLog(e, "UpdateDB Error. From Method: " + mydb_action.from_method + 
                             "\r\nUpdate command: \n" + dataAdapter.UpdateCommand.CommandText, true, "errorLog.txt");
+                        throw;
                     }
                 }
         }
@@ -565,10 +566,10 @@ namespace BradaTro.DB
                 mydb_action.pgConnection != null ? mydb_action.pgConnection : connection))
             using (NpgsqlCommandBuilder commandBuilder = new NpgsqlCommandBuilder(dataAdapter))
             {
+                // On a conflict with a change made meanwhile the row is replaced: the generated
+                // statements find their row by the primary key alone.
+                commandBuilder.ConflictOption = ConflictOption.OverwriteChanges;
                 dataAdapter.UpdateCommand = commandBuilder.GetUpdateCommand();
-                // The text is appended to the generated UPDATE statement and sent to PostgreSQL as
-                // is.
-                dataAdapter.UpdateCommand.CommandText += " ON CONFLICT REPLACE";
                 dataAdapter.DeleteCommand = commandBuilder.GetDeleteCommand();
                 try
                 {
@@ -589,7 +590,7 @@ namespace BradaTro.DB
                             changedRows.Add(" Violation Row: " + changedRow["id"].ToString());
                         }
                     }
-
+                    throw;
                 }
             }      
 
@@ -600,6 +601,8 @@ namespace BradaTro.DB
             using (NpgsqlDataAdapter dataAdapter
                 = new NpgsqlDataAdapter("SELECT * FROM " + mydb_action.datatable.TableName + " WHERE id = " + mydb_action.added_row_ObjID.ToString(),
                 mydb_action.pgConnection != null ? mydb_action.pgConnection : connection))
+            // The builder gives the adapter its update and insert commands
+            using (NpgsqlCommandBuilder commandBuilder = new NpgsqlCommandBuilder(dataAdapter))
             {
                 try
                 {
@@ -621,7 +624,8 @@ namespace BradaTro.DB
                             changedRows.Add(" Violation Row: " + changedRow["id"].ToString());
                         }
                     }
-
+                    LogUtils.WriteErrLog(e, "UpdateDB Error: " + mydb_action.from_method, true, "errorLog.txt");
+                    throw;
                 }
             }       
            
