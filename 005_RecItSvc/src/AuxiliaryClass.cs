@@ -133,10 +133,8 @@ namespace RecItSvc
                                 // Takes the text after the first colon, with leading spaces
                                 // trimmed.
                                 string _p = _l.Split(':')[1].TrimStart(new char[] { ' ' });
-                                // Compared against the original portToOpen, not safePort, so a
-                                // value that had spaces or quotes removed never matches and the
-                                // rule is added again.
-                                if (_p.ToLower() == portToOpen)
+                                // Compared against safePort, the list the rule was added with.
+                                if (_p.ToLower() == safePort)
                                 {
                                     TcpConsole.WriteLine("Rule already exists.");
                                     return;

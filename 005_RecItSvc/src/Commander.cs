@@ -364,12 +364,12 @@ namespace RecItSvc
                     case "set debug level":
                         TcpConsole.WriteLine(string.Format("Enter debug log level (0 - 4, current {0}):",
                             core.recorder.vrl.GetDebugLogLevel()));
-                        string level = Console.ReadLine();
+                        string level = TcpConsole.ReadLine();
                         int levelI = -1;
                         if (int.TryParse(level, out levelI))
                         {
                             core.recorder.vrl.SetDebugLogLevel(levelI);
-                            Console.WriteLine("Debug log level: " + levelI.ToString());
+                            TcpConsole.WriteLine("Debug log level: " + levelI.ToString());
                         }
                         else
                             TcpConsole.WriteLine("Wrong entry!");

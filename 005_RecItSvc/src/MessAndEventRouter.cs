@@ -215,7 +215,15 @@ namespace RecItSvc
         {
             if (String.IsNullOrEmpty(rvdMess)) return;
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-            doc.LoadXml(rvdMess);
+            try
+            {
+                doc.LoadXml(rvdMess);
+            }
+            catch (XmlException e)
+            {
+                LogUtils.WriteErrLog(e, "Message Processing Error:\r\n" + rvdMess, settings);
+                return;
+            }
             string loginKey = FindNode(doc, "LOGIN", null, null, null, null, null);
             if (!String.IsNullOrEmpty(loginKey))
             {

@@ -76,6 +76,12 @@ namespace Tests.RecItSvc {
                 Assert.Equal("REJECTED", wrong.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
                 wrong.WaitClosed();
             }
+            // A message that is not well-formed XML is dropped, and the connection reads the next one.
+            using (var client = new Client()) {
+                client.Send(("BL", ""), ("BL_VALUE", "R&D"));
+                client.Login("Admin!Admin");
+                Assert.Equal("APPROVED", client.Next("LOGINRESULT")["message"]["LOGINRESULT"].InnerText);
+            }
             using (var silent = new Client()) {
                 silent.Next("PLSLOGIN");
                 silent.WaitClosed(3000);
@@ -108,6 +114,10 @@ namespace Tests.RecItSvc {
                 settings.records_path = Path.Combine(svc.dir, "none.db");
                 client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(settings)));
                 Assert.Contains("none.db", client.Next("NEW_SERVER_SETTINGS_INCORRECT").InnerText);
+                // A B64VALUE of a type that no message carries is refused.
+                int refused = svc.Mark;
+                client.Send(("NEW_SETTINGS", ""), ("B64VALUE", BinaryObjectSerialization.Serialization(new System.Collections.ArrayList { "ru" })));
+                svc.WaitFor("Type System.Collections.ArrayList is not admitted.", refused);
                 settings.records_path = records;
                 settings.locale = "ru";
                 settings.PBX_IP = "127.0.0.1";
