@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Xml;
 using BradaTro.Serialization;
@@ -40,7 +43,7 @@ namespace Tests.RecItSvc {
 
             // Service mode, under mono-service; SIGTERM stops it.
             string events = TestSupport.NewFolder();
-            var service = new Service();
+            var service = new Service(s => s.logLevel = 2);
             try {
                 service.Start("mono-service", "--no-daemon -l:" + Path.Combine(service.dir, "lock") + " RecItSvc.exe", null, ("MONO_EVENTLOG_TYPE", "local:" + events));
                 string log = Path.Combine(events, "Application", "1.log");
@@ -48,6 +51,38 @@ namespace Tests.RecItSvc {
                 Assert.Contains("InstanceID: 1598", File.ReadAllText(log));
                 Assert.Contains("Source: RecItSvc", File.ReadAllText(log));
                 using (var client = new Client()) client.Next("PLSLOGIN");
+
+                // The remote console (found by UDP; commands in on 15002, output back on 15052) answers set debug level,
+                // once the service's console waits for it (at log level 2 its log says so).
+                string tclog = Path.Combine(service.dir, "tclog.txt");
+                for (int i = 0; i < 200 && !(File.Exists(tclog) && File.ReadAllText(tclog).Contains("Remote console not connected yet.")); i++) Thread.Sleep(50);
+                using (var replies = new UdpClient(new IPEndPoint(IPAddress.Loopback, 60607)))
+                using (var discovery = new UdpClient()) {
+                    var listener = new TcpListener(IPAddress.Loopback, 15052);
+                    listener.Start();
+                    replies.Client.ReceiveTimeout = 5000;
+                    discovery.Send(Encoding.ASCII.GetBytes("remote console"), 14, new IPEndPoint(IPAddress.Loopback, 60658));
+                    IPEndPoint from = null;
+                    replies.Receive(ref from);
+                    using (var input = new TcpClient("127.0.0.1", 15002)) {
+                        input.GetStream().Write(Encoding.UTF8.GetBytes("127.0.0.1"), 0, 9);
+                        Assert.True(listener.Server.Poll(5000000, SelectMode.SelectRead));
+                        using (TcpClient output = listener.AcceptTcpClient()) {
+                            listener.Stop();
+                            output.ReceiveTimeout = 5000;
+                            string Type(string line, string answer) {
+                                input.GetStream().Write(Encoding.UTF8.GetBytes(line), 0, line.Length);
+                                string got = "";
+                                var buffer = new byte[4096];
+                                // Read until the answer comes (the link's heartbeats come every 5 s) or 10 s are up.
+                                for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 10000 && !got.Contains(answer); ) got += Encoding.UTF8.GetString(buffer, 0, output.GetStream().Read(buffer, 0, buffer.Length));
+                                return got;
+                            }
+                            Assert.Contains("Enter debug log level", Type("set debug level", "Enter debug log level"));
+                            Assert.Contains("Debug log level: 3", Type("3", "Debug log level"));
+                        }
+                    }
+                }
                 Process.Start("kill", "-TERM " + service.process.Id).WaitForExit();
                 Assert.True(service.process.WaitForExit(15000));
             } finally {
