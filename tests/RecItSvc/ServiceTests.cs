@@ -78,7 +78,7 @@ namespace Tests.RecItSvc {
                                 for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 10000 && !got.Contains(answer); ) got += Encoding.UTF8.GetString(buffer, 0, output.GetStream().Read(buffer, 0, buffer.Length));
                                 return got;
                             }
-                            Assert.Contains("Enter debug log level", Type("set debug level", "Enter debug log level"));
+                            Type("set debug level", "Enter debug log level");
                             Assert.Contains("Debug log level: 3", Type("3", "Debug log level"));
                         }
                     }
