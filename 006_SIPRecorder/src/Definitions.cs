@@ -330,8 +330,8 @@ namespace SIP_Recorder
                 BradaTro.TCP.TcpConsole.TcpConsole.WriteLine("\r\n" + "USER EMAIL CHECK" + "\r\n" + Name 
                     + "\r\n" + "Start Time: " + _startTime.ToString() + "   current time: " + currentTime.TimeOfDay 
                     + "\r\n" + "End time: " + _endTime.ToString() + "   current time: " + currentTime.TimeOfDay 
-                    + "\r\n" + "Time check: " + ((currentTime.TimeOfDay > _startTime.TimeOfDay && currentTime.TimeOfDay < new TimeSpan(1,0,0,0)) || (currentTime.TimeOfDay >= new TimeSpan(0, 0, 0) && currentTime.TimeOfDay < _endTime.TimeOfDay)  ? "Send" : "Do not send"));
-                result = result && ((currentTime.TimeOfDay > _startTime.TimeOfDay && currentTime.TimeOfDay < new TimeSpan(1,0,0,0)) || (currentTime.TimeOfDay >= new TimeSpan(0, 0, 0) && currentTime.TimeOfDay < _endTime.TimeOfDay));
+                    + "\r\n" + "Time check: " + (currentTime.TimeOfDay > _startTime.TimeOfDay || currentTime.TimeOfDay < _endTime.TimeOfDay  ? "Send" : "Do not send"));
+                result = result && (currentTime.TimeOfDay > _startTime.TimeOfDay || currentTime.TimeOfDay < _endTime.TimeOfDay);
             }
             return result;
         }
